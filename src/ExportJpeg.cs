@@ -1,0 +1,29 @@
+#region Using Directives
+
+using System.Drawing.Printing;
+
+using CommonDataStructures;
+using CommonDataStructures.Visualize;
+
+using LMSDataContainerWrapper;
+
+
+#endregion // Using Directives
+
+namespace Quantification
+{
+    /// <summary>
+    /// Holds no behaviour; it only has an empty constructor.
+    /// </summary>
+    public class ExportJpeg
+    {
+        #region Init and Dispose
+
+        public ExportJpeg()
+        {
+        }
+        #endregion // Init & Dispose
+
+
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+
+using SoftwarePatterns;
+
+
+namespace Quantification
+{
+    public class ParameterSafe_QuantificationExport : ParameterSafe
+    {
+	    ParameterSafe_QuantificationExport()
+            :base(ESystem.All,"Quantification","Export")
+	    {
+	    }
+
+		static ParameterSafe_QuantificationExport m_Instance = new ParameterSafe_QuantificationExport();
+	    public static ParameterSafe_QuantificationExport Instance 
+	    {
+		    get
+		    {
+			    return m_Instance;
+		    }
+	    }
+
+
+	    public override void OnSerialize(ParameterSafeArchive ar)
+	    {
+		    // A version mismatch is only traced; the parameters are still read.
+		    if (ar.SerializeAndCheckVersion(1) != 1)
+		    {
+			    DebugSystem.Trace("Wrong Version in "+this.GetType().ToString()+"::OnSerialize\r\n");
+		    }
+
+		    ar.SerializeParam("LastSaveDirectory",ref m_LastSaveFile );
+			ar.SerializeParam("CVSExportInENEncoding", ref m_bCVSExportInENEncoding);
+
+			// The loaded encoding flag is pushed to the shared subject node on both load and
+			// store.
+			QuantificationSubjectNode.Instance.CVSExportInENEncoding.Value = m_bCVSExportInENEncoding;
+			// A stored directory that no longer exists falls back to the default save path when
+			// loading.
+			if (!ar.IsStoring && !System.IO.Directory.Exists(m_LastSaveFile)) m_LastSaveFile = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
+	    }
+
+	    public override void Reset()
+	    {
+		    m_LastSaveFile = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
+			m_bCVSExportInENEncoding = false;
+	    }
+
+		string m_LastSaveFile;
+		/// <summary>
+		/// Gets or set the last save file path.
+		/// </summary>
+		public string LastSaveFile {
+			get
+			{
+				// The getter also falls back to the default path if the directory was removed
+				// after it was set.
+				if (!System.IO.Directory.Exists(m_LastSaveFile)) m_LastSaveFile = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
+				return m_LastSaveFile;
+			}
+			set
+			{
+				m_LastSaveFile = value;
+			}
+		}
+
+		private bool m_bCVSExportInENEncoding = false;
+		public bool CVSExportInENEncoding
+		{
+			get { return m_bCVSExportInENEncoding; }
+			set { m_bCVSExportInENEncoding = value; }
+		}
+    }
+}

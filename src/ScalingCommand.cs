@@ -1,0 +1,11 @@
+namespace Quantification
+{
+	/// <summary>
+	/// Outcome of a scaling dialog: accept or cancel.
+	/// </summary>
+	public enum ScalingCommand
+	{
+		eAccept,
+		eCancel
+	}
+}
