@@ -66,14 +66,7 @@ namespace NumericalQuant.SolutionOfLinearAlgebraicEquations
 				indxc[i]=icol;
 				if (a[icol,icol] == 0.0)
                 {
-                    try
-                    {
-                        throw new Exception();
-                    }
-                    catch (Exception)
-                    {
-                        Console.WriteLine("gaussj(): Singular Matrix - Not fitable");
-                    }
+                    throw new Exception("gaussj(): Singular Matrix - Not fitable");
                 }
                 double pivinv=1.0/a[icol,icol];
 				// Setting the pivot to 1 before scaling makes the inverse build up in the same
