@@ -1,7 +1,6 @@
 using System;
 using CommonDataStructures;
 using SoftwarePatterns;
-using Unified.ParameterObjects;
 using System.Linq;
 using LMSDataContainerWrapper;
 

@@ -393,7 +393,7 @@ namespace Quantification {
       // create tables
       Table_ColocalizationOverall table = new Table_ColocalizationOverall(bInROI);
       LMSQuantityConfiguration sysOfUnits = this.m_ResultsCollection.SystemOfUnits.Value;
-      string metreUnit = LMSUnits.GetUnitNameString(EnumSIBaseUnits.METRE);
+      string metreUnit = LMSUnits.GetUnitNameString(EnumSIBaseUnits.meter);
       // Areas are pixel counts times the area of one pixel, given in square metres (exponent 2)
       // and converted to the current unit system.
       double areaW2 = (double)stats.backgroundPixelCount * stats.pixelArea;

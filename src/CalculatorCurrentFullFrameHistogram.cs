@@ -8,9 +8,6 @@ using CommonDataStructures;
 using CommonDataStructures.Extensions;
 using SoftwarePatterns;
 using CommonDataStructures.ROIs;
-using CommonDataStructures.ImageDescription;
-using CommonDataStructures.ImageProcessing;
-using CommonDataStructures.Algorithms.Base;
 using LAS.UI.ElementState.Core.Common;
 
 namespace Quantification

@@ -14,7 +14,6 @@ using CommonDataStructures.LUTs;
 
 using CommonDataStructures.ROIs;
 
-using HWLayerConnector;
 
 namespace Quantification
 {
@@ -26,7 +25,7 @@ namespace Quantification
   {
     public CalculatorHistogram(CalculatorSourceData ResourceInfoData, QuantificationResults Results,
                                ITSubjectEntry<bool> preventUpdateEntry = null)
-      : base(EROIType.Polyline, ResourceInfoData, Results, preventUpdateEntry)
+      : base(EROIType.ePolyline, ResourceInfoData, Results, preventUpdateEntry)
     {
     }
 
@@ -96,7 +95,7 @@ namespace Quantification
     /// only when it is newly created, so later channels of the same image reuse the first axis
     /// values.
     /// </summary>
-    private void CalculateHistogram(ROIs.ROIEvaluator evaluator, ResultObject GraphResult, ResultObject TabelResult,
+    private void CalculateHistogram(ROIEvaluator evaluator, ResultObject GraphResult, ResultObject TabelResult,
                                     ResultObject TopoResult)
     {
       ROIStatistics roiStatistic = evaluator.GetStatistics();
@@ -241,12 +240,12 @@ namespace Quantification
 
     #region Histogram Result Calculator
     // Overrides virtual method to calculate new Results for visualization after a specific ROI have changed
-    protected override void CreateOutputs(int multiImageIndex, ROIs.ROI roi, ROIToChannelInfo Info)
+    protected override void CreateOutputs(int multiImageIndex, ROI roi, ROIToChannelInfo Info)
     {
       // Stores the ROI status that these outputs were computed from.
       Info.LastROISate = roi.SubjectEntry.Status;
       DMImageDescription inputDesc = this.m_CurrentSubImage.GetImageDescription();
-      ROIs.ROIEvaluator evaluator = new ROIs.ROIEvaluator();
+      ROIEvaluator evaluator = new ROIEvaluator();
       evaluator.CalcSurfaceArea = true;
       int numberOfChannels = inputDesc.NumberOfChannels;
       evaluator.ROI = roi;
@@ -278,7 +277,7 @@ namespace Quantification
           string uniqueIDName = roi.UniqueIDName;
           selectors.Add(SelectorName.ROIs, uniqueIDName);
           selectors.Add(SelectorName.Channels,
-            CreateChannelSelectorValue(multiImageIndex, iChannel));
+            CalculatorBase.CreateChannelSelectorValue(multiImageIndex, iChannel));
 
 
           ResultObject res = Results.CreateResultObject(selectors, CalculatorTypeGraphName);

@@ -11,8 +11,7 @@ using CommonDataStructures;
 using CommonDataStructures.ClonableGenericCollections;
 using CommonDataStructures.Extensions;
 using CommonDataStructures.ROIs;
-using RALVONODataContainerWrapper;
-using ResLibrary.Common;
+using LMSDataContainerWrapper;
 using ResLibrary.ViewModel;
 using SoftwarePatterns;
 
@@ -32,7 +31,7 @@ namespace Quantification
         private uint _CurrentFrameIndex;
         private String m_ChannelUnit = "";
         private ArrayList m_CreatedObjects = new ArrayList();
-        private RALVONOBitArray m_FullChannelMask;
+        private LMSBitArray m_FullChannelMask;
         private bool m_LastChannelMaskWasNotComplete;
         private bool m_ClearResultsOnDisable;
         private bool m_SetFirstTimePointToZero;
@@ -46,7 +45,7 @@ namespace Quantification
         #region Members from constructor
 
         private ITSubjectEntryReadOnly<UInt32> m_AcquisitionCurrentInFramePos;
-        private ITSubjectEntryReadOnly<RALVONOBitArray> m_AcquisitionCurrentChannelMask;
+        private ITSubjectEntryReadOnly<LMSBitArray> m_AcquisitionCurrentChannelMask;
         private ITSubjectEntryReadOnly<double> m_AcquisitionLiveClock;
 
         #endregion
@@ -59,7 +58,7 @@ namespace Quantification
         public CalculatorOnlineStackProfile(CalculatorSourceData ResourceInfoData,
                                      QuantificationResults Results,
                                      ITSubjectEntryReadOnly<UInt32> AcquisitionCurrentInFramePos,
-                                     ITSubjectEntryReadOnly<RALVONOBitArray> AcquisitionCurrentChannelMask,
+                                     ITSubjectEntryReadOnly<LMSBitArray> AcquisitionCurrentChannelMask,
                                      ITSubjectEntryReadOnly<double> AcquisitionLiveClock,
                                      ITSubjectEntry<bool> preventUpdateEntry = null)
             : base(ResourceInfoData, preventUpdateEntry)
@@ -299,7 +298,7 @@ namespace Quantification
             {
                 // On Quantification with ROIs only
                 // Is tool ROI
-                if (((ERoiProperties.erp_usedForMeasurement & roi.ROIType) != 0) || ((ERoiProperties.erp_usedForMasking & roi.ROIType) != 0))
+                if (((QuanificationLogic.AreaQuantificationROIs & roi.ROIType) != 0) || ((EROIType.eLine & roi.ROIType) != 0))
                 {
                     ArrayList arrayList = PrepareROI(roi);
                     if (roi.Tag == SelectorName.BackGroundROILabel)
@@ -369,7 +368,7 @@ namespace Quantification
                         DMImageDescription desc = m_CurrentImage.GetImageDescription();
                         // All bits set: one per channel of the image. This is later compared with
                         // the channel mask of the acquisition.
-                        m_FullChannelMask = new RALVONOBitArray(desc.NumberOfChannels, true);
+                        m_FullChannelMask = new LMSBitArray(desc.NumberOfChannels, true);
                         DMChannelDescription cdesc = desc.GetChannelDescription(0);
                         double DefaultValue = m_Results.GetMaximalPossibleValue("OnlineStackProfile");
                         // The maximal possible value only ever rises here. Reset returns it to 0.
@@ -448,9 +447,9 @@ namespace Quantification
                 evaluator.ChannelNumber = Channel;
                 StackProfileValue Value;
                 if ((m_CurrentImage.GetImageDescription().NumberOfDimensions == 3) &&
-                    (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.eDimZ)) &&
-                    (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.eDimT)) &&
-                    (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.eDimM)))
+                    (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.EDimZ)) &&
+                    (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.EDimT)) &&
+                    (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.EDimM)))
                 {
                     SampleRange(Holder.Graph, evaluator.InputImage, roi, Channel);
                 }
@@ -602,7 +601,7 @@ namespace Quantification
                 {
                     // On Quantification with ROIs only
                     // Is tool ROI
-                    if (((ERoiProperties.erp_usedForMeasurement & List_ROI.ROIType) != 0) || ((ERoiProperties.erp_usedForMasking & List_ROI.ROIType) != 0))
+                    if (((QuanificationLogic.AreaQuantificationROIs & List_ROI.ROIType) != 0) || ((EROIType.eLine & List_ROI.ROIType) != 0))
                     {
                         if (List_ROI.Tag == SelectorName.BackGroundROILabel)
                         {
@@ -778,12 +777,12 @@ namespace Quantification
                         {
                             // Is mua stack 
                             if ((m_CurrentImage.GetImageDescription().NumberOfDimensions == 3) &&
-                                (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.eDimZ)) &&
-                                (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.eDimT)) &&
-                                (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.eDimM)))
+                                (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.EDimZ)) &&
+                                (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.EDimT)) &&
+                                (m_CurrentImage.GetImageDescription().HasDimension(EDimIdentifier.EDimM)))
                             {
                                 // Creation of new Position stack: 
-                                uint NumberOfElements = (uint)(m_CurrentImage.GetImageDescription().GetDimDescription(EDimIdentifier.eDimT).NumberOfElements);
+                                uint NumberOfElements = (uint)(m_CurrentImage.GetImageDescription().GetDimDescription(EDimIdentifier.EDimT).NumberOfElements);
                                 // The Z/T/M image adds one axis point per T element in a single
                                 // step. SampleRange then fills those points.
                                 m_Axis.AddIndexRange((int)NumberOfElements);
@@ -836,7 +835,7 @@ namespace Quantification
 
                 // one more calculation
                 // for all channels
-                RALVONOBitArray currentMask =
+                LMSBitArray currentMask =
                     m_AcquisitionCurrentChannelMask.Value;
 
                 // The data counts as incomplete while fewer channels are set than the image has.
@@ -918,7 +917,7 @@ namespace Quantification
 
             // Standard RALVONO Screen space is assumed
             ScreenMapper.DrawingArea = new RectangleF(0, 0, ImageWidth, ImageHeight);
-            ScreenMapper.YStart = EnumYOrigin.YOrigin_Top;
+            ScreenMapper.YStart = EnumYOrigin.ydo_Top;
 
             // World coordinates are -width/2 .. +width/2  
             // and -height/2.. +height/2 this values are equal on state 0 !!
@@ -930,7 +929,7 @@ namespace Quantification
             );
 
             //check if roi is set, if not take whole x range to the model
-            if (roi != null && roi is SingleROI && roi.ROIType == ERoiProperties.erp_usedForMasking)
+            if (roi != null && roi is SingleROI && roi.ROIType == EROIType.eLine)
             {
                 // Only a masking SingleROI limits the x range, using its first two transformed
                 // vertices. Any other case spans the whole world rectangle.

@@ -20,7 +20,7 @@ namespace Quantification
         private QuantifyPSFSubjectNode m_Params;
 
         public CalculatorPSF(CalculatorSourceData ResourceInfoData, QuantificationResults Results, QuantifyPSFSubjectNode Params, ITSubjectEntry<bool> preventUpdateEntry = null)
-            : base(EROIType.LINE, ResourceInfoData, Results, preventUpdateEntry, false)
+            : base(EROIType.eLine, ResourceInfoData, Results, preventUpdateEntry, false)
         {
             m_Params = Params;
 
@@ -36,7 +36,7 @@ namespace Quantification
             l_OtherEntries.Add(m_Params.Show_Weight);
             RegisterOtherEntries(l_OtherEntries);
         }
-        protected override SubCalculatorSingleFrame CreateSubCalculator(int multiImageIndex, int multiImageCount, QuantificationResults results, int currentImageID, DimensionVector<ulong> currentDimePos, SISystem.LMSQuantityConfiguration systemOfUnits)
+        protected override SubCalculatorSingleFrame CreateSubCalculator(int multiImageIndex, int multiImageCount, QuantificationResults results, int currentImageID, DimensionVector<ulong> currentDimePos, CommonDataStructures.SISystem.LMSQuantityConfiguration systemOfUnits)
         {
             return new SubCalculatorPSF(m_Params, multiImageIndex, multiImageCount, results, currentImageID, currentDimePos, systemOfUnits);
         }
@@ -57,7 +57,7 @@ namespace Quantification
         private Axis m_CurrentAxis;
         private QuantifyPSFSubjectNode m_Params;
 
-        public SubCalculatorPSF(QuantifyPSFSubjectNode psfParams, int multiImageIndex, int multiImageCount, QuantificationResults results, int currentImageID, DimensionVector<ulong> currentDimePos, SISystem.LMSQuantityConfiguration systemOfUnits)
+        public SubCalculatorPSF(QuantifyPSFSubjectNode psfParams, int multiImageIndex, int multiImageCount, QuantificationResults results, int currentImageID, DimensionVector<ulong> currentDimePos, CommonDataStructures.SISystem.LMSQuantityConfiguration systemOfUnits)
             : base(multiImageIndex, multiImageCount, results, currentImageID, currentDimePos, systemOfUnits)
         {
             m_Params = psfParams;
@@ -200,7 +200,7 @@ namespace Quantification
                             l_PeakTable.Description.Set(LanguageService.Instance.GetLocalizedString("PSF_FirstOrderRight"));
                     }
 
-                    SISystem.LMSQuantityConfiguration l_QuantityConfig = this.SystemOfUnits;
+                    CommonDataStructures.SISystem.LMSQuantityConfiguration l_QuantityConfig = this.SystemOfUnits;
 
                     // Width of peak, if we have the halfmaxima
                     if (IsMainPeak && Peak.HalfFullLeftPos >= 0 && Peak.HalfFullRightPos >= 0)
@@ -323,7 +323,7 @@ namespace Quantification
         /// Clips the ROI bounds to the image, builds the profile axis, and runs CalculatePSF once
         /// per channel. Only single ROIs are handled.
         /// </summary>
-        protected override void CreateOutputs(int multiImageIndex, ROIs.ROI roi, SubCalculatorSingleFrame.ROIToChannelInfo Info)
+        protected override void CreateOutputs(int multiImageIndex, ROIs.ROI roi, ROIToChannelInfo Info)
         {
             if (roi as ROIs.SingleROI == null)
             {
@@ -383,7 +383,7 @@ namespace Quantification
 
             // In mode X each profile point averages a row across X, and the profile runs along Y.
             // The other mode swaps the axes.
-            if (l_Mode == EPSFAverageProjectionMode.X)
+            if (l_Mode == EPSFAverageProjectionMode.eHorizontal)
             {
                 MinPixel = RectLeft;
                 NumPixels = RectRight - RectLeft + 1;
@@ -441,7 +441,7 @@ namespace Quantification
                     Hashtable l_Names = new Hashtable();
                     string l_ROIName = roi.UniqueIDName;
                     l_Names.Add(SelectorName.ROIs, l_ROIName);
-                    l_Names.Add(SelectorName.Channels, CreateChannelSelectorValue(multiImageIndex, ChannelNum, false));
+                    l_Names.Add(SelectorName.Channels, CalculatorBase.CreateChannelSelectorValue(multiImageIndex, ChannelNum, false));
                     ResultObject l_ResultObject1 = Results.CreateResultObject(l_Names, this.CalculatorTypeGraphName);
                     l_ResultObject1.SetSelectorColor(SelectorName.ROIs, roi.ROIColor);
                     l_ResultObject1.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_CurrentSubImage, ChannelNum, this.MultiImageIndex, this.MultiImageCount));

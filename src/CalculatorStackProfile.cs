@@ -416,9 +416,9 @@ namespace Quantification
 			// one entry list.
 			if (iCnt == 0)
 			{
-				listElements.Add(m_ResourceInfoData.ViewerInputElementID.Value);
-				listCurrentImages.Add(m_ResourceInfoData.ViewerCurrentImage.Value);
-				listCurrentDimPos.Add(m_ResourceInfoData.ViewerDimPositions.Value);
+				listElements = new ClonableList<int> { m_ResourceInfoData.ViewerInputElementID.Value };
+				listCurrentImages = new ClonableList<int> { m_ResourceInfoData.ViewerCurrentImage.Value };
+				listCurrentDimPos = new ClonableList<DimensionVector<UInt64>> { m_ResourceInfoData.ViewerDimPositions.Value };
 			}
 
 			// A position change alone resets graph status and counts as a ROI change, so it leads

@@ -1,8 +1,6 @@
 using System;
 using CommonDataStructures;
 using ImageProcessing;
-using ImageProcessing.Data;
-using ImageProcessing.Data.Statistics;
 using LMSDataContainerWrapper;
 using SoftwarePatterns;
 
@@ -70,11 +68,11 @@ namespace Quantification
         private ITSubjectEntry<uint> m_OverSampling;
 
         /// <summary>
-        /// The base is fixed to line ROIs, so this calculator handles only line regions.
+        /// The base is fixed to the line family, so this calculator handles line and polyline ROIs.
         /// preventUpdateEntry is optional and defaults to null.
         /// </summary>
         public CalculatorLineProfile(CalculatorSourceData ResourceInfoData, QuantificationResults Results, ITSubjectEntry<uint> Oversampling, ITSubjectEntry<bool> preventUpdateEntry = null)
-            : base(LMSDataContainerWrapper.EROIType.Line, ResourceInfoData, Results, preventUpdateEntry, true)
+            : base(QuanificationLogic.LineQuantificationROIs, ResourceInfoData, Results, preventUpdateEntry, true)
         {
             // The entry itself is kept rather than its current value, so every sub-calculator
             // created later receives the same oversampling entry and reads whatever value it holds

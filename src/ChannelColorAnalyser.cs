@@ -3,6 +3,7 @@ using System.Drawing;
 
 namespace Quantification
 {
+  using CommonDataStructures;
   using CommonDataStructures.LUTs;
   using LMSDataContainerWrapper;
   using SoftwarePatterns;

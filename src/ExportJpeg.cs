@@ -3,7 +3,6 @@
 using System.Drawing.Printing;
 
 using CommonDataStructures;
-using CommonDataStructures.Visualize;
 
 using LMSDataContainerWrapper;
 

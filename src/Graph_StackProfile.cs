@@ -379,7 +379,7 @@ namespace Quantification
 	/// </summary>
 	class StackProfileGraphHolder : IDisposable
 	{
-		public StackProfileGraphHolder(LMSDataContainerWrapper.ResultObject ResultGraph, LMSDataContainerWrapper.ResultObject ResultTable)
+		public StackProfileGraphHolder(ResultObject ResultGraph, ResultObject ResultTable)
 		{
 			m_ResultGraph = ResultGraph;
 			m_ResultTable = ResultTable;
@@ -457,7 +457,7 @@ namespace Quantification
 
 		private Graph_StackProfile m_Graph = null;
 		private Table_StackProfile m_Table = null;
-		private LMSDataContainerWrapper.ResultObject m_ResultGraph = null;
-		private LMSDataContainerWrapper.ResultObject m_ResultTable = null;
+		private ResultObject m_ResultGraph = null;
+		private ResultObject m_ResultTable = null;
 	};
 }

@@ -5,8 +5,6 @@ using System;
 using CommonDataStructures;
 using CommonDataStructures.ROIs;
 using CommonDataStructures.Attachments;
-using CommonDataStructures.Visualize;
-using CommonDataStructures.Export;
 
 using LMSDataContainerWrapper;
 using ImageProcessing;
@@ -168,7 +166,7 @@ namespace Quantification
                         {
                             case 8:
                                 {
-                                    val = (UInt32)*currentPtr;
+                                    val = (UInt32)(*currentPtr);
                                     break;
                                 }
                             case 16:
@@ -243,7 +241,7 @@ namespace Quantification
                         {
                             if (read8Bit)
                             {
-                                val = (UInt32)*ptrRow;
+                                val = (UInt32)(*ptrRow);
                             }
                             else
                             {

@@ -156,7 +156,7 @@ namespace Quantification
                     // dimensions.
                     SubAddr += coord * DimDesc.MemoryIncrement.BytesInc;
                 
-                    if (DimDesc.DimID == EDimIdentifier.T)
+                    if (DimDesc.DimID == EDimIdentifier.EDimT)
                     {
                         nonAdjacentPair = true;
                         

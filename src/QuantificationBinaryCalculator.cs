@@ -1,7 +1,5 @@
 using LMSDataContainerWrapper;
-using Resources.Definition;
 using CommonDataStructures;
-using Unified.ParameterObjects;
 using System.Windows;
 using ResLibrary.ViewModel;
 using CommonDataStructures.ROIs;

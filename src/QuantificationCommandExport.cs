@@ -3,11 +3,9 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Forms;
-using QuantificationExportPlugin;
 using Quantification.Export;
 using CommonDataStructures;
 
-using ResourceStrings;
 using ResLibrary.ViewModel;
 using SoftwarePatterns;
 

@@ -7,7 +7,6 @@ using LMSDataContainerWrapper;
 using CommonDataStructures;
 using CommonDataStructures.Extensions;
 using System.Collections;
-using LMSDataContainerWrapper.UnsafeFunctions;
 using CommonDataStructures.ROIs;
 using ResLibrary.ViewModel;
 
@@ -104,7 +103,7 @@ namespace Quantification
         {
             // Reacts only when the point motion tool is active, the quantification type is motion
             // and calculation is enabled. Otherwise changes are ignored.
-            if((EQuantifyMotionToolType)QuanificationLogic.Instance.QuantifyEntries.CurrentMotionTool.Get() == (EQuantifyMotionToolType.ePoint)
+            if((EQuantifyMotionToolType)QuanificationLogic.Instance.QuantifyEntries.CurrentMotionTool.Get() == (EQuantifyMotionToolType.eObject)
                 && (EQuantification)QuanificationLogic.Instance.QuantifyEntries.QuantificationType.Get() == EQuantification.eMotion
                 && (bool)QuanificationLogic.Instance.CalculationEnabledEntry.Get())
             { 
@@ -173,7 +172,7 @@ namespace Quantification
             DimensionVector< ulong> nCurrent = QuanificationLogic.Instance.SourceData.ViewerDimPositions.Value;
              
 
-            if (mBlobSelection.Object is Point && img.GetImageDescription().HasDimension(EDimIdentifier.eZ))
+            if (mBlobSelection.Object is Point && img.GetImageDescription().HasDimension(EDimIdentifier.EDimZ))
             {
 
                 Point nextPoint = (Point)mBlobSelection.Object;
@@ -197,10 +196,10 @@ namespace Quantification
                     // nCurrent is advanced in place, so afterwards it holds the last Z index.
                     // Example: with 10 frames starting at Z=3, the loop runs for Z=4..9 and
                     // produces 6 vectors.
-                    while (nCurrent.Get(EDimIdentifier.eZ) + 1 < img.GetImageDescription().GetDimDescription(EDimIdentifier.eZ).NumberOfElements)
+                    while (nCurrent.Get(EDimIdentifier.EDimZ) + 1 < img.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements)
                     {
 
-                        nCurrent.Set(EDimIdentifier.eZ, nCurrent.Get(EDimIdentifier.eZ) + 1);
+                        nCurrent.Set(EDimIdentifier.EDimZ, nCurrent.Get(EDimIdentifier.EDimZ) + 1);
 
                         // The position recorded for each step is the one before the move, so
                         // pointList and vectors have equal length.
@@ -218,9 +217,9 @@ namespace Quantification
 
                         // Progress is published only when it has advanced by more than 10 %. This
                         // limits observer updates on long stacks.
-                        if (nCurrent.Get(EDimIdentifier.eZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.eZ).NumberOfElements - (double)m_ProgressEntry.Get() > 0.1)
+                        if (nCurrent.Get(EDimIdentifier.EDimZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements - (double)m_ProgressEntry.Get() > 0.1)
                         {
-                            m_ProgressEntry.Set(nCurrent.Get(EDimIdentifier.eZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.eZ).NumberOfElements);
+                            m_ProgressEntry.Set(nCurrent.Get(EDimIdentifier.EDimZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements);
                             SubjectManager.Update(mObserver);
                         }
                     }
@@ -262,11 +261,11 @@ namespace Quantification
 
             uint i = 0;
 
-            DMDimensionDescription t = image.GetImageDescription().GetDimDescription(EDimIdentifier.eX);
+            DMDimensionDescription t = image.GetImageDescription().GetDimDescription(EDimIdentifier.EDimX);
             bool FrameAsUnit = false;
             // GetAxis returns an empty axis when stamps are missing. Entries are then filled with
             // frame indices as the loop runs.
-            if (axis.Count < image.GetImageDescription().GetDimDescription(EDimIdentifier.eZ).NumberOfElements)
+            if (axis.Count < image.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements)
             {
                 FrameAsUnit = true;
                 axis.Unit = "frame";
@@ -314,9 +313,9 @@ namespace Quantification
         {
             Axis axis = new Axis();
 
-            ArrayList Stamps = image.GetTimeStampList(0, null, EDimIdentifier.eZ);
+            ArrayList Stamps = image.GetTimeStampList(0, null, EDimIdentifier.EDimZ);
 
-            DMDimensionDescription dim = image.GetImageDescription().GetDimDescription(EDimIdentifier.eZ);
+            DMDimensionDescription dim = image.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ);
    
             if (Stamps.Count == 0 ||
                 Stamps.Count < (int)dim.NumberOfElements - 1)
@@ -371,8 +370,8 @@ namespace Quantification
             ushort current = 0;
 
             // 2d binary array
-            ushort[,] labels = new ushort[(ushort)img.GetDimDescription(EDimIdentifier.eX).NumberOfElements,
-                                                   (ushort)img.GetDimDescription(EDimIdentifier.eY).NumberOfElements];
+            ushort[,] labels = new ushort[(ushort)img.GetDimDescription(EDimIdentifier.EDimX).NumberOfElements,
+                                                   (ushort)img.GetDimDescription(EDimIdentifier.EDimY).NumberOfElements];
             
             // create list of binary label
             m_binObjects = new List<BinaryObject>();
@@ -390,12 +389,12 @@ namespace Quantification
                 // labeling each newly found pixel
                 // labeling of equivalents pixels in the way that they join trees to previous found pixel
 
-                for (ushort y = 0; y < (ushort)img.GetDimDescription(EDimIdentifier.eY).NumberOfElements; y++)
+                for (ushort y = 0; y < (ushort)img.GetDimDescription(EDimIdentifier.EDimY).NumberOfElements; y++)
                 {
-                    for (ushort x = 0; x < (ushort)img.GetDimDescription(EDimIdentifier.eX).NumberOfElements; x++)
+                    for (ushort x = 0; x < (ushort)img.GetDimDescription(EDimIdentifier.EDimX).NumberOfElements; x++)
                     {
                         byte pixel = *(DataPtr + currentPixel);
-                        currentPixel += img.GetDimDescription(EDimIdentifier.eX).MemoryIncrement.BytesInc;
+                        currentPixel += img.GetDimDescription(EDimIdentifier.EDimX).MemoryIncrement.BytesInc;
 
 
                         // remove noise

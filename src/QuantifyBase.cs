@@ -404,8 +404,8 @@ namespace Quantification
                     LMSDataContainerWrapper.DMImageDescription imgDesc = image.GetImageDescription();
 
                     LMSDataContainerWrapper.EDimIdentifier dimType = imgDesc.GetDimDescription(0).DimID;
-                    if ((dimType == LMSDataContainerWrapper.EDimIdentifier.EDID_X) ||
-                        (dimType == LMSDataContainerWrapper.EDimIdentifier.EDID_Wavelength))
+                    if ((dimType == LMSDataContainerWrapper.EDimIdentifier.EDimX) ||
+                        (dimType == LMSDataContainerWrapper.EDimIdentifier.EDimL))
                     {
                         for (int channel = 0; channel < imgDesc.NumberOfChannels; ++channel)
                         {

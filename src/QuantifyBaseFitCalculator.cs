@@ -3,7 +3,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.Drawing;
 using CommonDataStructures;
-using NumericalQuant.Delegates;
+using static NumericalQuant.Delegates;
 using NumericalQuant.ModelingOfData;
 using SoftwarePatterns;
 

@@ -137,7 +137,7 @@ namespace Quantification
 							SelectorValues.Add(ROIInfo.SelectorName, ROIInfo.name);
 							SelectorValues.Add(ChannelInfo.SelectorName, ChannelInfo.name);
 
-							ArrayList SelectedResults = m_QuantifyResults.Select(SelectorValues);
+							ArrayList SelectedResults = m_QuantifyResults.Select(SelectorValues, "");
 							foreach (ResultObject SelectedRes in SelectedResults)
 							{
 								if (SelectedRes.Object is IGraph)

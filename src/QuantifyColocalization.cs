@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using LAS.UI.ElementState.Core;
 using CommonDataStructures;
 using SoftwarePatterns;
 using ImageProcessing;

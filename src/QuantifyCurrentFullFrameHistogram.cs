@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using CommonDataStructures;
 using SoftwarePatterns;
-using ResourceStrings;
 using System.Resources;
 
 namespace Quantification
@@ -42,9 +41,9 @@ public class QuantifyCurrentFullFrameHistogram : IDisposable
 		{
 			return new Dictionary<LMSDataContainerWrapper.EChannelTag, ResultObject>()
 				{
-					{LMSDataContainerWrapper.EChannelTag.Red, m_Calculator.ResultObject},
-					{LMSDataContainerWrapper.EChannelTag.Green, m_Calculator.ResultObjectGreen},
-					{LMSDataContainerWrapper.EChannelTag.Blue, m_Calculator.ResultObjectBlue}
+					{LMSDataContainerWrapper.EChannelTag.ECT_RED, m_Calculator.ResultObject},
+					{LMSDataContainerWrapper.EChannelTag.ECT_GREEN, m_Calculator.ResultObjectGreen},
+					{LMSDataContainerWrapper.EChannelTag.ECT_BLUE, m_Calculator.ResultObjectBlue}
 				};
 		}
 	}

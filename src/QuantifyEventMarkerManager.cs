@@ -6,7 +6,6 @@ using LMSDataContainerWrapper;
 using CommonDataStructures;
 using CommonDataStructures.Attachments;
 using System.Windows.Forms;
-using ResourceStrings;
 using System.Resources;
 
 namespace Quantification

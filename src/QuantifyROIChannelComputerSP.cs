@@ -4,7 +4,6 @@ using System.Windows.Forms;
 
 using CommonDataStructures;
 using SoftwarePatterns;
-using RALVONO.Imaging;
 
 namespace Quantification
 {

@@ -1,9 +1,7 @@
 using System;
 using CommonDataStructures;
 using CommonDataStructures.ClonableGenericCollections;
-using CommonDataStructures.Logging;
 using ImageProcessing;
-using MDIDataContainer;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using SISystemTranslation = CommonDataStructures.SISystem.LMSQuantityConfiguration;

@@ -207,10 +207,10 @@ namespace Quantification
 						// all.
 						if (inputList.Count == 1)
 						{
-							if (!descrNd.HasDimension(EDimIdentifier.eDim_LogicalT))
-								imgDims.Add(EDimIdentifier.eDim_LogicalT, 1);
-							if (descrNd.NumberOfDimensions == 2 && descrNd.HasDimension(EDimIdentifier.eDim_lines) && descrNd.HasDimension(EDimIdentifier.eDim_LogicalT))
-								imgDims.Add(EDimIdentifier.eDim_frames, 1);
+							if (!descrNd.HasDimension(EDimIdentifier.EDimT))
+								imgDims.Add(EDimIdentifier.EDimT, 1);
+							if (descrNd.NumberOfDimensions == 2 && descrNd.HasDimension(EDimIdentifier.EDimX) && descrNd.HasDimension(EDimIdentifier.EDimT))
+								imgDims.Add(EDimIdentifier.EDimNA, 1);
 							imgListDimLenth.Add(imgDims);
 
 							break; // single image, single slice => no time but fake time dim
@@ -233,8 +233,8 @@ namespace Quantification
 								DMDimensionDescription dimDescr = descrNd.GetDimDescription(i);
 
 								if (inputList.Count <= 1
-									|| dimDescr.DimID == EDimIdentifier.eDim_LogicalT
-									|| dimDescr.DimID == EDimIdentifier.eDim_frames
+									|| dimDescr.DimID == EDimIdentifier.EDimT
+									|| dimDescr.DimID == EDimIdentifier.EDimNA
 									)
 									if (!imgDims.ContainsKey(dimDescr.DimID))
 										imgDims.Add(dimDescr.DimID, dimDescr.NumberOfElements);
@@ -249,7 +249,7 @@ namespace Quantification
 							for (int i = 2; i < descrNd.NumberOfDimensions; i++)
 							{
 								DMDimensionDescription dimDescr = descrNd.GetDimDescription(i);
-								if (dimDescr.DimID == EDimIdentifier.eDim_LogicalT
+								if (dimDescr.DimID == EDimIdentifier.EDimT
 										&& !imgDims.ContainsKey(dimDescr.DimID))
 								{
 									imgDims.Add(dimDescr.DimID, dimDescr.NumberOfElements);
@@ -397,7 +397,7 @@ namespace Quantification
 				{
 					DMImageDescription imageDescription = imageList[i].ImageDescription;
 					// Only images whose first two dimensions are lines then T qualify.
-					if (imageDescription.NumberOfDimensions > 1 && imageDescription.GetDimDescription(0).DimID == EDimIdentifier.eDim_lines && imageDescription.GetDimDescription(1).DimID == EDimIdentifier.eDim_LogicalT)
+					if (imageDescription.NumberOfDimensions > 1 && imageDescription.GetDimDescription(0).DimID == EDimIdentifier.EDimX && imageDescription.GetDimDescription(1).DimID == EDimIdentifier.EDimT)
 					{
 						addDim = true;
 					}

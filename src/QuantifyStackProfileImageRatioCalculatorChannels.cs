@@ -8,7 +8,6 @@ using CommonDataStructures;
 using CommonDataStructures.ClonableGenericCollections;
 using SoftwarePatterns;
 
-using RALVONO.Data;
 
 namespace Quantification
 {
@@ -373,8 +372,7 @@ namespace Quantification
                 // Create Table result if not done before
                 if (m_TableResult == null  &&  m_GraphResult != null)
                 {
-                    IQuantificationResults IQ = m_DestResults as IQuantificationResults;
-                    m_TableResult = IQ.CreateResultObject(m_GraphResult.SelectorMap, "Image_Ratio_Calculator");
+                    m_TableResult = m_DestResults.CreateResultObject(m_GraphResult.SelectorMap, "Image_Ratio_Calculator");
                     m_TableResult.SetSelectorColor(m_strResultSelectorGraphAndTables, m_GraphResult.GetSelectorColor(m_strResultSelectorGraphAndTables));
                 }
                 if (m_TableResult != null)

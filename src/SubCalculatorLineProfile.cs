@@ -278,7 +278,7 @@ namespace Quantification
 
 			ScaleTransform realWorldImageToImageTrans = new ScaleTransform();
 			realWorldImageToImageTrans.DrawingArea = new RectangleF( 0, 0, dimDescX.NumberOfElements, dimDescY.NumberOfElements );
-			realWorldImageToImageTrans.YStart = EnumYOrigin.BOTTOM;
+			realWorldImageToImageTrans.YStart = EnumYOrigin.BotLeft;
 
 			// The X origin is negated while Y is not; this rectangle also serves as the world
 			// extent of the transform with the Y origin at the bottom.
@@ -294,7 +294,7 @@ namespace Quantification
 			for( int count = 1; count < arrayLength; count++ )
 			{
 				LineInfo lineInfo = null;
-				if( roi.ROIType == LMSDataContainerWrapper.EROIType.range )
+				if( roi.ROIType == LMSDataContainerWrapper.EROIType.eRange )
 				{
 					lineInfo = CreateRangeInfo( ref WholeLength, vertices[count - 1], vertices[count],
 						imageRect, realWorldImageToImageTrans );
@@ -431,11 +431,11 @@ namespace Quantification
 					// null.
 					if( m_CurrentImage.GetName() != "AutoFocusHS" )
 					{
-						if( ( roi.ROIType & ( LMSDataContainerWrapper.EROIType.pixel | LMSDataContainerWrapper.EROIType.line ) ) != 0 )
+						if( ( roi.ROIType & ( LMSDataContainerWrapper.EROIType.ePolyline | LMSDataContainerWrapper.EROIType.eLine ) ) != 0 )
 						{
 							graph = CalculateLineProfile( axis, LineList, channelNumber, maxPossibleValue );
 						}
-						else if( ( roi.ROIType & LMSDataContainerWrapper.EROIType.range ) != 0 )
+						else if( ( roi.ROIType & LMSDataContainerWrapper.EROIType.eRange ) != 0 )
 						{
 							graph = CalculateRangeProfile( axis, LineList, channelNumber, maxPossibleValue );
 						}

@@ -141,11 +141,11 @@ namespace Quantification
             {
                 if (lastDim == EStackProfileDimIdentifier.eDim_lines)
                 {
-                    if ((roi.ROIType & EROIType.NormalStraightLineStrip) == 0)
+                    if ((roi.ROIType & EROIType.eLine) == 0)
                         continue;
                 }
-                else if ((roi.ROIType & (EROIType.NormalPolyRegion | EROIType.NormalRectangle | EROIType.NormalEllipse)) == 0
-                  && roi.ROIType != EROIType.NormalFreehand && roi.ROIType != EROIType.NormalStraightLineStrip)
+                else if ((roi.ROIType & (EROIType.ePolygon | EROIType.eRectangle | EROIType.eEllipse)) == 0
+                  && roi.ROIType != EROIType.eSpline && roi.ROIType != EROIType.eLine)
                     continue;
 
                 bool createNew = true;
@@ -379,7 +379,7 @@ namespace Quantification
         public bool Init(ArrayList statusEntries, int currentImgID, DimensionVector<UInt64> viewerDimPositions)
         {            
             EStackProfileDimIdentifier currentStackPositioner = this.m_WorkingStackDimension.Value;
-            if (currentStackPositioner == EStackProfileDimIdentifier.NoDimension)
+            if (currentStackPositioner == EStackProfileDimIdentifier.eDim_void)
                 return false;
 
             // The logical channel profile draws all channels on one graph, so one holder per ROI
@@ -1083,7 +1083,7 @@ namespace Quantification
         Boolean AddImageToAxis(DMImage Img, UInt64 LoopNr)
         {
             EStackProfileDimIdentifier CurrentDim = m_WorkingStackDimension.Value;
-            if (CurrentDim == EStackProfileDimIdentifier.NoDimension)
+            if (CurrentDim == EStackProfileDimIdentifier.eDim_void)
             {
                 return false;
             }
@@ -1695,7 +1695,7 @@ namespace Quantification
 
                 PointF Pa, Pb;
                 test = 5;
-                if (roi != null && roi is SingleROI && roi.ROIType == EROIType.NormalStraightLineStrip)
+                if (roi != null && roi is SingleROI && roi.ROIType == EROIType.eLine)
                 {
                     SingleROI slroi = roi as SingleROI;
                     PointF[] linePoints = slroi.TransformedVertices;

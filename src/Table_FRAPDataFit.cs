@@ -1,5 +1,4 @@
 using CommonDataStructures;
-using ResourceStrings;
 using System.Resources;
 
 namespace Quantification

@@ -2,7 +2,6 @@ using SoftwarePatterns;
 using CommonDataStructures;
 using LMSDataContainerWrapper;
 using System.Windows.Forms;
-using ResourceStrings;
 using System.Resources;
 
 namespace Quantification
