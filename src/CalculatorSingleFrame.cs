@@ -6,7 +6,6 @@ using LMSDataContainerWrapper;
 using CommonDataStructures;
 using CommonDataStructures.SISystem;
 using CommonDataStructures.ROIs;
-using ResLibrary.ViewModel;
 using CommonDataStructures.ClonableGenericCollections;
 
 namespace Quantification

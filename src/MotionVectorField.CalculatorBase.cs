@@ -4,7 +4,6 @@ using SoftwarePatterns;
 using CommonDataStructures;
 using LMSDataContainerWrapper;
 using ImageProcessing;
-using ResLibrary;
 
 
 namespace Quantification

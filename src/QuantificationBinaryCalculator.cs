@@ -1,7 +1,6 @@
 using LMSDataContainerWrapper;
 using CommonDataStructures;
 using System.Windows;
-using ResLibrary.ViewModel;
 using CommonDataStructures.ROIs;
 
 namespace Quantification
