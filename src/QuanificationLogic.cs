@@ -230,7 +230,7 @@ namespace Quantification
             // so tool gating sees the ROI type and tool choices already settled by them.
             m_CheckToolStateValidator.Priority -= 10;   // lower priority than other validators
 
-            m_MotionVectorField = new QuantifyMotionVectorField(SourceData, m_QuantifyEntries.CurrentMotionTool);
+            m_MotionVectorField = new QuantifyMotionVectorField(SourceData, m_QuantifyEntries.CurrentMotionTool, m_QuantifyEntries.QuantificationType);
 
             m_ObjectTracker     = new QuantificationObjectTracker(ResourceInfo);
 

@@ -66,7 +66,8 @@ namespace Quantification
 
         #endregion
 
-        public QuantifyMotionVectorField(CalculatorSourceData ResourceInfo, ITSubjectEntry<EQuantifyMotionToolType> CurrentQuantifyToolEntry)
+        public QuantifyMotionVectorField(CalculatorSourceData ResourceInfo, ITSubjectEntry<EQuantifyMotionToolType> CurrentQuantifyToolEntry,
+                                         ITSubjectEntry<EQuantification> QuantificationTypeEntry)
             : base(ResourceInfo, "QuantifyMotionVectorField")
         {
             m_MotionCalcEnabled = m_Subject.CreateEntry<bool>("MotionCalcEnabled", false);
@@ -87,6 +88,7 @@ namespace Quantification
             }
 
             m_Validator.Register(this.m_ResourceInfo.CalculationEnabledEntry);
+            m_Validator.Register(QuantificationTypeEntry);
             
             ArrayList selectorNames = new ArrayList();
             // The results here are keyed by channel only, with no ROI selector.
