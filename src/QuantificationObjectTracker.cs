@@ -473,7 +473,7 @@ namespace Quantification
                 // This pass has to follow the full scan so that every union is known before the
                 // bounding boxes are merged into the roots.
                 BinaryObject root = m_binObjects[FindRoot(b) - 1];
-                b.Combine(root);
+                root.Combine(b);
             }
 
             // calculate centroid
@@ -518,9 +518,7 @@ namespace Quantification
             ushort jy = FindRoot(y);
             if (jx == jy) return false; // Checks if same tree
 
-            // The root of x is left unchanged, and only x itself is re-parented. Other nodes under
-            // x's old root reach jy through x only if they pass through x.
-            x.parent = jy; // Joins Tree of x to the Tree of y
+            m_binObjects[jx - 1].parent = jy; // Joins Tree of x to the Tree of y
             return true;
         }
 
