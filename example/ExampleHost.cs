@@ -94,7 +94,8 @@ namespace Example
 
         /// <summary>
         /// Puts an image into the data container and shows it in the viewer. Pixels are laid out
-        /// [frame][channel][y][x]; frames run along T (one second apart) or Z.
+        /// [frame][channel][y][x]; frames run along T or Z and are recorded one
+        /// second apart (the T length spans first to last frame).
         /// </summary>
         public int AddImage(ushort[] pixels, int width, int height, int channels, int frames, bool framesAreT, double pixelSize = 0.1e-6, uint bits = 8)
         {
@@ -103,7 +104,7 @@ namespace Example
             if (height > 1)
                 desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimY, NumberOfElements = (uint)height, Length = height * pixelSize, Unit = "m" });
             if (frames > 1 && framesAreT)
-                desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimT, NumberOfElements = (uint)frames, Length = frames, Unit = "s" });
+                desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimT, NumberOfElements = (uint)frames, Length = frames - 1, Unit = "s" });
             else if (frames > 1)
                 desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimZ, NumberOfElements = (uint)frames, Length = frames * pixelSize, Unit = "m" });
             for (int c = 0; c < channels; c++)
@@ -111,7 +112,7 @@ namespace Example
 
             DateTime[] stamps = new DateTime[frames];
             for (int f = 0; f < frames; f++)
-                stamps[f] = new DateTime(2024, 1, 1, 12, 0, 0).AddSeconds(framesAreT ? f : 0);
+                stamps[f] = new DateTime(2024, 1, 1, 12, 0, 0).AddSeconds(f);
             DMFactory factory = DataContainerClient.Instance().GetFactory();
             int series = factory.CreateCollection("Series", 0, stamps[0]);
             int id = factory.CreateImage(desc, pixels, "Image", series, stamps);
@@ -237,6 +238,7 @@ namespace Example
         {
             SubjectManager.Update();
             PostMessageEvent timer = MessageDecoupler.GetHandler(typeof(PostMessage_QuantificationTimer));
+            PostMessageEvent tracking = MessageDecoupler.GetHandler(typeof(PostMessage_ObjectTrackChange));
             DateTime start = DateTime.Now, quietSince = start;
             ulong last = Signature();
             while (DateTime.Now - start < TimeSpan.FromSeconds(60))
@@ -244,7 +246,7 @@ namespace Example
                 Pump();
                 SubjectManager.Update();
                 ulong now = Signature();
-                if (now != last || timer.HasEventSubscribers())
+                if (now != last || timer.HasEventSubscribers() || tracking.HasEventSubscribers())
                 {
                     last = now;
                     quietSince = DateTime.Now;
@@ -318,6 +320,9 @@ namespace Example
                             output.WriteLine("  " + row.Name + ": " + row.ValueAsString);
                         }
                     }
+                    else if (result.Object is IList list)
+                        foreach (object item in list)
+                            output.WriteLine("  " + item);
                     else if (result.Object != null)
                         output.WriteLine("  " + result.Object);
                 }
