@@ -289,6 +289,9 @@ namespace Quantification {
           }
         }
       }
+      if (channelDesc0 == null || channelDesc1 == null) {
+        return;
+      }
       
       ColocStatistics stats = new ColocStatistics();
       try {
@@ -493,7 +496,9 @@ namespace Quantification {
           recalculate = true;
         }
 
-        if (this.m_Observer.HasEntryChanged(m_FilterPluginsEntry)) {
+        // Until a filter is found the list is looked at on every update, so that a list set before
+        // this calculator existed is seen too.
+        if (m_ScatterplotFilter == null || this.m_Observer.HasEntryChanged(m_FilterPluginsEntry)) {
           List<FilterPlugin> filterList = m_FilterPluginsEntry.Value;
           m_ScatterplotFilter = null;
           for (int i = 0; i < filterList.Count && m_ScatterplotFilter == null; i++) {

@@ -46,6 +46,7 @@ namespace Quantification
             m_Validator.Priority -= 1;
             if (null != m_CurrentQuantifyToolEntry)
                 m_Validator.Register(m_CurrentQuantifyToolEntry);
+            m_Validator.Register(m_ResourceInfo.CalculationEnabledEntry);
             // generate result containters for ROIs and overall result
             ArrayList resultSelectors = new ArrayList();
             resultSelectors.Add(SelectorName.Colocalization);
