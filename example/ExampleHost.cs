@@ -40,14 +40,15 @@ namespace Example
         public readonly ITSubjectEntry<int> InputElementID, CurrentImage;
         public readonly ITSubjectEntry<DimensionVector<ulong>> DimPositions;
         public readonly ITSubjectEntry<byte[,]> ScatterplotMatrix;
-        public readonly ITSubjectEntry<LMSBitArray> ActiveChannelMask, AcquisitionChannelMask;
+        public readonly ITSubjectEntry<LMSBitArray> ActiveChannelMask, FocusedChannelMask, AcquisitionChannelMask;
         public readonly ITSubjectEntry<ClonableList<FilterPlugin>> FilterPlugins;
         public readonly ITSubjectEntry<int> ChannelCount;
+        public readonly ITSubjectEntry<bool> ROIScalingEnabled;
         public readonly ITSubjectEntry<uint> InFramePos, LiveCycle, FrameNr, AcquiredImageID, AcquiredParentID;
         public readonly ITSubjectEntry<double> LiveClock;
         public readonly ROISet QuantificationROIs = ROIRepository.Instance.GetROISet(ROIRepository.ROISetID_Quantification);
         public readonly ROISet ColocalizationROIs = ROIRepository.Instance.GetROISet(ROIRepository.ROISetID_Colocalization);
-        public readonly ROISet BackgroundROIs = new ROISet();
+        public readonly ROISet BackgroundROIs = new ROISet(), ScalingROIs = new ROISet();
         public DMImageDescription ImageDescription;
 
         public ExampleHost()
@@ -55,17 +56,23 @@ namespace Example
             Source.ViewerInputElementID = InputElementID = Entry("ViewerInputElementID", 0);
             Source.ViewerCurrentImage = CurrentImage = Entry("ViewerCurrentImage", 0);
             Source.ViewerDimPositions = DimPositions = Entry("ViewerDimPositions", new DimensionVector<ulong>());
-            Source.ViewerScatterplotMatrix = ScatterplotMatrix = Entry("ViewerScatterplotMatrix", new byte[256, 256]);
+            // The scatterplot selection: a non-zero cell [channel 0, channel 1] (8-bit values) marks
+            // those pixels as colocalized; here both channels at half of full scale or more.
+            byte[,] selection = new byte[256, 256];
+            for (int c0 = 128; c0 < 256; c0++)
+                for (int c1 = 128; c1 < 256; c1++)
+                    selection[c0, c1] = 1;
+            Source.ViewerScatterplotMatrix = ScatterplotMatrix = Entry("ViewerScatterplotMatrix", selection);
             Source.ViewerScatterplotLookUpMode = Entry("ViewerScatterplotLookUpMode", default(EScatterplotLookupMode));
             Source.ViewerActiveChannelMask = ActiveChannelMask = Entry("ViewerActiveChannelMask", new LMSBitArray(1, true));
-            Source.ViewerFilterPlugins = FilterPlugins = Entry("ViewerFilterPlugins", new ClonableList<FilterPlugin> { new FilterPlugin(new ScatterplotFilter()) });
-            Source.ViewerFocusedChannelMask = Entry("ViewerFocusedChannelMask", new LMSBitArray(1, true));
+            Source.ViewerFilterPlugins = FilterPlugins = Entry("ViewerFilterPlugins", new ClonableList<FilterPlugin> { new FilterPlugin(new ScatterplotFilter { Parameters = { BackgroundChannel0 = 0.1f, BackgroundChannel1 = 0.1f } }) });
+            Source.ViewerFocusedChannelMask = FocusedChannelMask = Entry("ViewerFocusedChannelMask", new LMSBitArray(1, true));
             Source.ROISetEntry = QuantificationROIs.SubjectEntry;
-            Source.ROISetEntryScaling = new ROISet().SubjectEntry;
+            Source.ROISetEntryScaling = ScalingROIs.SubjectEntry;
             Source.ROISetEntryBackground = BackgroundROIs.SubjectEntry;
             Source.ROISetBackgroundEnabled = Entry("ROISetBackgroundEnabled", false);
             Source.CurrentROISetStatus = Entry("CurrentROISetStatus", 0UL);
-            Source.ROIScalingEnabled = Entry("ROIScalingEnabled", false);
+            Source.ROIScalingEnabled = ROIScalingEnabled = Entry("ROIScalingEnabled", false);
             Source.ScanUpdateCurrentImageID = Entry("ScanUpdateCurrentImageID", 0);
             Source.LiveAcquisitionChannelOffset = Entry("LiveAcquisitionChannelOffset", 0u);
             Source.ViewerChannelCount = ChannelCount = Entry("ViewerChannelCount", 1);
@@ -94,9 +101,10 @@ namespace Example
 
         /// <summary>
         /// Puts an image into the data container and shows it in the viewer. Pixels are laid out
-        /// [frame][channel][y][x]; frames run along T (one second apart) or Z.
+        /// [frame][channel][y][x]; frames run along T (one second apart) or Z. An RGB image has its
+        /// channels tagged red, green, blue, and the viewer focuses the whole triple.
         /// </summary>
-        public int AddImage(ushort[] pixels, int width, int height, int channels, int frames, bool framesAreT, double pixelSize = 0.1e-6, uint bits = 8)
+        public int AddImage(ushort[] pixels, int width, int height, int channels, int frames, bool framesAreT, double pixelSize = 0.1e-6, uint bits = 8, bool rgb = false)
         {
             DMImageDescription desc = new DMImageDescription();
             desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimX, NumberOfElements = (uint)width, Length = width * pixelSize, Unit = "m" });
@@ -107,7 +115,8 @@ namespace Example
             else if (frames > 1)
                 desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimZ, NumberOfElements = (uint)frames, Length = frames * pixelSize, Unit = "m" });
             for (int c = 0; c < channels; c++)
-                desc.AddChannelDescription(new DMChannelDescription { Resolution = bits, Max = (1 << (int)bits) - 1, LUTName = channels == 1 ? "gray" : new[] { "Red", "Green", "Blue" }[c % 3] });
+                desc.AddChannelDescription(new DMChannelDescription { Resolution = bits, Max = (1 << (int)bits) - 1, LUTName = channels == 1 ? "gray" : new[] { "Red", "Green", "Blue" }[c % 3],
+                                                                      ChannelTag = rgb ? (EChannelTag)(c % 3 + 1) : 0 });
 
             DateTime[] stamps = new DateTime[frames];
             for (int f = 0; f < frames; f++)
@@ -122,6 +131,7 @@ namespace Example
             DimPositions.Value = ImageDescription.CalculateDimPositions(0);
             ChannelCount.Value = channels;
             ActiveChannelMask.Value = new LMSBitArray(channels, true);
+            FocusedChannelMask.Value = new LMSBitArray(rgb ? 3 : 1, true);
             AcquisitionChannelMask.Value = new LMSBitArray(channels, true);
             SubjectManager.Update();
             return id;
@@ -163,24 +173,29 @@ namespace Example
                             Color color = pages[f][i];
                             pixels[(f * channels + c) * width * height + i] = c == 0 ? color.R : c == 1 ? color.G : color.B;
                         }
-                return AddImage(pixels, width, height, channels, frames, pagesAreT, pixelSize);
+                return AddImage(pixels, width, height, channels, frames, pagesAreT, pixelSize, 8, !grey);
             }
         }
 
         /// <summary>
-        /// Adds a ROI in pixel coordinates of the shown image to the quantification set.
+        /// Adds a ROI in pixel coordinates of the shown image to the quantification set (or another set).
         /// </summary>
         public SingleROI AddROI(EROIType type, params PointF[] points)
         {
-            SingleROI roi = new SingleROI("ROI " + (QuantificationROIs.Count + 1), type, points, ImageDescription);
-            QuantificationROIs.Add(roi);
+            return AddROI(QuantificationROIs, type, points);
+        }
+
+        public SingleROI AddROI(ROISet set, EROIType type, params PointF[] points)
+        {
+            SingleROI roi = new SingleROI("ROI " + (set.Count + 1), type, points, ImageDescription);
+            set.Add(roi);
             SubjectManager.Update();
             return roi;
         }
 
         public void ClearROIs()
         {
-            foreach (ROISet set in new[] { QuantificationROIs, ColocalizationROIs, BackgroundROIs })
+            foreach (ROISet set in new[] { QuantificationROIs, ColocalizationROIs, BackgroundROIs, ScalingROIs })
                 while (set.Count > 0)
                     set.Remove((ROI)set[0]);
             SubjectManager.Update();

@@ -49,7 +49,7 @@ namespace Example
             {
                 string[] parts = roi.Split(':');
                 EROIType type = (EROIType)Enum.Parse(typeof(EROIType), "e" + parts[0], true);
-                host.AddROI(type, Points(parts[1]));
+                host.AddROI(tool == "coloc" ? host.ColocalizationROIs : host.QuantificationROIs, type, Points(parts[1]));
             }
             host.SelectTool(tool);
             host.Settle();
