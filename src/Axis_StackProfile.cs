@@ -20,7 +20,7 @@ namespace Quantification
         private uint m_ExpectedCount = 0;
         private string m_Unit = "";
         private Dictionary<string, object> m_Attachments = new Dictionary<string, object>();
-        private ExtraPauseInfo m_ExtraPause = new ExtraPauseInfo(-1, null);
+        private ExtraPauseInfo m_ExtraPause = new ExtraPauseInfo(-1, new LMSBitArray(false));
         public ExtraPauseInfo ExtraPause { get { return m_ExtraPause; } set { m_ExtraPause = value; } }
 
         public Axis_StackProfile()
