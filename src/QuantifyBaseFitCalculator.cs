@@ -694,12 +694,12 @@ namespace Quantification
                 try
                 {
                     dArray[0] = Math.Exp(-(x / ParamVector[1]));
-                    dArray[1] = ParamVector[0]
+                    dArray[1] = ParamVector[0] * x
                         / (ParamVector[1] * ParamVector[1])
                         * Math.Exp(-(x / ParamVector[1]));
                     dArray[2] = 1;
                     dArray[3] = Math.Exp(-(x / ParamVector[4]));
-                    dArray[4] = ParamVector[3]
+                    dArray[4] = ParamVector[3] * x
                         / (ParamVector[4] * ParamVector[4])
                         * Math.Exp(-(x / ParamVector[4]));
                     dArray[5] = ParamVector[0] * Math.Exp(-(x / ParamVector[1])) + ParamVector[2] +
@@ -938,7 +938,7 @@ namespace Quantification
                 PointF start = graph.GetPhysPointFValAt(0);
                 PointF end = graph.GetPhysPointFValAt(graph.Count - 1);
                 // check range
-                if ((x1 < start.X) || (x2 > end.X))
+                if ((x1 < start.X) || (x1 > end.X))
                 {
                     x1 = start.X;
                 }
