@@ -94,9 +94,11 @@ namespace Example
 
         /// <summary>
         /// Puts an image into the data container and shows it in the viewer. Pixels are laid out
-        /// [frame][channel][y][x]; frames run along T (one second apart) or Z.
+        /// [frame][channel][y][x]; frames run along T (one second apart) or Z. The channels' values
+        /// are in channelUnit ("m" for height data).
         /// </summary>
-        public int AddImage(ushort[] pixels, int width, int height, int channels, int frames, bool framesAreT, double pixelSize = 0.1e-6, uint bits = 8)
+        public int AddImage(ushort[] pixels, int width, int height, int channels, int frames, bool framesAreT, double pixelSize = 0.1e-6, uint bits = 8,
+                            string channelUnit = "")
         {
             DMImageDescription desc = new DMImageDescription();
             desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimX, NumberOfElements = (uint)width, Length = width * pixelSize, Unit = "m" });
@@ -107,7 +109,7 @@ namespace Example
             else if (frames > 1)
                 desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimZ, NumberOfElements = (uint)frames, Length = frames * pixelSize, Unit = "m" });
             for (int c = 0; c < channels; c++)
-                desc.AddChannelDescription(new DMChannelDescription { Resolution = bits, Max = (1 << (int)bits) - 1, LUTName = channels == 1 ? "gray" : new[] { "Red", "Green", "Blue" }[c % 3] });
+                desc.AddChannelDescription(new DMChannelDescription { Resolution = bits, Max = (1 << (int)bits) - 1, Unit = channelUnit, LUTName = channels == 1 ? "gray" : new[] { "Red", "Green", "Blue" }[c % 3] });
 
             DateTime[] stamps = new DateTime[frames];
             for (int f = 0; f < frames; f++)

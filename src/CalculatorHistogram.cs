@@ -18,14 +18,14 @@ using CommonDataStructures.ROIs;
 namespace Quantification
 {
   /// <summary>
-  /// Histogram calculator that only evaluates polyline ROIs; the per-image work is done by
+  /// Histogram calculator that evaluates the area ROIs; the per-image work is done by
   /// SubCalculatorHistogram.
   /// </summary>
   public class CalculatorHistogram : CalculatorSingleFrame
   {
     public CalculatorHistogram(CalculatorSourceData ResourceInfoData, QuantificationResults Results,
                                ITSubjectEntry<bool> preventUpdateEntry = null)
-      : base(EROIType.ePolyline, ResourceInfoData, Results, preventUpdateEntry)
+      : base(QuanificationLogic.AreaQuantificationROIs, ResourceInfoData, Results, preventUpdateEntry)
     {
     }
 

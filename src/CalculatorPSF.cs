@@ -11,7 +11,7 @@ using ROIs = CommonDataStructures.ROIs;
 namespace Quantification
 {
     /// <summary>
-    /// Line ROI calculator that builds one intensity profile graph and one PSF table per channel
+    /// Area ROI calculator that builds one intensity profile graph and one PSF table per channel
     /// and ROI.
     /// </summary>
     public class CalculatorPSF : CalculatorSingleFrame
@@ -20,7 +20,7 @@ namespace Quantification
         private QuantifyPSFSubjectNode m_Params;
 
         public CalculatorPSF(CalculatorSourceData ResourceInfoData, QuantificationResults Results, QuantifyPSFSubjectNode Params, ITSubjectEntry<bool> preventUpdateEntry = null)
-            : base(EROIType.eLine, ResourceInfoData, Results, preventUpdateEntry, false)
+            : base(QuanificationLogic.AreaQuantificationROIs, ResourceInfoData, Results, preventUpdateEntry, false)
         {
             m_Params = Params;
 

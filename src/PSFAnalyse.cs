@@ -87,9 +87,7 @@ namespace Quantification
 
             // Sorts peaks by its widths, most wide peaks are considered first:
             PSFPeakMap m_SortedResult = new PSFPeakMap();
-            // Walks from the narrowest peak to the widest, so the break on a narrow peak can skip
-            // wider ones still to come.
-            for (int i = m_Map.Count - 1; i >= 0; i--)
+            for (int i = 0; i < m_Map.Count; i++)
             {
                 PSFPeakInfo Info = m_Map[i];
                 if (Info.Length < Width)
