@@ -214,8 +214,6 @@ namespace Quantification
             {
                 PSFPeakInfo Info = SortedResult[i];
                 BeginSum = EndSum;
-                // Peaks are visited in width order, not by position, so a gap between peaks may be
-                // scanned backwards and cover nothing.
                 EndSum = (uint)Info.StartPos;
                 if (Level > 0)
                 {
@@ -223,7 +221,9 @@ namespace Quantification
                     {
                         Min = Graph[BeginSum].Value;
                     }
-                    for (uint CurrentPos = BeginSum; CurrentPos <= EndSum; CurrentPos++)
+                    // Peaks are visited in width order, not by position: the gap is scanned between
+                    // the two peak starts whichever comes first.
+                    for (uint CurrentPos = Math.Min(BeginSum, EndSum); CurrentPos <= Math.Max(BeginSum, EndSum); CurrentPos++)
                     {
                         double Value = Graph[CurrentPos].Value;
                         if (Value < Min)

@@ -82,16 +82,16 @@ namespace Quantification.Tests
 
         /// <summary>
         /// A 32 x 64 image whose rows have one value each: background 10, peaks (rows: values) left
-        /// 13..18: 30 60 80 80 60 30, main 29..35: 20 60 150 210 150 60 20, right 49..54: 30 60
-        /// 110 110 60 30, and a narrow run 56..58: 55. The rectangle ROI spans rows 10..60, so the
+        /// 13..18: 30 60 110 110 60 30, main 29..35: 20 60 150 210 150 60 20, right 49..54: 30 60
+        /// 80 80 60 30, and a narrow run 56..58: 55. The rectangle ROI spans rows 10..60, so the
         /// profile index is row - 10. The PSF parameters are set to their defaults.
         /// </summary>
         private static ROI ShowPeaks()
         {
             int[] rows = Enumerable.Repeat(10, 64).ToArray();
-            new[] { 30, 60, 80, 80, 60, 30 }.CopyTo(rows, 13);
+            new[] { 30, 60, 110, 110, 60, 30 }.CopyTo(rows, 13);
             new[] { 20, 60, 150, 210, 150, 60, 20 }.CopyTo(rows, 29);
-            new[] { 30, 60, 110, 110, 60, 30 }.CopyTo(rows, 49);
+            new[] { 30, 60, 80, 80, 60, 30 }.CopyTo(rows, 49);
             new[] { 55, 55, 55 }.CopyTo(rows, 56);
             ushort[] pixels = new ushort[32 * 64];
             for (int i = 0; i < pixels.Length; i++)
@@ -127,9 +127,9 @@ namespace Quantification.Tests
                 Assert.Equal(new[] { "First Order Left", "Main Peak", "First Order Right" }, peaks.Select(p => p.Description.RealValue));
                 Assert.Equal(3e-7, (double)peaks[1].FWHM.RealValue, 12);
                 Assert.Equal(210.0, peaks[1].MaxValue.RealValue);
-                Assert.Equal(35, (double)peaks[0].RatioToMainPeak.RealValue, 6);
+                Assert.Equal(50, (double)peaks[0].RatioToMainPeak.RealValue, 6);
                 Assert.Equal(1.6e-6, (double)peaks[0].DistanceToMainPeak.RealValue, 12);
-                Assert.Equal(50, (double)peaks[2].RatioToMainPeak.RealValue, 6);
+                Assert.Equal(35, (double)peaks[2].RatioToMainPeak.RealValue, 6);
                 Assert.Equal(20, peaks[2].DistanceToMainInPixel.RealValue);
                 Assert.Empty(results.EventMarkers.Events);
 
@@ -154,20 +154,22 @@ namespace Quantification.Tests
                 QuantificationResultsCollection results = QuanificationLogic.Instance.PSFResults;
                 QuantifyPSFSubjectNode p = QuanificationLogic.Instance.QuantifyEntries.PSFParameters;
 
-                // At 100 only the main peak (3 rows) and the right one (2 rows) are runs.
+                // At 100 only the left peak (2 rows) and the wider main peak (3 rows) are runs; the
+                // ground between them is still the background 10.
                 p.PeakFinder_Threshold.Value = 100;
                 p.PeakFinder_Width.Value = 2;
                 ModuleThread.Host.Settle();
                 Table_PSF.PeakTable[] peaks = ((Table_PSF)Result(results, roi, "PSF Table").Object).Peaks;
-                Assert.Equal(new[] { "Main Peak", "First Order Right", "" }, peaks.Select(x => x.Description.ValueAsString));
-                Assert.Equal(50, (double)peaks[1].RatioToMainPeak.RealValue, 6);
+                Assert.Equal(new[] { "First Order Left", "Main Peak", "" }, peaks.Select(x => x.Description.ValueAsString));
+                Assert.Equal(50, (double)peaks[0].RatioToMainPeak.RealValue, 6);
+                Assert.Equal(3e-7, (double)peaks[1].FWHM.RealValue, 12);
 
-                // Vertical: each column of the ROI is averaged, the profile runs along x.
+                // Vertical: each column is averaged over rows 10..60 (sum 1865), the profile runs along x.
                 p.AverProjectionMode.Value = EPSFAverageProjectionMode.eVertical;
                 ModuleThread.Host.Settle();
                 IGraph graph = (IGraph)Result(results, roi, "PSF Graph").Object;
                 Assert.Equal(32u, graph.Count);
-                Assert.Equal(graph.GetPhysValAt(0).Value, graph.GetPhysValAt(31).Value);
+                Assert.Equal(36.57, graph.GetPhysValAt(31).Value, 6);
                 Assert.Equal(3.1e-6, graph.GetPhysValAt(31).AxisValue, 12);
             });
         }
