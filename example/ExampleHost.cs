@@ -103,9 +103,11 @@ namespace Example
         /// Puts an image into the data container and shows it in the viewer. Pixels are laid out
         /// [frame][channel][y][x]; frames run along T or Z and are recorded one second apart (the T
         /// length spans first to last frame). An RGB image has its channels tagged red, green, blue,
-        /// and the viewer focuses the whole triple.
+        /// and the viewer focuses the whole triple. The channels' values are in channelUnit ("m" for
+        /// height data).
         /// </summary>
-        public int AddImage(ushort[] pixels, int width, int height, int channels, int frames, bool framesAreT, double pixelSize = 0.1e-6, uint bits = 8, bool rgb = false)
+        public int AddImage(ushort[] pixels, int width, int height, int channels, int frames, bool framesAreT, double pixelSize = 0.1e-6, uint bits = 8,
+                            bool rgb = false, string channelUnit = "")
         {
             DMImageDescription desc = new DMImageDescription();
             desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimX, NumberOfElements = (uint)width, Length = width * pixelSize, Unit = "m" });
@@ -116,7 +118,7 @@ namespace Example
             else if (frames > 1)
                 desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimZ, NumberOfElements = (uint)frames, Length = frames * pixelSize, Unit = "m" });
             for (int c = 0; c < channels; c++)
-                desc.AddChannelDescription(new DMChannelDescription { Resolution = bits, Max = (1 << (int)bits) - 1, LUTName = channels == 1 ? "gray" : new[] { "Red", "Green", "Blue" }[c % 3],
+                desc.AddChannelDescription(new DMChannelDescription { Resolution = bits, Max = (1 << (int)bits) - 1, Unit = channelUnit, LUTName = channels == 1 ? "gray" : new[] { "Red", "Green", "Blue" }[c % 3],
                                                                       ChannelTag = rgb ? (EChannelTag)(c % 3 + 1) : 0 });
 
             DateTime[] stamps = new DateTime[frames];

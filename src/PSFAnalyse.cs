@@ -87,9 +87,7 @@ namespace Quantification
 
             // Sorts peaks by its widths, most wide peaks are considered first:
             PSFPeakMap m_SortedResult = new PSFPeakMap();
-            // Walks from the narrowest peak to the widest, so the break on a narrow peak can skip
-            // wider ones still to come.
-            for (int i = m_Map.Count - 1; i >= 0; i--)
+            for (int i = 0; i < m_Map.Count; i++)
             {
                 PSFPeakInfo Info = m_Map[i];
                 if (Info.Length < Width)
@@ -216,8 +214,6 @@ namespace Quantification
             {
                 PSFPeakInfo Info = SortedResult[i];
                 BeginSum = EndSum;
-                // Peaks are visited in width order, not by position, so a gap between peaks may be
-                // scanned backwards and cover nothing.
                 EndSum = (uint)Info.StartPos;
                 if (Level > 0)
                 {
@@ -225,7 +221,9 @@ namespace Quantification
                     {
                         Min = Graph[BeginSum].Value;
                     }
-                    for (uint CurrentPos = BeginSum; CurrentPos <= EndSum; CurrentPos++)
+                    // Peaks are visited in width order, not by position: the gap is scanned between
+                    // the two peak starts whichever comes first.
+                    for (uint CurrentPos = Math.Min(BeginSum, EndSum); CurrentPos <= Math.Max(BeginSum, EndSum); CurrentPos++)
                     {
                         double Value = Graph[CurrentPos].Value;
                         if (Value < Min)
