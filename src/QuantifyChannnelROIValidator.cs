@@ -60,6 +60,7 @@ namespace Quantification
             {
                 m_Validator.Register(m_AllResults.SubjectEntry);
                 m_Validator.Register(m_AllResults.MainQuantResult.SubjectEntry);
+                m_Validator.Register(m_AllResults.EventMarkers.SubjectEntry);
             }
 
 			m_OtherGraphsHelper = new SubjectEntryListHelper(this.m_Validator);
@@ -269,7 +270,8 @@ namespace Quantification
 			// Previous infos keyed by name, so that values seen again keep their selection. Two
 			// infos with the same name make Add throw.
 			Hashtable OldGoneInvisibleInfos = new Hashtable();
-			ArrayList CurrentList = Entry.Value;
+			// A copy, because the entry may hold ROIChannelList itself, which is refilled below.
+			ArrayList CurrentList = (ArrayList)Entry.Value.Clone();
 			foreach (ROIChannelInfo Info in ROIChannelList)
 			{
 				OldGoneInvisibleInfos.Add(Info.name, Info);
@@ -682,8 +684,9 @@ namespace Quantification
             }
 
 			// Rebuilds the min/max graph set on every update, so that graphs which were selected
-			// or added are watched.
+			// or added are watched, and works out the range at once: registering does not notify.
 			CheckMinMaxOfChannelRoiGraphs();
+			MinMaxUpdate(this, EventArgs.Empty);
 		}
 
 		void DisposeMinMaxValidator()
