@@ -97,6 +97,7 @@ public class QuantifyChartRangeDataAnalyzer : IDisposable
 
 	public void Dispose()
 	{
+		DestroyObservers();
 		if (m_Observer != null)
 		{
 			m_Observer.UpdateEvent -= OnUpdate;
