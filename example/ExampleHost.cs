@@ -83,6 +83,8 @@ namespace Example
             Source.ScanState = Entry("ScanState", 0);
             Source.SystemOfUnits = Entry("SystemOfUnits", new LMSQuantityConfiguration());
 
+            // The host's parameter framework loads the module's stored settings at start.
+            ParameterSafe_QuantificationExport.Instance.Load();
             QuanificationLogic.Create(Source, new ConsoleNotificator(), null);
             QuanificationLogic.Instance.LiveUpdateEnabled = true;
         }

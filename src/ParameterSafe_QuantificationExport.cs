@@ -31,11 +31,11 @@ namespace Quantification
 		    }
 
 		    ar.SerializeParam("LastSaveDirectory",ref m_LastSaveFile );
-			ar.SerializeParam("CVSExportInENEncoding", ref m_bCVSExportInENEncoding);
-
-			// The loaded encoding flag is pushed to the shared subject node on both load and
-			// store.
-			QuantificationSubjectNode.Instance.CVSExportInENEncoding.Value = m_bCVSExportInENEncoding;
+			// The encoding flag lives in the shared subject node entry (the UI switch), so it is
+			// stored from and loaded into that entry.
+			bool bCVSExportInENEncoding = CVSExportInENEncoding;
+			ar.SerializeParam("CVSExportInENEncoding", ref bCVSExportInENEncoding);
+			CVSExportInENEncoding = bCVSExportInENEncoding;
 			// A stored directory that no longer exists falls back to the default save path when
 			// loading.
 			if (!ar.IsStoring && !System.IO.Directory.Exists(m_LastSaveFile)) m_LastSaveFile = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
@@ -44,7 +44,7 @@ namespace Quantification
 	    public override void Reset()
 	    {
 		    m_LastSaveFile = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
-			m_bCVSExportInENEncoding = false;
+			CVSExportInENEncoding = false;
 	    }
 
 		string m_LastSaveFile;
@@ -65,11 +65,10 @@ namespace Quantification
 			}
 		}
 
-		private bool m_bCVSExportInENEncoding = false;
 		public bool CVSExportInENEncoding
 		{
-			get { return m_bCVSExportInENEncoding; }
-			set { m_bCVSExportInENEncoding = value; }
+			get { return QuantificationSubjectNode.Instance.CVSExportInENEncoding.Value; }
+			set { QuantificationSubjectNode.Instance.CVSExportInENEncoding.Value = value; }
 		}
     }
 }
