@@ -377,8 +377,7 @@ namespace Quantification
 
                     ExportExcel2 ExcelExporter = new ExportExcel2(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
                     ExcelExporter.Export(Graphs, Name, DoNotShowSelector, dlg.FileName, NormalizeData);
-                    // Stores the directory, not the file, as the last save location. The table
-                    // export below stores the full file path instead.
+                    // Stores the directory, not the file, as the last save location.
                     ParameterSafe_QuantificationExport.Instance.LastSaveFile = di.FullName;
                 }
 
@@ -472,9 +471,7 @@ namespace Quantification
                     ExportExcel ExcelExporter = new ExportExcel(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
                     ExcelExporter.ExportTables(Tables, dlg.FileName);
 
-                    // Stores the full file path, unlike the graph export, which stores only its
-                    // directory.
-                    ParameterSafe_QuantificationExport.Instance.LastSaveFile = fname;
+                    ParameterSafe_QuantificationExport.Instance.LastSaveFile = di.FullName;
                 }
 
             }
