@@ -237,9 +237,7 @@ namespace Quantification
                             {
                                 if (value.RealValue is double)
                                 {
-                                    // Formatted with "G" and no provider, so the current culture
-                                    // decides the decimal separator.
-                                    v = ((double)value.RealValue).ToString("G");
+                                    v = ((double)value.RealValue).ToString("G", Culture);
                                     u = value.Unit;
                                     // Appends ² for two dimensions and ³ for anything larger.
                                     if (value.Dimensions > 1)

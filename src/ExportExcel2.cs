@@ -337,9 +337,9 @@ namespace Quantification
                         if (i < graph.Count)
                         {
                             PhysicalGraphValue val = graph.GetPhysValAt((uint)i);
-                            // In this branch the value is written without the culture's number
-                            // format and is never divided by the normalize factor.
-                            writer.Write( val.AxisValue.ToString(this.m_culture.NumberFormat) + m_fieldSeperator + val.Value);
+                            // Each graph has its own axis column, in the unit its header shows.
+                            double graphAxisFactor = graph.Axis.Unit == "m" && graph.Axis[graph.Axis.Count - 1] < 0.000001 ? 1e9 : 1.0;
+                            writer.Write( (val.AxisValue * graphAxisFactor).ToString(this.m_culture.NumberFormat) + m_fieldSeperator + (val.Value / factor).ToString(this.m_culture.NumberFormat));
                         }
                         else
                         {
