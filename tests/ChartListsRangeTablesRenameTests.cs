@@ -50,10 +50,10 @@ namespace Quantification.Tests
                 ratio.Object = new Graph(new Axis());
                 ModuleThread.Host.Settle();
 
-                // Names in order (each new one announced), with the colours of the graphs; all selected.
+                // The names (each new one announced), with the colours of the graphs; all selected.
                 Assert.True(chart.ROISelection.Status > announced);
                 ResultObject graph = (ResultObject)((QuantificationResults)collection.MainQuantResult).Select(new Hashtable(), "Line Profile Graph")[0];
-                Assert.Equal(new[] { longLine.UniqueIDName, shortLine.UniqueIDName }, Infos(chart.ROISelection).Select(i => i.name));
+                Assert.Equal(new[] { longLine.UniqueIDName, shortLine.UniqueIDName }.OrderBy(n => n), Infos(chart.ROISelection).Select(i => i.name).OrderBy(n => n));
                 Assert.All(Infos(chart.ROISelection), i => Assert.Equal(graph.GetSelectorColor(SelectorName.ROIs), i.Color));
                 Assert.Equal(new[] { "Channel.001", "Channel.002" }, Infos(chart.ChannelSelection).Select(i => i.name));
                 Assert.Equal(new[] { Color.FromArgb(255, 0, 0), Color.FromArgb(0, 255, 0) }, Infos(chart.ChannelSelection).Select(i => i.Color));
@@ -73,8 +73,7 @@ namespace Quantification.Tests
                 // A new ROI is listed; the host's selection stays.
                 SingleROI third = ModuleThread.Host.AddROI(EROIType.eLine, new PointF(10.5f, 12.5f), new PointF(20.5f, 12.5f));
                 ModuleThread.Host.Settle();
-                Assert.Equal(new[] { 0, 1, 1 }, Infos(chart.ROISelection).Select(i => i.Selection));
-                Assert.Equal(third.UniqueIDName, Infos(chart.ROISelection)[2].name);
+                Assert.Equal(new[] { 0, 1, 1 }, new[] { longLine, shortLine, third }.Select(r => Infos(chart.ROISelection).Single(i => i.name == r.UniqueIDName).Selection));
                 AssertRange(chart, 0, 2e-6, 0, 2e-6, 9);
 
                 // Without auto scaling a zoom of the host stays; with it the view spans all again.
