@@ -50,8 +50,19 @@ namespace Quantification
 			ValidateCalculationResults();
 		}
 
+		/// <summary>
+		/// Lists the calculators by the names of their results sets: every results set of the
+		/// collection but the main one (each name once).
+		/// </summary>
 		void ValidateCalculationResults()
 		{
+			m_CalculatorsNameList.Clear();
+			foreach (QuantificationResults Results in m_ResultsCollection.GetExistingQuantificationResultsByOrder())
+			{
+				if (Results.ID != m_ResultsCollection.MainQuantResultID && !m_CalculatorsNameList.Contains(Results.Name))
+					m_CalculatorsNameList.Add(Results.Name);
+			}
+			UpdateEntries(m_CalculatorListEntry, m_CalculatorsNameList, SelectorName.Other, "");
 		}
 
 		/// <summary>
@@ -62,7 +73,9 @@ namespace Quantification
 			// Keyed by calculator name, so two entries with the same name in the current list make
 			// Hashtable.Add throw.
 			Hashtable OldCalcuators= new Hashtable();
-			ArrayList CurrentList = m_CalculatorListEntry.Value;
+			// A copy: the entry's list may be shared with other entries (the chart's selection
+			// lists start with one list).
+			ArrayList CurrentList = (ArrayList)m_CalculatorListEntry.Value.Clone();
 			foreach (CalculatorInfo ColleratorInfo in CurrentList)
 			{
 				OldCalcuators.Add(ColleratorInfo.name,ColleratorInfo);
@@ -91,8 +104,6 @@ namespace Quantification
 					CurrentList.Add(NewCalculatorInfo);
 				}
 			}
-			// CurrentList is the same instance that the entry already holds, and it is cleared and
-			// refilled in place before being assigned back.
 			Entry.Value = CurrentList;
 		}
 
