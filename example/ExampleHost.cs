@@ -3,6 +3,7 @@
 // module, selects a tool, pumps the message loops and prints the results. The tests use it as well.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Threading;
@@ -50,6 +51,8 @@ namespace Example
         public readonly ROISet ColocalizationROIs = ROIRepository.Instance.GetROISet(ROIRepository.ROISetID_Colocalization);
         public readonly ROISet BackgroundROIs = new ROISet(), ScalingROIs = new ROISet();
         public DMImageDescription ImageDescription;
+        /// <summary>The host's spectral database: graphs handed over with a name and emission flag.</summary>
+        public readonly List<Tuple<IGraph, string, bool>> SpectralDatabase = new List<Tuple<IGraph, string, bool>>();
 
         public ExampleHost()
         {
@@ -90,7 +93,7 @@ namespace Example
             Source.ScanState = Entry("ScanState", 0);
             Source.SystemOfUnits = Entry("SystemOfUnits", new LMSQuantityConfiguration());
 
-            QuanificationLogic.Create(Source, new ConsoleNotificator(), null);
+            QuanificationLogic.Create(Source, new ConsoleNotificator(), (graph, name, emission) => SpectralDatabase.Add(Tuple.Create(graph, name, emission)));
             QuanificationLogic.Instance.LiveUpdateEnabled = true;
         }
 
@@ -182,6 +185,7 @@ namespace Example
 
         /// <summary>
         /// Adds a ROI in pixel coordinates of the shown image to the quantification set (or another set).
+        /// ROIs of the background set are named "Background n" (the ratio calculators find them by name).
         /// </summary>
         public SingleROI AddROI(EROIType type, params PointF[] points)
         {
@@ -190,7 +194,7 @@ namespace Example
 
         public SingleROI AddROI(ROISet set, EROIType type, params PointF[] points)
         {
-            SingleROI roi = new SingleROI("ROI " + (set.Count + 1), type, points, ImageDescription);
+            SingleROI roi = new SingleROI((set == BackgroundROIs ? SelectorName.BackGroundROILabel : "ROI") + " " + (set.Count + 1), type, points, ImageDescription);
             set.Add(roi);
             SubjectManager.Update();
             return roi;
