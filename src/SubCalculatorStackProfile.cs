@@ -264,7 +264,7 @@ namespace Quantification
                 // go through the dimensions and find the one the graph is focused on
                 // this also means we have to connect the new calculated index on the dims
                 // because a change of every environment positioner invalidates the graph   
-                Dictionary<EDimIdentifier, UInt64> otherStackPositions = new Dictionary<EDimIdentifier, UInt64>(imgDesc.NumberOfDimensions - 2);
+                Dictionary<EDimIdentifier, UInt64> otherStackPositions = new Dictionary<EDimIdentifier, UInt64>();
                 UInt64 channelPosition = 0;
             
                 
