@@ -172,7 +172,7 @@ namespace Quantification
 
             if (IDs.Count == 0)
             {
-                IDs.Add(m_ResourceInfo.ViewerInputElementID.Value);
+                IDs = new CommonDataStructures.ClonableGenericCollections.ClonableList<int> { m_ResourceInfo.ViewerInputElementID.Value };
             }
 
             // Sub-calculators are rebuilt only when a selection entry really changed; other
