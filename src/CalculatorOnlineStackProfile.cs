@@ -317,7 +317,7 @@ namespace Quantification
             foreach (StackProfileGraphHolder Holder in m_CreatedObjects)
             {
                 // Placeholder for Frame-Mode
-                bool bContinue = (Holder.ROIID <= 0) && (ROIList.Count == 0);
+                bool bContinue = (Holder.ROIID <= 0) && (ActiveRoiCount == BackgroundROICount);
                 for (int i = 0; (!bContinue) && (i < ROIList.Count); i++)
                 {
                     bContinue = (ROIList[i] != null) && (Holder.ROIID == ROIList[i].SubjectEntry.ID);
