@@ -132,17 +132,31 @@ namespace Example
             DMFactory factory = DataContainerClient.Instance().GetFactory();
             int series = factory.CreateCollection("Series", 0, stamps[0]);
             int id = factory.CreateImage(desc, pixels, "Image", series, stamps);
-            ImageDescription = factory.GetElement(id) is DMImage image ? image.GetImageDescription() : desc;
+            Show(id);
+            return id;
+        }
 
-            InputElementID.Value = id;
-            CurrentImage.Value = id;
+        /// <summary>
+        /// Shows an element of the data container in the viewer: an image, or a series whose first
+        /// image becomes the current image.
+        /// </summary>
+        public void Show(int elementID)
+        {
+            DMFactory factory = DataContainerClient.Instance().GetFactory();
+            int imageID = elementID;
+            if (!(factory.GetElement(elementID) is DMImage))
+                imageID = Array.Find(factory.GetChildIDs(elementID), child => factory.GetElement(child) is DMImage);
+            ImageDescription = ((DMImage)factory.GetElement(imageID)).GetImageDescription();
+            int channels = ImageDescription.NumberOfChannels;
+
+            InputElementID.Value = elementID;
+            CurrentImage.Value = imageID;
             DimPositions.Value = ImageDescription.CalculateDimPositions(0);
             ChannelCount.Value = channels;
             ActiveChannelMask.Value = new LMSBitArray(channels, true);
-            FocusedChannelMask.Value = new LMSBitArray(rgb ? 3 : 1, true);
+            FocusedChannelMask.Value = new LMSBitArray(ImageDescription.IsRGBImage() ? 3 : 1, true);
             AcquisitionChannelMask.Value = new LMSBitArray(channels, true);
             SubjectManager.Update();
-            return id;
         }
 
         /// <summary>
@@ -298,15 +312,24 @@ namespace Example
         }
 
         /// <summary>
-        /// Feeds the frames of the shown T series one by one as a live acquisition.
+        /// Acquires the shown T series live, frame by frame (time points one second apart on the live
+        /// clock): the acquired image is the viewed one, each frame is scanned line by line (in-frame
+        /// position, viewer on the frame), and a completed frame counts as one live cycle.
         /// </summary>
         public void FeedLive(int frames)
         {
             AcquiredImageID.Value = (uint)InputElementID.Value;
+            uint lines = ImageDescription.NumberOfDimensions > 1 ? ImageDescription.GetDimDescription(1).NumberOfElements : 1;
             for (uint f = 0; f < frames; f++)
             {
                 FrameNr.Value = f;
                 LiveClock.Value = f;
+                DimPositions.Value = ImageDescription.CalculateDimPositions(f);
+                for (uint line = 1; line <= lines; line++)
+                {
+                    InFramePos.Value = line;
+                    SubjectManager.Update();
+                }
                 ++LiveCycle.Value;
                 Settle(100);
             }

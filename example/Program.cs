@@ -78,6 +78,8 @@ namespace Example
                 case "tracking": ExampleHost.Print(Console.Out, q.TrackingResultsCollection); break;
                 case "fullframe": ExampleHost.Print(Console.Out, q.FullFrameHistogram.ResultsCollection); break;
             }
+            // Ends the stack profile's timer thread, which would keep the process alive.
+            q.Dispose();
             return 0;
         }
 
