@@ -7,7 +7,6 @@ using CommonDataStructures;
 using CommonDataStructures.Attachments;
 using CommonDataStructures.ROIs;
 using LMSDataContainerWrapper;
-using SoftwarePatterns;
 using Xunit;
 
 namespace Quantification.Tests
@@ -93,6 +92,7 @@ namespace Quantification.Tests
                 Assert.True(marker.Enabled);
                 Assert.Equal(2u, marker.AxisIndex);
                 Assert.Equal(2.0, marker.AxisValue);
+                Assert.False(SoftwarePatterns.MessageDecoupler.GetHandler(typeof(PostMessage_QuantificationTimer)).HasEventSubscribers());
             });
         }
 
@@ -269,6 +269,26 @@ namespace Quantification.Tests
                 AcquisitionEventsAttachment stored = new AcquisitionEventsAttachment();
                 factory.GetElement(series).GetAttachment(stored);
                 Assert.Equal("Washout", stored.EventList.Single().Name);
+            });
+        }
+
+        [Fact]
+        public void TriggerOutputsAddMarkersAndMarkersFollowTheViewedElement()
+        {
+            ModuleThread.Run(() =>
+            {
+                DMFactory factory = DataContainerClient.Instance().GetFactory();
+                int image = ShowStack(5, true);
+                factory.GetElement(image).TriggerOutValues = new DMTriggerOutValues { OutTriggerOnSeriesStart = 5, OutTriggerOnStartDeltaTime = 0.5, OutTrigger = 4,
+                                                                                      SyncOutTriggerStartOffset = 2, SyncOutTriggerCycle = 2, OutTriggerOnSeriesEnd = 6 };
+                ModuleThread.Host.Show(factory.GetParentID(image));
+                ModuleThread.Host.Settle();
+                Assert.Equal(new[] { "On Start OUT2 -0.5", "OUT 1 1", "OUT 1 3", "On End OUT 3 4" },
+                             Q.StackProfileResults.EventMarkers.Events.Select(e => e.Name + " " + e.RelativeTime.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+
+                ShowStack(2, true);
+                ModuleThread.Host.Settle();
+                Assert.Empty(Q.StackProfileResults.EventMarkers.Events);
             });
         }
     }
