@@ -66,7 +66,7 @@ namespace CommonDataStructures.ROIs
         }
 
         public string Name { get; private set; }
-        /// <summary>Shape flag (plus optional usage flags).</summary>
+        /// <summary>Shape flag.</summary>
         public EROIType ROIType { get; private set; }
         /// <summary>Viewer channel the ROI belongs to.</summary>
         public int Channel { get; set; }
@@ -132,12 +132,10 @@ namespace CommonDataStructures.ROIs
     /// </summary>
     public class SingleROI : ROI
     {
-        private const EROIType ShapeMask = EROIType.eLine | EROIType.ePolyline | EROIType.eRectangle |
-                                           EROIType.eEllipse | EROIType.ePolygon | EROIType.eSpline | EROIType.eRange;
         private PointD[] m_Points;
 
         /// <param name="name">Display name.</param>
-        /// <param name="roiType">Shape flag, optionally combined with usage flags.</param>
+        /// <param name="roiType">Shape flag.</param>
         /// <param name="pixelPoints">Points in pixel coordinates of <paramref name="image"/> (see the class comment).</param>
         /// <param name="image">Description of the image the ROI is drawn on (gives the world coordinates).</param>
         public SingleROI(string name, EROIType roiType, PointF[] pixelPoints, DMImageDescription image)
@@ -162,15 +160,10 @@ namespace CommonDataStructures.ROIs
                 m_Points[i] = geometry.ToWorld(pixelPoints[i]);
         }
 
-        internal EROIType Shape
-        {
-            get { return ROIType & ShapeMask; }
-        }
-
         /// <summary>The outline closes back to the first vertex.</summary>
         public bool IsClosed
         {
-            get { return (Shape & (EROIType.eLine | EROIType.ePolyline | EROIType.eRange)) == 0; }
+            get { return (ROIType & (EROIType.eLine | EROIType.ePolyline | EROIType.eRange)) == 0; }
         }
 
         /// <summary>Vertices in world coordinates (rectangle: 4 corners; ellipse: the 2 given corners).</summary>
@@ -203,7 +196,7 @@ namespace CommonDataStructures.ROIs
 
         private PointD[] WorldVertices()
         {
-            if (Shape == EROIType.eRectangle && m_Points.Length == 2)
+            if (ROIType == EROIType.eRectangle && m_Points.Length == 2)
             {
                 PointD a = m_Points[0], b = m_Points[1];
                 return new PointD[] { a, new PointD(b.X, a.Y), b, new PointD(a.X, b.Y) };
@@ -217,7 +210,7 @@ namespace CommonDataStructures.ROIs
             PointD[] pixel = new PointD[world.Length];
             for (int i = 0; i < world.Length; i++)
                 pixel[i] = geometry.ToPixel(world[i]);
-            if (Shape == EROIType.eSpline)
+            if (ROIType == EROIType.eSpline)
                 pixel = SampleClosedSpline(pixel);
             return pixel;
         }
@@ -250,7 +243,7 @@ namespace CommonDataStructures.ROIs
         /// </summary>
         internal bool Contains(PointD[] v, double x, double y, double halfLineWidthPixel)
         {
-            switch (Shape)
+            switch (ROIType)
             {
                 case EROIType.eEllipse:
                     {
@@ -300,7 +293,7 @@ namespace CommonDataStructures.ROIs
         /// <summary>Geometric area in squared pixels (0 for line shapes).</summary>
         internal double PixelArea(PointD[] v)
         {
-            switch (Shape)
+            switch (ROIType)
             {
                 case EROIType.eEllipse:
                     return Math.PI * Math.Abs(v[1].X - v[0].X) / 2 * Math.Abs(v[1].Y - v[0].Y) / 2;
@@ -321,7 +314,7 @@ namespace CommonDataStructures.ROIs
         /// <summary>Outline length in pixels (closed shapes include the closing edge).</summary>
         internal double PixelLength(PointD[] v)
         {
-            if (Shape == EROIType.eEllipse)
+            if (ROIType == EROIType.eEllipse)
             {
                 // Ramanujan's approximation of the circumference.
                 double a = Math.Abs(v[1].X - v[0].X) / 2, b = Math.Abs(v[1].Y - v[0].Y) / 2;
