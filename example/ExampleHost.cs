@@ -40,12 +40,10 @@ namespace Example
         public readonly QuantifySourceData Source = new QuantifySourceData();
         public readonly ITSubjectEntry<int> InputElementID, CurrentImage;
         public readonly ITSubjectEntry<DimensionVector<ulong>> DimPositions;
-        public readonly ITSubjectEntry<byte[,]> ScatterplotMatrix;
         public readonly ITSubjectEntry<LMSBitArray> ActiveChannelMask, FocusedChannelMask, AcquisitionChannelMask;
-        public readonly ITSubjectEntry<ClonableList<FilterPlugin>> FilterPlugins;
         public readonly ITSubjectEntry<int> ChannelCount;
         public readonly ITSubjectEntry<bool> ROIScalingEnabled;
-        public readonly ITSubjectEntry<uint> InFramePos, LiveCycle, FrameNr, AcquiredImageID, AcquiredParentID;
+        public readonly ITSubjectEntry<uint> InFramePos, LiveCycle, FrameNr, AcquiredImageID;
         public readonly ITSubjectEntry<double> LiveClock;
         public readonly ROISet QuantificationROIs = ROIRepository.Instance.GetROISet(ROIRepository.ROISetID_Quantification);
         public readonly ROISet ColocalizationROIs = ROIRepository.Instance.GetROISet(ROIRepository.ROISetID_Colocalization);
@@ -65,10 +63,10 @@ namespace Example
             for (int c0 = 128; c0 < 256; c0++)
                 for (int c1 = 128; c1 < 256; c1++)
                     selection[c0, c1] = 1;
-            Source.ViewerScatterplotMatrix = ScatterplotMatrix = Entry("ViewerScatterplotMatrix", selection);
+            Source.ViewerScatterplotMatrix = Entry("ViewerScatterplotMatrix", selection);
             Source.ViewerScatterplotLookUpMode = Entry("ViewerScatterplotLookUpMode", default(EScatterplotLookupMode));
             Source.ViewerActiveChannelMask = ActiveChannelMask = Entry("ViewerActiveChannelMask", new LMSBitArray(1, true));
-            Source.ViewerFilterPlugins = FilterPlugins = Entry("ViewerFilterPlugins", new ClonableList<FilterPlugin> { new FilterPlugin(new ScatterplotFilter { Parameters = { BackgroundChannel0 = 0.1f, BackgroundChannel1 = 0.1f } }) });
+            Source.ViewerFilterPlugins = Entry("ViewerFilterPlugins", new ClonableList<FilterPlugin> { new FilterPlugin(new ScatterplotFilter { Parameters = { BackgroundChannel0 = 0.1f, BackgroundChannel1 = 0.1f } }) });
             Source.ViewerFocusedChannelMask = FocusedChannelMask = Entry("ViewerFocusedChannelMask", new LMSBitArray(1, true));
             Source.ROISetEntry = QuantificationROIs.SubjectEntry;
             Source.ROISetEntryScaling = ScalingROIs.SubjectEntry;
@@ -86,7 +84,7 @@ namespace Example
             Source.AcquisitionCurrentDCImageID = AcquiredImageID = Entry("AcquisitionCurrentDCImageID", 0u);
             Source.AcquisitionCurrentChannelMask = AcquisitionChannelMask = Entry("AcquisitionCurrentChannelMask", new LMSBitArray(1, true));
             Source.AcquisitionLiveClock = LiveClock = Entry("AcquisitionLiveClock", 0.0);
-            Source.AcquisitionCurrentDCParentID = AcquiredParentID = Entry("AcquisitionCurrentDCParentID", 0u);
+            Source.AcquisitionCurrentDCParentID = Entry("AcquisitionCurrentDCParentID", 0u);
             Source.HelpID = Entry("HelpID", "");
             Source.Progress = Entry("Progress", 0.0);
             Source.ImagePlaneRealWorldRectChanged = Entry("ImagePlaneRealWorldRectChanged", 0);
@@ -260,7 +258,7 @@ namespace Example
         /// <summary>
         /// One pass of the Windows Forms and the WPF message loops of this thread.
         /// </summary>
-        public static void Pump()
+        private static void Pump()
         {
             Application.DoEvents();
             DispatcherFrame frame = new DispatcherFrame();

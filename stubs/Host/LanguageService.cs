@@ -10,22 +10,11 @@ namespace ResLibrary.ViewModel
     public class LanguageService
     {
         private static readonly LanguageService s_Instance = new LanguageService();
-        private readonly Dictionary<string, string> m_Texts = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> m_Texts =
+            SoftwarePatterns.KeyValueFile.Read(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LocalizedStrings.txt"));
 
         private LanguageService()
         {
-            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LocalizedStrings.txt");
-            if (File.Exists(file))
-            {
-                foreach (string line in File.ReadAllLines(file))
-                {
-                    int separator = line.IndexOf('=');
-                    if (separator > 0)
-                    {
-                        m_Texts[line.Substring(0, separator)] = line.Substring(separator + 1);
-                    }
-                }
-            }
         }
 
         public static LanguageService Instance

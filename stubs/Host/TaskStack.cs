@@ -15,13 +15,12 @@ namespace LAS.UI.ElementState.Core.Common
 
         public TaskStack(DispatcherPriority priority)
         {
-            TimerInterval = TimeSpan.FromMilliseconds(1);
         }
 
         public bool ExecuteTasked { get; set; }
 
         /// <summary>
-        /// Time the worker waits before it looks for queued actions again.
+        /// Accepted but not used: AddAction wakes the worker at once.
         /// </summary>
         public TimeSpan TimerInterval { get; set; }
 
@@ -53,7 +52,7 @@ namespace LAS.UI.ElementState.Core.Common
                 {
                     while (m_Actions.Count == 0)
                     {
-                        Monitor.Wait(m_Actions, TimerInterval);
+                        Monitor.Wait(m_Actions);
                     }
                     action = m_Actions.Dequeue();
                 }
@@ -63,7 +62,7 @@ namespace LAS.UI.ElementState.Core.Common
                 }
                 catch (Exception e)
                 {
-                    System.Diagnostics.Trace.WriteLine(e.ToString());
+                    SoftwarePatterns.LMSTrace.Exception(e);
                 }
             }
         }

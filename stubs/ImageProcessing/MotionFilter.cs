@@ -8,7 +8,7 @@ namespace ImageProcessing
     /// <summary>
     /// Computes the displacement field between the two frames (T = 0 and 1, channel 0) of InputImage.
     /// The frames are binned by BinningX x BinningY; for every binned pixel a 5 x 5 block is matched within
-    /// +-4 binned pixels (least sum of absolute differences, the smaller shift wins ties). OutputImage
+    /// +-4 binned pixels (least mean absolute difference, the smaller shift wins ties). OutputImage
     /// has the binned X/Y grid, the input's T dimension and two signed 8-bit channels: x and y
     /// displacement in grid pixels (channel 1 is one byte after channel 0).
     /// </summary>
@@ -114,7 +114,7 @@ namespace ImageProcessing
             return true;
         }
 
-        /// <summary>Channel 0 of the frame at <paramref name="frameOffset"/>, averaged over bins.</summary>
+        /// <summary>Channel 0 of the frame at <paramref name="frameOffset"/>, summed over bins.</summary>
         private unsafe float[,] ReadBinned(DMImageDescription desc, ulong frameOffset, int binX, int binY, int w, int h)
         {
             DMChannelDescription ch = desc.GetChannelDescription(0);

@@ -143,8 +143,7 @@ namespace LMSDataContainerWrapper
         /// When no dimension of the description has a MemoryIncrement, the pixels are laid out
         /// [frame][channel][y][x] (frames enumerate dimensions 2.. with the lower index fastest) and
         /// strides and channel offsets are filled in; otherwise the description's layout is used as is.
-        /// Channels with Resolution 0 get the bits of the pixel type, and channels with Min = Max = 0 get
-        /// Max = 2^Resolution - 1. <paramref name="timeStamps"/> holds one time per frame.
+        /// <paramref name="timeStamps"/> holds one time per frame.
         /// </summary>
         public unsafe int CreateImage(DMImageDescription description, byte[] pixels, string name, int parentID, DateTime[] timeStamps = null)
         {
@@ -179,15 +178,6 @@ namespace LMSDataContainerWrapper
                 if (size < stride)
                     throw new ArgumentException("The pixel array holds " + size + " bytes, the description needs " + stride + ".");
             }
-            for (int c = 0; c < desc.NumberOfChannels; c++)
-            {
-                DMChannelDescription ch = desc.GetChannelDescription(c);
-                if (ch.Resolution == 0)
-                    ch.Resolution = bytesPerSample * 8;
-                if (ch.Min == 0 && ch.Max == 0)
-                    ch.Max = Math.Pow(2, ch.Resolution) - 1;
-            }
-
             ElementRecord r = new ElementRecord { Name = name, Description = desc };
             r.Memory = Marshal.AllocHGlobal((IntPtr)(long)Math.Max(size, 1));
             Buffer.MemoryCopy(pixels, (void*)r.Memory, size, size);

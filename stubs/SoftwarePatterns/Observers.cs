@@ -33,15 +33,13 @@ namespace SoftwarePatterns
         private HashSet<ISubjectEntryReadOnly> m_Changed = new HashSet<ISubjectEntryReadOnly>();
         private bool m_InHandler;
 
-        public Observer(string name, bool isValidator)
+        public Observer(bool isValidator)
         {
-            Name = name;
             IsValidator = isValidator;
         }
 
         public event ObserverUpdateHandler UpdateEvent;
 
-        public string Name { get; private set; }
         public bool IsValidator { get; private set; }
         public bool IsDisposed { get; private set; }
         public int Priority { get; set; }
@@ -95,14 +93,7 @@ namespace SoftwarePatterns
 
         internal bool HasPendingChanges()
         {
-            foreach (KeyValuePair<ISubjectEntryReadOnly, ulong> pair in m_LastSeen)
-            {
-                if (pair.Key.Status != pair.Value)
-                {
-                    return true;
-                }
-            }
-            return false;
+            return m_LastSeen.Any(pair => pair.Key.Status != pair.Value);
         }
 
         /// <summary>
@@ -121,18 +112,9 @@ namespace SoftwarePatterns
         /// </summary>
         internal void Fire()
         {
-            HashSet<ISubjectEntryReadOnly> changed = new HashSet<ISubjectEntryReadOnly>();
-            foreach (KeyValuePair<ISubjectEntryReadOnly, ulong> pair in m_LastSeen)
-            {
-                if (pair.Key.Status != pair.Value)
-                {
-                    changed.Add(pair.Key);
-                }
-            }
-            foreach (ISubjectEntryReadOnly entry in changed)
-            {
-                m_LastSeen[entry] = entry.Status;
-            }
+            HashSet<ISubjectEntryReadOnly> changed = new HashSet<ISubjectEntryReadOnly>(
+                m_LastSeen.Where(pair => pair.Key.Status != pair.Value).Select(pair => pair.Key));
+            Acknowledge();
 
             m_Changed = changed;
             m_InHandler = true;
@@ -166,14 +148,14 @@ namespace SoftwarePatterns
 
         public static IObserver CreateObserver(string name)
         {
-            Observer observer = new Observer(name, false);
+            Observer observer = new Observer(false);
             s_Observers.Add(observer);
             return observer;
         }
 
         public static IValidator CreateValidator(string name)
         {
-            Observer validator = new Observer(name, true);
+            Observer validator = new Observer(true);
             s_Observers.Add(validator);
             return validator;
         }

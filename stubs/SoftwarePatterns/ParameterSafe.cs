@@ -1,6 +1,6 @@
 // Working replacement of the host's SoftwarePatterns library (persisted parameters): a ParameterSafe
-// block is reset and loaded from a small key=value settings file when it is created, and stored again
-// when the process exits (or when Store is called). The folder is
+// block is reset when it is created, loaded from a small key=value settings file by the host's Load,
+// and stored again when the process exits (or when Store is called). The folder is
 // %QUANTIFICATION_SETTINGS_DIR% if set, else <ApplicationData>/Quantification.
 using System;
 using System.Collections.Generic;
@@ -27,7 +27,6 @@ namespace SoftwarePatterns
             m_FileName = Path.Combine(folder, group + "." + name + ".txt");
 
             Reset();
-            Load();
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => Store();
         }
 
@@ -43,18 +42,7 @@ namespace SoftwarePatterns
         /// </summary>
         public void Load()
         {
-            Dictionary<string, string> values = new Dictionary<string, string>();
-            if (File.Exists(m_FileName))
-            {
-                foreach (string line in File.ReadAllLines(m_FileName))
-                {
-                    int separator = line.IndexOf('=');
-                    if (separator > 0)
-                    {
-                        values[line.Substring(0, separator)] = line.Substring(separator + 1);
-                    }
-                }
-            }
+            Dictionary<string, string> values = KeyValueFile.Read(m_FileName);
             OnSerialize(new ParameterSafeArchive(false, values));
         }
 
@@ -134,6 +122,29 @@ namespace SoftwarePatterns
             {
                 value = stored;
             }
+        }
+    }
+
+    /// <summary>
+    /// Reads a file of "key=value" lines (empty when there is no file).
+    /// </summary>
+    internal static class KeyValueFile
+    {
+        public static Dictionary<string, string> Read(string fileName)
+        {
+            Dictionary<string, string> values = new Dictionary<string, string>();
+            if (File.Exists(fileName))
+            {
+                foreach (string line in File.ReadAllLines(fileName))
+                {
+                    int separator = line.IndexOf('=');
+                    if (separator > 0)
+                    {
+                        values[line.Substring(0, separator)] = line.Substring(separator + 1);
+                    }
+                }
+            }
+            return values;
         }
     }
 }

@@ -1,7 +1,7 @@
 // Working replacement of the host's SoftwarePatterns library (decoupled messages): a message posted
-// from any thread is delivered on the thread that subscribed to its type, through that thread's
-// Windows Forms message loop (Application.Run or Application.DoEvents), by way of a hidden control
-// created there.
+// from any thread is delivered on the module thread (the thread of the first subscription to any
+// message type), through that thread's Windows Forms message loop (Application.Run or
+// Application.DoEvents), by way of a hidden control created there.
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
