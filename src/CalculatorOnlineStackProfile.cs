@@ -931,7 +931,7 @@ namespace Quantification
             //check if roi is set, if not take whole x range to the model
             if (roi != null && roi is SingleROI && roi.ROIType == EROIType.eLine)
             {
-                // Only a masking SingleROI limits the x range, using its first two transformed
+                // Only a line SingleROI limits the x range, using its first two transformed
                 // vertices. Any other case spans the whole world rectangle.
                 SingleROI singleROI = roi as SingleROI;
                 PointF[] vert = singleROI.TransformedVertices;

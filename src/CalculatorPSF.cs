@@ -381,7 +381,7 @@ namespace Quantification
             int MinPixel, NumPixels, MinLine, NumLines;
             EPSFAverageProjectionMode l_Mode = (EPSFAverageProjectionMode)m_Params.AverProjectionMode.Get();
 
-            // In mode X each profile point averages a row across X, and the profile runs along Y.
+            // In the horizontal mode each profile point averages a row across X, and the profile runs along Y.
             // The other mode swaps the axes.
             if (l_Mode == EPSFAverageProjectionMode.eHorizontal)
             {

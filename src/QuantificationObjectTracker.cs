@@ -101,7 +101,7 @@ namespace Quantification
 
         private void ObserverUpdateEvent(object sender, EventArgs e)
         {
-            // Reacts only when the point motion tool is active, the quantification type is motion
+            // Reacts only when the object motion tool is active, the quantification type is motion
             // and calculation is enabled. Otherwise changes are ignored.
             if((EQuantifyMotionToolType)QuanificationLogic.Instance.QuantifyEntries.CurrentMotionTool.Get() == (EQuantifyMotionToolType.eObject)
                 && (EQuantification)QuanificationLogic.Instance.QuantifyEntries.QuantificationType.Get() == EQuantification.eMotion

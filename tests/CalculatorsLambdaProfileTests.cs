@@ -73,7 +73,7 @@ namespace Quantification.Tests
         private static Dictionary<string, string> Rows(ResultObject table)
         {
             Table t = (Table)table.Object;
-            return Enumerable.Range(0, t.Count).Select(i => (TableEntry_Common)t[i]).ToDictionary(r => r.Name, r => r.ValueAsString);
+            return StartAndLineProfileTests.Rows(t).ToDictionary(r => r.Name, r => r.ValueAsString);
         }
 
         private static string[] Calculators()

@@ -94,7 +94,7 @@ namespace Quantification.Tests
         private static Dictionary<string, double> Table(ResultObject table)
         {
             Table t = (Table)table.Object;
-            return Enumerable.Range(0, t.Count).Select(i => (TableEntry_Common)t[i]).ToDictionary(r => r.Name, r => (double)r.RealValue);
+            return StartAndLineProfileTests.Rows(t).ToDictionary(r => r.Name, r => (double)r.RealValue);
         }
 
         [Fact]

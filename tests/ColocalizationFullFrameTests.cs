@@ -34,7 +34,7 @@ namespace Quantification.Tests
         {
             ArrayList found = QuanificationLogic.Instance.ColocalizationResults.GetExistingQuantificationResultsByName(results).Select(new Hashtable(), type);
             Table table = found.Count == 1 ? ((ResultObject)found[0]).Object as Table : null;
-            return table == null ? null : Enumerable.Range(0, table.Count).Select(i => (TableEntry_Common)table[i]).SingleOrDefault(e => e.Name == row)?.RealValue;
+            return table == null ? null : StartAndLineProfileTests.Rows(table).SingleOrDefault(e => e.Name == row)?.RealValue;
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace Quantification.Tests
         private static object Row(ResultObject table, string name)
         {
             Table t = (Table)table.Object;
-            return Enumerable.Range(0, t.Count).Select(i => (TableEntry_Common)t[i]).Single(r => r.Name == name).RealValue;
+            return StartAndLineProfileTests.Rows(t).Single(r => r.Name == name).RealValue;
         }
 
         private static double[] Parameters(QuantifyDataFitSubjectEntries entries)

@@ -15,7 +15,7 @@ namespace Quantification.Tests
     {
         private static double Row(Table table, string name)
         {
-            return Convert.ToDouble(Enumerable.Range(0, table.Count).Select(i => (TableEntry_Common)table[i]).First(r => r.Name == name).RealValue);
+            return Convert.ToDouble(StartAndLineProfileTests.Rows(table).First(r => r.Name == name).RealValue);
         }
 
         private static int Count(QuantificationResultsCollection collection, ROI roi)

@@ -40,7 +40,7 @@ namespace Quantification.Tests
         private static double Peak(QuantificationResults results)
         {
             IGraph graph = (IGraph)Motion(results, typeof(IGraph));
-            return Enumerable.Range(0, (int)graph.Count).Select(i => graph.GetPhysValAt((uint)i)).OrderByDescending(v => v.Value).First().AxisValue;
+            return StartAndLineProfileTests.Points(graph).OrderByDescending(v => v.Value).First().AxisValue;
         }
 
         private static object Tracking(string type)
@@ -75,7 +75,7 @@ namespace Quantification.Tests
                 Assert.Equal(3e-7, Peak(q.SpeedResults), 12);
                 Assert.Equal(40, Peak(q.DirectionResults));
                 Table table = (Table)Motion(q.MotionVectorFieldResults, typeof(Table));
-                Assert.Contains(Enumerable.Range(0, table.Count).Select(i => (TableEntry_Common)table[i]), row => row.Name == "Pixel" && row.ValueAsString == "4096");
+                Assert.Contains(StartAndLineProfileTests.Rows(table), row => row.Name == "Pixel" && row.ValueAsString == "4096");
             });
         }
 

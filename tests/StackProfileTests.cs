@@ -63,13 +63,13 @@ namespace Quantification.Tests
 
         private static double[][] Points(IGraph graph)
         {
-            return Enumerable.Range(0, (int)graph.Count).Select(i => graph.GetPhysValAt((uint)i))
+            return StartAndLineProfileTests.Points(graph)
                              .Select(v => new[] { Math.Round(v.AxisValue, 9), Math.Round(v.Value, 6) }).ToArray();
         }
 
         private static double Row(Table table, string name)
         {
-            return Enumerable.Range(0, table.Count).Select(i => (TableEntry_Common)table[i]).Where(r => r.Name == name).Select(r => (double)r.RealValue).First();
+            return StartAndLineProfileTests.Rows(table).Where(r => r.Name == name).Select(r => (double)r.RealValue).First();
         }
 
         [Fact]

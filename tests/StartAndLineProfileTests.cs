@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -26,6 +27,16 @@ namespace Quantification.Tests
         {
             Hashtable selection = new Hashtable { { SelectorName.ROIs, roi.UniqueIDName } };
             return ((QuantificationResults)collection.MainQuantResult).Select(selection, type).Cast<ResultObject>().Single();
+        }
+
+        internal static IEnumerable<TableEntry_Common> Rows(Table table)
+        {
+            return Enumerable.Range(0, table.Count).Select(i => (TableEntry_Common)table[i]);
+        }
+
+        internal static IEnumerable<PhysicalGraphValue> Points(IGraph graph)
+        {
+            return Enumerable.Range(0, (int)graph.Count).Select(i => graph.GetPhysValAt((uint)i));
         }
 
         [Fact]
@@ -79,7 +90,7 @@ namespace Quantification.Tests
                 Assert.Equal(200, last.Value, 0);
                 Assert.Equal(4e-6, last.AxisValue - first.AxisValue, 8);
                 Table table = (Table)Result(results, line, "Line Profile Table").Object;
-                Assert.Contains(Enumerable.Range(0, table.Count).Select(i => (TableEntry_Common)table[i]),
+                Assert.Contains(Rows(table),
                                 row => row.Name == "Mean Value" && System.Math.Abs((double)row.RealValue - 120) < 1);
 
                 graph = (IGraph)Result(results, polyline, "Line Profile Graph").Object;
