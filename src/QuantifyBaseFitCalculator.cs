@@ -774,7 +774,7 @@ namespace Quantification
 
             if (nParamCount == 3)
             {
-                if (iMax >= iMin)
+                if (iMax < iMin)
                 {
                     offset = Min;
                     amplitude = (Max - Min);
@@ -795,7 +795,7 @@ namespace Quantification
 
             if (nParamCount == 5)
             {
-                if (iMax >= iMin)
+                if (iMax < iMin)
                 {
                     offset = Min;
                     amplitude = (Max - Min);

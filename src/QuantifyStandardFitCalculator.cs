@@ -91,9 +91,8 @@ namespace Quantification
 			{
 				if (ParamVector.Length == 3)
 				{
-					// Three parameters: final value is parameter 0 plus parameter 2. Example: 2
-					// and 3 with factor 10 give 50.
-					AmplitudeValue2 = ParamVector[0] + ParamVector[2];
+					// Three parameters: final value is parameter 2, the value the curve tends to.
+					AmplitudeValue2 = ParamVector[2];
 
 					table.Amplitude1.SetValue(Math.Round(ParamVector[0] * normFactor, 4), "");
 					table.Tau1.SetValue(Math.Round(ParamVector[1], 4), "s");

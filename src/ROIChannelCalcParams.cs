@@ -94,11 +94,11 @@ namespace Quantification
         /// <returns></returns>
         public object Clone()
         {
-            // Despite the summary, the selector maps are cloned one level deep. KDunit is not
-            // copied and keeps its default.
+            // Despite the summary, the selector maps are cloned one level deep.
             return new ParamsImageRatioCalculator
             {
                 KD = this.KD,
+                KDunit = this.KDunit,
                 Fo = this.Fo,
                 Fs = this.Fs,
                 Rmin = this.Rmin,

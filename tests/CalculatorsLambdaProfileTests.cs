@@ -122,11 +122,13 @@ namespace Quantification.Tests
                 calcium.NominatorBackground = 5;
                 calcium.bCalculateAfterGrynkiewiz = true;
                 calcium.KD = 100;
+                calcium.KDunit = "nM";
                 calcium.Rmin = 0.5;
                 calcium.Rmax = 2;
                 var concentration = new QuantifyStackProfileImageRatioCalculatorChannels(calcium, Main, calciumResults, "Calcium");
                 ModuleThread.Host.Settle();
                 Assert.Equal(new[] { 0.0, 50, 200, 0, 0 }, Values(Find(calciumResults, true).Object));
+                Assert.Equal("nM", ((IGraph)Find(calciumResults, true).Object).Unit);
                 Assert.Equal("-", Rows(Find(calciumResults, false))["Concentration"]);
                 ModuleThread.Host.DimPositions.Value = ModuleThread.Host.ImageDescription.CalculateDimPositions(2);
                 ModuleThread.Host.Settle();

@@ -102,6 +102,7 @@ namespace Quantification.Tests
                 Assert.Equal(new[] { 100.0, 2.0, 10.0 }, Parameters(entries).Select(p => Math.Round(p, 3)));
                 Assert.Equal(2.0, Row(fitTable, "Tau1"));
                 Assert.Equal("-", Row(fitTable, "Tau2"));
+                Assert.Equal(10.0, Row(fitTable, "Final Value"));
 
                 foreach (FitFunctionType model in new[] { FitFunctionType.eDoubleExponential, FitFunctionType.eTestFunction })
                 {
@@ -122,9 +123,11 @@ namespace Quantification.Tests
                 AssertFollows(fitGraph.Object, decay, 4, 16);
                 change(() => rangeActive.Value = false, 1);
 
-                Func<double, double> slower = x => 50 * Math.Exp(-x / 3) + 20;
-                change(() => source.Object = Curve(20, 0.5, slower), 1);
-                AssertFollows(fitGraph.Object, slower, 0, 20);
+                // A rising curve: the amplitude is negative, the final value the plateau.
+                Func<double, double> rising = x => 50 - 35 * Math.Exp(-x / 2.2);
+                change(() => source.Object = Curve(20, 0.5, rising), 1);
+                AssertFollows(fitGraph.Object, rising, 0, 20);
+                Assert.Equal(50.0, Row(fitTable, "Final Value"));
                 change(() => ++entries.TriggerFitEntry.Value, 1);
                 change(() => autoFit.Value = false, 0);
 
@@ -159,8 +162,8 @@ namespace Quantification.Tests
                 QuantificationResultsCollection collection = new QuantificationResultsCollection(q.StackProfileResults.SystemOfUnits);
                 QuantificationResults results = CreateResults(collection), tables = CreateResults(collection);
                 ResultObject source = results.CreateResultObject(new Hashtable { { SelectorName.Channels, "Ch1" }, { SelectorName.ROIs, "Bleach" } }, "Stack Profile");
-                // Frames 0-4 before the bleach, 5-6 bleached (not evaluated), recovery from frame 7.
-                Func<double, double> recovery = t => t < 5 ? 100 : t < 7 ? 10 : 80 - 60 * Math.Exp(-(t - 7) / 4);
+                // Frames 0-4 before the bleach, 5-6 bleached (not evaluated), a fast recovery from frame 7.
+                Func<double, double> recovery = t => t < 5 ? 100 : t < 7 ? 10 : 80 - 60 * Math.Exp(-(t - 7) / 2.5);
                 Graph_StackProfile graph = Curve(30, 1, recovery);
                 // Stored as the stack profile stores an image's attachment on its axis.
                 DoNotEvaluateAttachment att = new DoNotEvaluateAttachment { StartPos = 5, NumberOfFrames = 2 };
@@ -175,7 +178,7 @@ namespace Quantification.Tests
                 ResultObject fitTable = (ResultObject)tables.Select(new Hashtable(), "Fit Frap Table").Cast<object>().Single();
                 AssertFollows(fitGraph.Object, recovery, 7, 23);
                 Assert.Equal(80.0, (double)Row(fitTable, "Final Value"), 3);
-                Assert.Equal(Math.Round(Math.Log(2) * 4, 4), (double)Row(fitTable, "Half-Life"), 3);
+                Assert.Equal(Math.Round(Math.Log(2) * 2.5, 4), (double)Row(fitTable, "Half-Life"), 3);
                 Assert.Equal(0.25, (double)Row(fitTable, "Fraction immobile"), 3);
                 Assert.Equal(0.25, entries.ImobileFraction.Value, 3);
                 Assert.Equal(100.0, Row(fitTable, "PreBleach"));
