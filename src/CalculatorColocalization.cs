@@ -15,13 +15,13 @@ namespace Quantification {
   // Class for internal use of the Colocalization Calculator.
   internal class ColocStatistics {
 
-    public float intensitySumChan0;
-    public float intensitySumChan1;
-    public float intensitySqrSumChan0;
-    public float intensitySqrSumChan1;
-    public float intensityProductSum;
-    public float intensitySumColocChan0;
-    public float intensitySumColocChan1;
+    public double intensitySumChan0;
+    public double intensitySumChan1;
+    public double intensitySqrSumChan0;
+    public double intensitySqrSumChan1;
+    public double intensityProductSum;
+    public double intensitySumColocChan0;
+    public double intensitySumColocChan1;
     public ulong colocPixelCount;
     public ulong backgroundPixelCount;
     public ulong overallPixelCount;
@@ -107,6 +107,11 @@ namespace Quantification {
       if (m_ResultObjectChannel1 != null) {
         m_ResultObjectChannel1.Dispose();
         m_ResultObjectChannel1 = null;
+      }
+      this.m_CurrentSubImage = null;
+      if (this.m_CurrentImage != null) {
+        this.m_CurrentImage.Dispose();
+        this.m_CurrentImage = null;
       }
 
       base.Dispose();
@@ -217,8 +222,8 @@ namespace Quantification {
                 col1 = (byte)(val1 >> 8);
                 break;
               case 32:
-                val0 = (ushort)(0xFFFF * (*(float*)(pX + offset0) - (float)channelDesc0.Min) * ((float)channelDesc0.Max - (float)channelDesc0.Min));
-                val1 = (ushort)(0xFFFF * (*(float*)(pX + offset1) - (float)channelDesc1.Min) * ((float)channelDesc1.Max - (float)channelDesc1.Min));
+                val0 = (ushort)(0xFFFF * (*(float*)(pX + offset0) - (float)channelDesc0.Min) / ((float)channelDesc0.Max - (float)channelDesc0.Min));
+                val1 = (ushort)(0xFFFF * (*(float*)(pX + offset1) - (float)channelDesc1.Min) / ((float)channelDesc1.Max - (float)channelDesc1.Min));
                 col0 = (byte)(val0 >> 8);
                 col1 = (byte)(val1 >> 8);
                 break;
@@ -226,9 +231,9 @@ namespace Quantification {
 
             stats.intensitySumChan0 += val0;
             stats.intensitySumChan1 += val1;
-            stats.intensitySqrSumChan0 += (float)val0 * val0;
-            stats.intensitySqrSumChan1 += (float)val1 * val1;
-            stats.intensityProductSum += (float)val0 * val1;
+            stats.intensitySqrSumChan0 += (double)val0 * val0;
+            stats.intensitySqrSumChan1 += (double)val1 * val1;
+            stats.intensityProductSum += (double)val0 * val1;
             // Background test: the pixel counts as background when (col0/t0)² + (col1/t1)² < 1, an
             // ellipse in scatterplot space with semi-axes t0 and t1. Both sides are multiplied by
             // t0²·t1² to stay in integers. Example: t0 = 51, t1 = 102, col0 = 30, col1 = 60 gives
@@ -339,8 +344,8 @@ namespace Quantification {
               col1 = (byte)(val1 >> 8);
               break;
             case 32:
-              val0 = (ushort)(0xFFFF * (*(float*)(pRun + offset0) - (float)channelDesc0.Min) * ((float)channelDesc0.Max - (float)channelDesc0.Min));
-              val1 = (ushort)(0xFFFF * (*(float*)(pRun + offset1) - (float)channelDesc1.Min) * ((float)channelDesc1.Max - (float)channelDesc1.Min));
+              val0 = (ushort)(0xFFFF * (*(float*)(pRun + offset0) - (float)channelDesc0.Min) / ((float)channelDesc0.Max - (float)channelDesc0.Min));
+              val1 = (ushort)(0xFFFF * (*(float*)(pRun + offset1) - (float)channelDesc1.Min) / ((float)channelDesc1.Max - (float)channelDesc1.Min));
               col0 = (byte)(val0 >> 8);
               col1 = (byte)(val1 >> 8);
               break;
@@ -350,9 +355,9 @@ namespace Quantification {
           stats.overallPixelCount++;
           stats.intensitySumChan0 += val0;
             stats.intensitySumChan1 += val1;
-            stats.intensitySqrSumChan0 += (float)val0 * val0;
-            stats.intensitySqrSumChan1 += (float)val1 * val1;
-            stats.intensityProductSum += (float)val0 * val1;
+            stats.intensitySqrSumChan0 += (double)val0 * val0;
+            stats.intensitySqrSumChan1 += (double)val1 * val1;
+            stats.intensityProductSum += (double)val0 * val1;
             if ((ulong)col0 * col0 * val1square * val1square + (ulong)col1 * col1 * val0square * val0square >= backgroundThreshSquared) {
               if (ScatterplotMatrix[col0, col1] > 0) {
                 stats.intensitySumColocChan0 += val0;

@@ -380,7 +380,7 @@ namespace Quantification
 
             ROIToChannelInfo roiToChannel = new ROIToChannelInfo();
             int currentChannelIndex = m_CurrentChannelIndex.Value;
-            DMImageDescription imageDescription = this.CurrentSubImage.GetImageDescription();
+            DMImageDescription imageDescription = subImage.GetImageDescription();
             bool isRGB = imageDescription.IsRGBImage();
 
             // Only RGB sub-images give a curve per channel; otherwise one curve goes into the

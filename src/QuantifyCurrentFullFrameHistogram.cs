@@ -122,12 +122,12 @@ public class QuantifyCurrentFullFrameHistogram : IDisposable
 	}
 	/// <summary>
 	/// Finds the lowest set bit of the focused mask. With exactly one bit set, that bit is the
-	/// channel. Otherwise the mask is shifted so that bit lands at 0, and it counts as RGB only if
-	/// the remaining bits are exactly the first three.
+	/// channel. Otherwise a copy of the mask is shifted so that bit lands at 0, and it counts as RGB
+	/// only if the remaining bits are exactly the first three.
 	/// </summary>
 	void OnUpdateValidator(object sender, EventArgs e)
 	{
-		LMSBitArray mask = m_FocusedChannelMask.Value;
+		LMSBitArray mask = (LMSBitArray)m_FocusedChannelMask.Value.Clone();
 		// Stays -1 when the mask is empty, so the stored channel index is then -1.
 		int channel = -1;
 		bool rgb = false;
@@ -146,7 +146,7 @@ public class QuantifyCurrentFullFrameHistogram : IDisposable
 					{
 						break;
 					}
-					// Shifts the focused mask's own value, not a copy made here.
+					// Shifts the copy, so the focused mask itself stays as the host set it.
 					mask.Shift(-1 * channel);
 					rgb = mask.SameBitsSet(rgb_mask);
 					break;

@@ -92,6 +92,40 @@ namespace Quantification.Tests
         }
 
         [Fact]
+        public void ColocalizationOfAFloatImageAndOfLargeSixteenBitValues()
+        {
+            ModuleThread.Run(() =>
+            {
+                // 16 x 8 floats in a channel range of 0..1000: channel 0 is 250, channel 1 is 750.
+                DMImageDescription desc = new DMImageDescription();
+                desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimX, NumberOfElements = 16, Length = 1.6e-6, Unit = "m", MemoryIncrement = { BytesInc = 4 } });
+                desc.AddDimDescription(new DMDimensionDescription { DimID = EDimIdentifier.EDimY, NumberOfElements = 8, Length = 0.8e-6, Unit = "m", MemoryIncrement = { BytesInc = 64 } });
+                desc.AddChannelDescription(new DMChannelDescription { Resolution = 32, Max = 1000 });
+                desc.AddChannelDescription(new DMChannelDescription { Resolution = 32, Max = 1000, MemoryOffset = { BytesInc = 512 } });
+                byte[] bytes = new byte[4 * 256];
+                System.Buffer.BlockCopy(Enumerable.Range(0, 256).Select(i => i < 128 ? 250f : 750f).ToArray(), 0, bytes, 0, bytes.Length);
+                ModuleThread.Host.Show(DataContainerClient.Instance().GetFactory().CreateImage(desc, bytes, "Float", 0));
+                ModuleThread.Host.ClearROIs();
+                ModuleThread.Host.SelectTool("coloc");
+                ModuleThread.Host.Settle();
+                // A quarter and three quarters of the 16-bit full scale 65535.
+                Assert.Equal("16383.00", Row("ColocalizationChannels", "ColocalizationChannel1", "Mean Intensity Image"));
+                ModuleThread.Host.AddROI(ModuleThread.Host.ColocalizationROIs, EROIType.eRectangle, new PointF(0, 0), new PointF(8, 4));
+                ModuleThread.Host.Settle();
+                Assert.Equal("49151.00", Row("ColocalizationChannels", "ColocalizationChannel2", "Mean Intensity ROI"));
+                ModuleThread.Host.ClearROIs();
+
+                // 16 bits, channel 0 is 10000 + x, channel 1 is 10000 + 2 * x: fully correlated.
+                ushort[] pixels = new ushort[2 * 128];
+                for (int i = 0; i < pixels.Length; i++)
+                    pixels[i] = (ushort)(10000 + (i / 128 + 1) * (i % 16));
+                ModuleThread.Host.AddImage(pixels, 16, 8, 2, 1, true, 0.1e-6, 16);
+                ModuleThread.Host.Settle();
+                Assert.Equal("1.0000", Row("ColocalizationOverall", "ColocalizationOverall", "Pearson's Correlation"));
+            });
+        }
+
+        [Fact]
         public void ColocalizationFollowsCalculationEnabledWhicheverTheHostSetsFirst()
         {
             ModuleThread.Run(() =>
@@ -138,6 +172,19 @@ namespace Quantification.Tests
                 Assert.Equal(128, Bins(rgb[EChannelTag.ECT_GREEN])[255]);
                 bins = Bins(rgb[EChannelTag.ECT_BLUE]);
                 Assert.Equal(new double[] { 68, 4 }, new[] { bins[0], bins[16] });
+
+                // Two RGB triples, the second focused; its red channel (3) is 255. The host's mask stays as set.
+                ushort[] pixels = new ushort[6 * 128];
+                for (int i = 0; i < pixels.Length; i++)
+                    pixels[i] = (ushort)(i / 128 == 3 ? 255 : 0);
+                ModuleThread.Host.AddImage(pixels, 16, 8, 6, 1, true, 0.1e-6, 8, true);
+                LMSBitArray focused = new LMSBitArray(6);
+                for (int c = 3; c < 6; c++)
+                    focused.Set(c, true);
+                ModuleThread.Host.FocusedChannelMask.Value = focused;
+                ModuleThread.Host.Settle();
+                Assert.Equal(128, Bins(rgb[EChannelTag.ECT_RED])[255]);
+                Assert.True(focused.Get(3) && !focused.Get(0));
             });
         }
 
