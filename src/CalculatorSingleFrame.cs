@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using SoftwarePatterns;
 using LMSDataContainerWrapper;
 using CommonDataStructures;
@@ -246,9 +247,9 @@ namespace Quantification
 
       //Reset
       bool wasReset = false;
-      // This is a reference comparison: the lists are copied above, so a full reset runs on nearly
-      // every update.
-      if (reset || currentImages != _CurrentImages)
+      // The lists are copied above, so they are compared by content: unless a reset is asked for,
+      // the full reset runs only when the images changed.
+      if (reset || !currentImages.SequenceEqual(_CurrentImages))
       {
         Reset(currentImages, dimPositions);
         wasReset = true;

@@ -90,7 +90,7 @@ namespace Quantification
 
       for (uint i = 0; i < noOfElements; i++)
       {
-        GraphValue gv = TheGraph[i];
+        PhysicalGraphValue gv = TheGraph.GetPhysValAt(i);
 
         temp += System.Math.Abs(gv.Value - mean);
         Variance += (gv.Value - mean) * (gv.Value - mean);
