@@ -58,10 +58,11 @@ namespace Quantification
   {
     private Axis m_Axis;
     /// <summary>
-    /// Image whose amplitude axis m_Axis was built for; when the image changes, the axis is
-    /// rebuilt.
+    /// Image and channel whose amplitude axis m_Axis was built for; when either changes, the axis
+    /// is rebuilt.
     /// </summary>
     private int m_LastImageID;
+    private int m_LastChannel;
 
     public SubCalculatorHistogram(int multiImageIndex, int multiImageCount, QuantificationResults results, int currentImageID,
                                   DimensionVector<ulong> currentDimePos, LMSQuantityConfiguration systemOfUnits)
@@ -92,18 +93,20 @@ namespace Quantification
     #region Histogram
     /// <summary>
     /// Fills the graph, table and optional topography results for one channel. The axis is filled
-    /// only when it is newly created, so later channels of the same image reuse the first axis
+    /// only when it is newly created, so later ROIs of the same image and channel reuse its axis
     /// values.
     /// </summary>
-    private void CalculateHistogram(ROIEvaluator evaluator, ResultObject GraphResult, ResultObject TabelResult,
+    private void CalculateHistogram(ROIEvaluator evaluator, int iChannel, ResultObject GraphResult, ResultObject TabelResult,
                                     ResultObject TopoResult)
     {
       ROIStatistics roiStatistic = evaluator.GetStatistics();
-      // A new image may have a different amplitude range, so the cached axis is dropped here.
-      if (this.m_LastImageID != m_CurrentImage.ElementID)
+      // A new image or another channel may have a different amplitude range and unit, so the cached
+      // axis is dropped here.
+      if (this.m_LastImageID != m_CurrentImage.ElementID || this.m_LastChannel != iChannel)
       {
         this.m_Axis = null;
         this.m_LastImageID = m_CurrentImage.ElementID;
+        this.m_LastChannel = iChannel;
       }
       bool axisIsValid = false;
       if (this.m_Axis == null)
@@ -125,7 +128,7 @@ namespace Quantification
       int MaxNoOfElements = (int)roiStatistic.Histogram.Length;               // count of amplitude cells
       DMImageDescription cur_ImgDesc = this.m_CurrentSubImage.GetImageDescription();
 
-      DMChannelDescription cur_ChanDesc = cur_ImgDesc.GetChannelDescription(0);
+      DMChannelDescription cur_ChanDesc = evaluator.InputImage.GetImageDescription().GetChannelDescription(0);
 
       double Min_Ampl = cur_ChanDesc.Min;
       double Max_Ampl = cur_ChanDesc.Max;
@@ -195,12 +198,12 @@ namespace Quantification
 
       Tab_Histogram.PixelSum.Set(roiStatistic.PixelSum);
 
-      // The Min and Max bin indices are scaled to the axis maximum. This needs at least two cells
-      // to avoid dividing by zero.
+      // The Min and Max bin indices are scaled to the axis range from its start. This needs at least
+      // two cells to avoid dividing by zero.
       if (roiStatistic.Histogram.Length > 1)
       {
-        Tab_Histogram.Minimum.SetValue((roiStatistic.Min / (roiStatistic.Histogram.Length - 1)) * this.m_Axis.Max, this.m_Axis.Unit, 1, systemOfUnits);
-        Tab_Histogram.Maximum.SetValue((roiStatistic.Max / (roiStatistic.Histogram.Length - 1)) * this.m_Axis.Max, this.m_Axis.Unit, 1, systemOfUnits);
+        Tab_Histogram.Minimum.SetValue((roiStatistic.Min / (roiStatistic.Histogram.Length - 1)) * (this.m_Axis.Max - this.m_Axis.Min) + this.m_Axis.Min, this.m_Axis.Unit, 1, systemOfUnits);
+        Tab_Histogram.Maximum.SetValue((roiStatistic.Max / (roiStatistic.Histogram.Length - 1)) * (this.m_Axis.Max - this.m_Axis.Min) + this.m_Axis.Min, this.m_Axis.Unit, 1, systemOfUnits);
       }
 
       // The area is shown only when both dimensions share a unit, since otherwise a squared unit
@@ -211,7 +214,7 @@ namespace Quantification
       }
 
       HistogramAnalyse hsAnalyse = new HistogramAnalyse(ExtractedGraph);
-      Tab_Histogram.Variance.SetValue(hsAnalyse.variance, this.m_Axis.Unit, 1, systemOfUnits);
+      Tab_Histogram.Variance.SetValue(hsAnalyse.variance, this.m_Axis.Unit, 2, systemOfUnits);
       Tab_Histogram.AverageDeviation.SetValue(hsAnalyse.average_deviation, this.m_Axis.Unit, 1, systemOfUnits);
       Tab_Histogram.StandardDeviation.SetValue(hsAnalyse.standard_deviation, this.m_Axis.Unit, 1, systemOfUnits);
       Tab_Histogram.MaxPeak.SetValue(hsAnalyse.MaxPeak, this.m_Axis.Unit, 1, systemOfUnits);
@@ -251,6 +254,8 @@ namespace Quantification
       evaluator.ROI = roi;
       // Template description that is reduced to one channel on each pass of the loop.
       DMImageDescription channelDescription = (DMImageDescription)inputDesc.Clone();
+      // Index in OtherResults of the next metre channel's topography table.
+      int topoIndex = 0;
 
       // for each channel of the input image calculate new ROIResult for visualisation
       for (int iChannel = 0; iChannel < numberOfChannels; iChannel++)
@@ -312,11 +317,10 @@ namespace Quantification
         ResultObject tabelResult = (ResultObject)Info.ChannelTableResults[iChannel];
 
         ResultObject topoResult = null;
-        // OtherResults holds topography tables, and it is indexed by channel just like the graph
-        // and table lists.
-        if (Info.OtherResults.Count > iChannel)
+        // OtherResults holds the topography tables of the metre channels only, in channel order.
+        if (IsMeter && Info.OtherResults.Count > topoIndex)
         {
-          topoResult = (ResultObject)Info.OtherResults[iChannel];
+          topoResult = (ResultObject)Info.OtherResults[topoIndex];
         }
 
         try
@@ -324,7 +328,7 @@ namespace Quantification
           // Images named "AutoFocusHS" keep their result objects, but they are never calculated.
           if (m_CurrentImage.GetName() != "AutoFocusHS")
           {
-            CalculateHistogram(evaluator, histogramResult, tabelResult, topoResult);
+            CalculateHistogram(evaluator, iChannel, histogramResult, tabelResult, topoResult);
           }
         }
         catch (Exception eh)
@@ -333,14 +337,25 @@ namespace Quantification
           trace.Write(eh);
           trace.Trace();
 
-          // Removing the failed channel's results and stopping means they are recreated on the
-          // next update. The break skips the remaining channels.
-          Info.ChannelGraphResults.RemoveAt(iChannel);
-          Info.ChannelTableResults.RemoveAt(iChannel);
-          histogramResult.Dispose();
-          tabelResult.Dispose();
+          // Removing the results of the failed channel and of the later ones and stopping means
+          // they are recreated, in channel order, on the next update. The break skips the
+          // remaining channels.
+          while (Info.ChannelGraphResults.Count > iChannel)
+          {
+            ((ResultObject)Info.ChannelGraphResults[iChannel]).Dispose();
+            ((ResultObject)Info.ChannelTableResults[iChannel]).Dispose();
+            Info.ChannelGraphResults.RemoveAt(iChannel);
+            Info.ChannelTableResults.RemoveAt(iChannel);
+          }
+          while (Info.OtherResults.Count > topoIndex)
+          {
+            ((ResultObject)Info.OtherResults[topoIndex]).Dispose();
+            Info.OtherResults.RemoveAt(topoIndex);
+          }
           break;
         }
+        if (IsMeter)
+          topoIndex++;
       }
     }
 
@@ -383,8 +398,8 @@ namespace Quantification
 
         analyseVals[idx] = gv;
         uint Amplitude = (uint)gv.Value;
-        // uint arithmetic: count times index can wrap for large counts.
-        uint bias = Amplitude * idx;
+        // Count times index in double, since it passes the uint range for large counts.
+        double bias = (double)Amplitude * idx;
 
         NumPix += Amplitude;
         UnscaledMeanAmplitude += bias;

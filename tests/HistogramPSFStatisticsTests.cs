@@ -48,6 +48,12 @@ namespace Quantification.Tests
                 Assert.Equal(3, Row(table, "Area") * 1e12, 6);
                 Assert.Equal(23.104, Row(table, "Standard Deviation"), 3);
                 Assert.Equal(2, Count(results, rect));   // a grey channel has no topography table
+
+                // 65792 saturated 16-bit pixels: count times bin index passes the uint range.
+                ModuleThread.Host.AddImage(Enumerable.Repeat((ushort)65535, 256 * 257).ToArray(), 256, 257, 1, 1, true, 0.1e-6, 16);
+                rect = ModuleThread.Host.AddROI(EROIType.eRectangle, new PointF(0, 0), new PointF(256, 257));
+                ModuleThread.Host.Settle();
+                Assert.Equal(0, Row((Table)Result(results, rect, "Histogram Table").Object, "Standard Deviation"));
             });
         }
 
@@ -77,6 +83,31 @@ namespace Quantification.Tests
                 Assert.Equal(23400, Row(topo, "Topo Volume"), 6);
                 Assert.Equal(Math.Sqrt(17), Row(topo, "Topo Surface Area / Area"), 6);
                 Assert.Equal(300, Row((Table)Result(results, rect, "Histogram Table").Object, "Area"), 6);
+
+                // Channels: grey; metres from 100 um in steps of 1 um; metres in 32-bit samples, which
+                // the evaluator does not take. Each channel has its own axis; the failed one leaves no table.
+                ushort[] pixels = heights.Concat(heights).Concat(heights).ToArray();
+                ModuleThread.Host.AddImage(pixels, 64, 32, 3, 1, true, 1.0);
+                DMImageDescription desc = ModuleThread.Host.ImageDescription;
+                foreach (DMChannelDescription c in new[] { desc.GetChannelDescription(1), desc.GetChannelDescription(2) })
+                {
+                    c.Unit = "m";
+                    c.Min = 1e-4;
+                    c.Max = 1e-4 + 255e-6;
+                }
+                desc.GetChannelDescription(2).Resolution = 32;
+                ModuleThread.Host.Show(DataContainerClient.Instance().GetFactory().CreateImage(desc, pixels, "Image", 0));
+                ModuleThread.Host.ClearROIs();
+                rect = ModuleThread.Host.AddROI(EROIType.eRectangle, new PointF(10, 5), new PointF(30, 20));
+                ModuleThread.Host.Settle();
+                Assert.Equal("GV", ((IGraph)Result(results, rect, "Histogram Graph", 0).Object).Axis.Unit);
+                Assert.Equal(1.4e-4, ((IGraph)Result(results, rect, "Histogram Graph", 1).Object).GetPhysValAt(40).AxisValue, 12);
+                Table table = (Table)Result(results, rect, "Histogram Table", 1).Object;
+                Assert.Equal(1.4e-4, Row(table, "Minimum"), 12);
+                Assert.Equal(2.16e-4, Row(table, "Maximum"), 12);
+                Assert.Equal("533.779 \u00b5m\u00b2", Rows(table).First(r => r.Name == "Variance").ValueAsString);
+                Assert.Equal(0.0534, Row((Table)Result(results, rect, "Topo Table", 1).Object, "Topo Volume"), 9);
+                Assert.Equal(5, Count(results, rect));
             });
         }
 

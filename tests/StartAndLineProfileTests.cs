@@ -23,9 +23,11 @@ namespace Quantification.Tests
             ModuleThread.Host.ClearROIs();
         }
 
-        internal static ResultObject Result(QuantificationResultsCollection collection, CommonDataStructures.ROIs.ROI roi, string type)
+        internal static ResultObject Result(QuantificationResultsCollection collection, CommonDataStructures.ROIs.ROI roi, string type, int channel = -1)
         {
             Hashtable selection = new Hashtable { { SelectorName.ROIs, roi.UniqueIDName } };
+            if (channel >= 0)
+                selection.Add(SelectorName.Channels, CalculatorBase.CreateChannelSelectorValue(channel));
             return ((QuantificationResults)collection.MainQuantResult).Select(selection, type).Cast<ResultObject>().Single();
         }
 
