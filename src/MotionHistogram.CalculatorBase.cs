@@ -270,9 +270,9 @@ namespace Quantification
                     pMoY = (sbyte*)((byte*)pMotionElement + IncY);
                     
                     // Each component is read as a signed byte. A pixel counts as moving only when
-                    // one component exceeds 1, so vectors with both components at 1 or below, or
-                    // negative, are left out.
-                    if (*pMoX > 1 || *pMoY > 1) {
+                    // one component exceeds 1 pixel in either direction, so vectors with both
+                    // components between -1 and 1 are left out.
+                    if (Math.Abs(*pMoX) > 1 || Math.Abs(*pMoY) > 1) {
                         
                         
                         // Converts the displacement in pixels to physical length through the pixel
@@ -374,12 +374,12 @@ namespace Quantification
             {
                 int Key = (int)entry.Key;
                 
-                // YMin and YMax run over bin indices, including the pre-filled empty bins, so YMin
-                // is 0 whenever bin 0 exists.
-                if ((int)entry.Key < YMin)
+                // YMin and YMax run over the indices of the bins that hold motion events; the
+                // pre-filled empty bins are left out.
+                if ((double)entry.Value > 0 && (int)entry.Key < YMin)
                     YMin = (int)(entry.Key);
                 
-                if ((int)entry.Key > YMax)
+                if ((double)entry.Value > 0 && (int)entry.Key > YMax)
                     YMax = (int)(entry.Key);
 
                 // Sums the counts weighted by bin index. It is scaled to a speed at the mean
@@ -396,7 +396,8 @@ namespace Quantification
             {
                 int Key = (int)entry.Key;
                 
-                StdDev += (((double)Values[Key] * (int)(entry.Key)) - YMeanSpeed) * (((double)Values[Key] * (int)(entry.Key)) - YMeanSpeed);
+                // YMeanSpeed still holds the weighted sum here, so the mean bin index is YMeanSpeed / XNumberMotions.
+                StdDev += (double)Values[Key] * ((int)(entry.Key) - YMeanSpeed / XNumberMotions) * ((int)(entry.Key) - YMeanSpeed / XNumberMotions);
             }
 
 
@@ -404,7 +405,6 @@ namespace Quantification
             // XNumberMotions is 0 and the result is NaN.
             YMeanSpeed = (HelpValueMin*YMeanSpeed) / XNumberMotions;
             StdDev     = StdDev / XNumberMotions;
-            StdDev     = StdDev / Values.Count;
             StdDev     = HelpValueMin * Math.Sqrt(StdDev);
             
             

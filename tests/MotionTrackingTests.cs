@@ -76,6 +76,17 @@ namespace Quantification.Tests
                 Assert.Equal(40, Peak(q.DirectionResults));
                 Table table = (Table)Motion(q.MotionVectorFieldResults, typeof(Table));
                 Assert.Contains(StartAndLineProfileTests.Rows(table), row => row.Name == "Pixel" && row.ValueAsString == "4096");
+                // Min, max and deviation of the speeds follow the occupied bins (lower edges).
+                PhysicalGraphValue[] bins = StartAndLineProfileTests.Points((IGraph)Motion(q.SpeedResults, typeof(IGraph))).Where(v => v.Value > 0).ToArray();
+                double n = bins.Sum(v => v.Value), mean = bins.Sum(v => v.Value * v.AxisValue) / n;
+                double deviation = Math.Sqrt(bins.Sum(v => v.Value * (v.AxisValue - mean) * (v.AxisValue - mean)) / n);
+                Assert.Equal(new[] { bins[0].AxisValue.ToString("e2") + " m/s", bins.Last().AxisValue.ToString("e2") + " m/s", deviation.ToString("e2") + "m /s" },
+                             new[] { "Min Speed", "Max Speed", "Speed Std. Deviation" }.Select(name => StartAndLineProfileTests.Rows(table).First(row => row.Name == name).ValueAsString));
+
+                // Moving by (-3, -2): atan2(-2, -3) = -146 deg lies in bin -140.
+                Show(64, 4, true, (f, x, y) => Square(x, y, 40 - 3 * f, 40 - 2 * f, 8));
+                ModuleThread.Host.Settle();
+                Assert.Equal(-140, Peak(q.DirectionResults));
             });
         }
 
