@@ -941,8 +941,8 @@ namespace Quantification
             }
             else
             {
-                A = new PointF(WorldCoordinates.Top, WorldCoordinates.Left);
-                B = new PointF(WorldCoordinates.Bottom, WorldCoordinates.Right);
+                A = new PointF(WorldCoordinates.Left, WorldCoordinates.Top);
+                B = new PointF(WorldCoordinates.Right, WorldCoordinates.Bottom);
             }
 
             ScreenMapper.WorldCoordinates = WorldCoordinates;

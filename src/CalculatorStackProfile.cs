@@ -320,6 +320,7 @@ namespace Quantification
 				DebugTracer trace = new DebugTracer();
 				trace.Write(e.ToString());
 				trace.WriteLine("Something wrong in CalculationStackProfile");
+				trace.Trace();
 			}
 		}
 
@@ -372,7 +373,7 @@ namespace Quantification
 					ulong tmpMarkerImageIndex = sub.CurrentViewerIndex;
 					// A sub calculator with an image but no viewer index is placed at index 0
 					// instead of being left without a position.
-					if (sub.CurrentImageIndex >= 0 && tmpMarkerImageIndex == InvalidIndex) tmpMarkerImageIndex = 0;
+					if (sub.CurrentImageIndex != InvalidIndex && tmpMarkerImageIndex == InvalidIndex) tmpMarkerImageIndex = 0;
 					
 					bool enabled = sub.CurrentImageIndex != InvalidIndex && tmpMarkerImageIndex != InvalidIndex;
 					// A successful axis lookup always enables the marker, whatever the index

@@ -277,10 +277,9 @@ namespace Quantification
                 bAllValid &= (_PositionMarkers != null);
                 bAllValid &= (m_GraphResult != null);
                 IGraph graphResutl = null;
-                // Dereferences _PositionMarkers even when the null check above has failed; the
-                // exception is caught below.
-                PositionMarker pm1 = PositionMarker.GetMarker(_PositionMarkers.Reference, _MultiImageIndexGraph1);
-                PositionMarker pm2 = PositionMarker.GetMarker(_PositionMarkers.Reference, _MultiImageIndexGraph2);
+                // Without position markers there are no markers, and the table is left without values.
+                PositionMarker pm1 = _PositionMarkers != null ? PositionMarker.GetMarker(_PositionMarkers.Reference, _MultiImageIndexGraph1) : null;
+                PositionMarker pm2 = _PositionMarkers != null ? PositionMarker.GetMarker(_PositionMarkers.Reference, _MultiImageIndexGraph2) : null;
                 bAllValid &= (pm1 != null);
                 bAllValid &= (pm2 != null);
                 if (bAllValid)

@@ -319,7 +319,10 @@ namespace Quantification
                         if (slImg.LoopNr != UInt64.MaxValue)
                         {
                             if (slImg.LoopNr != channelPosition)
+                            {
+                                index++;
                                 continue;
+                            }
 
                             m_CurrentImageIndex = index;
                             break;
@@ -1373,12 +1376,13 @@ namespace Quantification
                     // Without usable stamps the axis goes on from the last time value written, so
                     // successive images form a rising time axis.
                     UInt32 iCounter = 0;
+                    Double lastTime = m_LastTime;
                     for (UInt32 i = 0; i < dimDesc.NumberOfElements; i++)
                     {
                         if ((Int32)i < indStart || (Int32)i > indEnd)
                         {
                             m_Axis[(UInt32)(index + iCounter)] =
-                              Math.Abs(m_LastTime + dimDesc.GetPhysicalValueOfElement(i) - dimDesc.Origin);
+                              Math.Abs(lastTime + dimDesc.GetPhysicalValueOfElement(i) - dimDesc.Origin);
                             m_LastTime = m_Axis[(UInt32)(index + iCounter)];
                             // iCounter is used for correct indexations during this loop!
                             iCounter++;
@@ -1654,6 +1658,7 @@ namespace Quantification
         private void SampleRange(Graph_StackProfile graph, IImage InputImage, ROI roi, UInt32 channel, DoNotEvaluateAttachment DNE_Att)
         {
             int test = 0;
+            MemoryAccess mem = null;
             try
             {
                 
@@ -1663,7 +1668,7 @@ namespace Quantification
                 DMDimensionDescription ySpace = imgdesc.GetDimDescription(1);
 
                 test = 1;
-                MemoryAccess mem = InputImage.GetMemory(false);
+                mem = InputImage.GetMemory(false);
                 test = 2;
                 UInt32 N1 = (UInt32)ySpace.NumberOfElements;
 
@@ -1704,8 +1709,8 @@ namespace Quantification
                 }
                 else
                 {
-                    Pa = new PointF(WorldCoordR.Top, WorldCoordR.Left);
-                    Pb = new PointF(WorldCoordR.Bottom, WorldCoordR.Right);
+                    Pa = new PointF(WorldCoordR.Left, WorldCoordR.Top);
+                    Pb = new PointF(WorldCoordR.Right, WorldCoordR.Bottom);
                 }
                 test = 6;
                 st.WorldCoordinates = WorldCoordR;
@@ -1868,6 +1873,8 @@ namespace Quantification
                 dt.WriteLine("Test: {0}", test);
                 dt.Write(ex);                
                 dt.Trace();
+                if (mem != null)
+                    mem.Dispose();
                 // The error is logged with the last reached step number and then rethrown, so the
                 // caller still sees the failure.
                 throw;

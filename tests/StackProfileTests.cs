@@ -31,8 +31,8 @@ namespace Quantification.Tests
         }
 
         /// <summary>
-        /// Puts an image with the given dimensions (8-bit, pixels laid out [frame][channel][y][x]) into
-        /// the data container.
+        /// Puts an image with the given dimensions (8-bit, pixels laid out [frame][channel][y][x], frames
+        /// recorded a second apart) into the data container.
         /// </summary>
         private static int CreateImage(int parent, ushort[] pixels, int channels, params DMDimensionDescription[] dims)
         {
@@ -41,7 +41,8 @@ namespace Quantification.Tests
                 desc.AddDimDescription(dim);
             for (int c = 0; c < channels; c++)
                 desc.AddChannelDescription(new DMChannelDescription { Resolution = 8, Max = 255 });
-            return DataContainerClient.Instance().GetFactory().CreateImage(desc, pixels, "Image", parent, new[] { new DateTime(2024, 1, 1, 12, 0, 0) });
+            DateTime[] stamps = Enumerable.Range(0, (int)dims.Skip(2).Aggregate(1u, (n, d) => n * d.NumberOfElements)).Select(f => new DateTime(2024, 1, 1, 12, 0, f)).ToArray();
+            return DataContainerClient.Instance().GetFactory().CreateImage(desc, pixels, "Image", parent, stamps);
         }
 
         private static DMDimensionDescription Dim(EDimIdentifier id, uint count, double length, string unit)
@@ -116,6 +117,14 @@ namespace Quantification.Tests
                 ModuleThread.Host.Settle();
                 Assert.Empty(Objects<IGraph>("OnlineStackProfile"));
                 Assert.Equal(4u, Objects<IGraph>("Stack Profile", roi.UniqueIDName).Single().Count);
+
+                // A Z/T/M stack is sampled row by row over every Z element, also when its T extent is the shorter one.
+                ModuleThread.Host.ClearROIs();
+                ModuleThread.Host.Show(CreateImage(0, Enumerable.Range(0, 32 * 16 * 2).Select(i => (ushort)(i % 32 < 8 ? 64 : 0)).ToArray(), 1,
+                                                   Dim(EDimIdentifier.EDimZ, 32, 3.2e-3, "m"), Dim(EDimIdentifier.EDimT, 16, 1.6e-3, "s"), Dim(EDimIdentifier.EDimM, 2, 2, "")));
+                ModuleThread.Host.FeedLive(2);
+                Assert.Equal(Enumerable.Repeat(16.0, 32), Points(Objects<IGraph>("OnlineStackProfile", "Frame").Single()).Select(p => p[1]));
+                ModuleThread.Host.AcquiredImageID.Value = 0;
             });
         }
 
@@ -156,6 +165,13 @@ namespace Quantification.Tests
                 double[][] points = Points(Objects<IGraph>("Stack Profile", line.UniqueIDName).Single());
                 Assert.Equal(16, points.Length);
                 Assert.Equal(new[] { 1.5, 154 }, points[15]);
+
+                // Without a ROI every column is sampled, also when a scan lasts fewer seconds than the line is metres long.
+                ModuleThread.Host.ClearROIs();
+                ModuleThread.Host.Show(CreateImage(0, Enumerable.Range(0, 32 * 16).Select(i => (ushort)(i % 32 < 8 ? 64 : 0)).ToArray(), 1,
+                                                   Dim(EDimIdentifier.EDimX, 32, 3.2e-3, "m"), Dim(EDimIdentifier.EDimT, 16, 1.6e-3, "s")));
+                ModuleThread.Host.Settle();
+                Assert.Equal(16, Points(Objects<IGraph>("Stack Profile", "Frame").Single())[0][1]);
             });
         }
 
@@ -289,6 +305,14 @@ namespace Quantification.Tests
                 ShowStack(2, true);
                 ModuleThread.Host.Settle();
                 Assert.Empty(Q.StackProfileResults.EventMarkers.Events);
+
+                // An image with a channel loop (2 loop elements of 2 time points): the marker is on the viewed loop element.
+                image = CreateImage(factory.CreateCollection("Series", 0), new ushort[32 * 16 * 4], 1, Dim(EDimIdentifier.EDimX, 32, 3.2e-6, "m"), Dim(EDimIdentifier.EDimY, 16, 1.6e-6, "m"),
+                                    Dim(EDimIdentifier.EDimNormalizedChannel, 2, 2, ""), Dim(EDimIdentifier.EDimT, 2, 1, "s"));
+                ModuleThread.Host.Show(image);
+                ModuleThread.Host.DimPositions.Value = ModuleThread.Host.ImageDescription.CalculateDimPositions(3);
+                ModuleThread.Host.Settle();
+                Assert.Equal(3u, Q.StackProfileResults.PositionMarkers.Value.Single().AxisIndex);
             });
         }
     }
