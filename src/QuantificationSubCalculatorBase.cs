@@ -25,9 +25,9 @@ namespace Quantification
             }
             set 
             {
-                // The flag is replaced, not combined. Assigning the current index leaves it false,
-                // and any other index sets it true.
-                _ResultsOutdated = (_MultiImageIndex != value);
+                // Any other index marks results outdated. Assigning the current index leaves the
+                // flag as it is.
+                _ResultsOutdated |= (_MultiImageIndex != value);
                 _MultiImageIndex = value;
             }
         }
@@ -46,12 +46,12 @@ namespace Quantification
             set 
             {
                 // Because the getter includes the MaxPossibleValue check, the old and new values
-                // are effective values. With MaxPossibleValue 0, setting true leaves results up to
-                // date.
+                // are effective values. With MaxPossibleValue 0, setting true leaves the flag as
+                // it is.
                 bool oldValue = CreateRelativeValues;
                 this._CreateRelativeValues = value;
-                // if nothing changed, results are still up-to-date
-                _ResultsOutdated = (CreateRelativeValues != oldValue);
+                // if nothing changed, the flag stays as it is
+                _ResultsOutdated |= (CreateRelativeValues != oldValue);
             }
         }
 
@@ -209,6 +209,8 @@ namespace Quantification
 
             ROISet roiSet = (ROISet)OCD.Object;
             Hashtable newROIToChannelMap = new Hashtable();
+            // Read once: creating the outputs of one ROI clears the flag for the ROIs after it.
+            bool bResultsOutdated = NeedsRecalculation;
 
             // split already reserved and freed resources
             foreach (ROI roi in roiSet)
@@ -229,7 +231,7 @@ namespace Quantification
                         m_ROIToChannelsMap.Remove(SubjectID);
                     }
 
-                    if (bDoCalculation)
+                    if (bDoCalculation || bResultsOutdated)
                     {
                         ROIToChannelInfo newInfo = null;
                         bool bFreed = false;
@@ -243,7 +245,7 @@ namespace Quantification
                         else
                             newInfo = new ROIToChannelInfo();
 
-                        if (bDoCalculation || NeedsRecalculation)
+                        if (bDoCalculation || bResultsOutdated)
                             CreateOutputs(roi, newInfo);
 
                         if (!bFreed)
