@@ -465,10 +465,15 @@ namespace Quantification
 
 					graph = null;
 					tbl = null;
-					// On failure this channel's results are removed and disposed and later
-					// channels are skipped, so the lists keep matching the channel index.
-					Info.ChannelGraphResults.RemoveAt( channelNumber );
-					Info.ChannelTableResults.RemoveAt( channelNumber );
+					// On failure the results of this channel and of the later ones, which are
+					// skipped, are removed and disposed, so the lists keep matching the channel index.
+					for( int later = Info.ChannelGraphResults.Count - 1; later > channelNumber; later-- )
+					{
+						( (ResultObject)Info.ChannelGraphResults[later] ).Dispose();
+						( (ResultObject)Info.ChannelTableResults[later] ).Dispose();
+					}
+					Info.ChannelGraphResults.RemoveRange( channelNumber, Info.ChannelGraphResults.Count - channelNumber );
+					Info.ChannelTableResults.RemoveRange( channelNumber, Info.ChannelTableResults.Count - channelNumber );
 					channelGraphResult.Dispose();
 					channelTableResult.Dispose();
 					break;
