@@ -111,203 +111,198 @@ namespace Quantification
 
             // Access the memory
             MemoryAccess memoryAccess = m_Image.GetMemory(false);
-            try
+
+            int iResolution = (int)chanDescr.Resolution;
+
+            int iOriginalResolution = iResolution;
+
+            // Ordinary images get one histogram bin per possible raw value, for example 4096 bins
+            // at 12 bits.
+            int histArrayLen = 1 << iResolution;
+
+            if (isHistogram)
             {
-                int iResolution = (int)chanDescr.Resolution;
+                // A histogram image already stores counts along x, so the bin count is its width.
+                // The bit depth is log2 of that width, so a width of 256 gives 8.
+                histArrayLen = (int) xSize; // -- one element for each possible value
 
-                int iOriginalResolution = iResolution;
+                // -- calculate new resolution/number of bits
+                iOriginalResolution = (int)System.Math.Round(System.Math.Log((double)histArrayLen) / System.Math.Log(2.0));
+            }
 
-                // Ordinary images get one histogram bin per possible raw value, for example 4096 bins
-                // at 12 bits.
-                int histArrayLen = 1 << iResolution;
+            ROIStatistics ret = new ROIStatistics(iOriginalResolution);
+           
+            ret.Unit = chanDescr.Unit;
+
+            // take conversion into account for min/max
+            double offset = chanDescr.Min;
+            // Maps a bin index to a physical value. For example, Min 0, Max 100 and 101 bins give
+            // 1 unit per bin.
+            double factor = (chanDescr.Max - chanDescr.Min) / (histArrayLen - 1);
+
+            ret.PixelCount = 0;
+            ret.PixelSum = 0;
+
+            // DMLib: "In addition, always remember that the address returned by GetMemoryPtr is the address 
+            // of the current frame. It normally has to be corrected by the MemoryOffset of 
+            // appropriate dimensions."
+
+            unsafe
+            {
+                byte* ptr = (byte*)memoryAccess.GetMemoryPtr();
+                // The channel offset selects the channel inside the frame memory.
+                ptr += chanDescr.MemoryOffset.BytesInc;
+
+                UInt32 val;
+                bool bFirstValue = true;
 
                 if (isHistogram)
                 {
-                    // A histogram image already stores counts along x, so the bin count is its width.
-                    // The bit depth is log2 of that width, so a width of 256 gives 8.
-                    histArrayLen = (int) xSize; // -- one element for each possible value
+                    byte* currentPtr = ptr;
 
-                    // -- calculate new resolution/number of bits
-                    iOriginalResolution = (int)System.Math.Round(System.Math.Log((double)histArrayLen) / System.Math.Log(2.0));
-                }
-
-                ROIStatistics ret = new ROIStatistics(iOriginalResolution);
-           
-                ret.Unit = chanDescr.Unit;
-
-                // take conversion into account for min/max
-                double offset = chanDescr.Min;
-                // Maps a bin index to a physical value. For example, Min 0, Max 100 and 101 bins give
-                // 1 unit per bin.
-                double factor = (chanDescr.Max - chanDescr.Min) / (histArrayLen - 1);
-
-                ret.PixelCount = 0;
-                ret.PixelSum = 0;
-
-                // DMLib: "In addition, always remember that the address returned by GetMemoryPtr is the address 
-                // of the current frame. It normally has to be corrected by the MemoryOffset of 
-                // appropriate dimensions."
-
-                unsafe
-                {
-                    byte* ptr = (byte*)memoryAccess.GetMemoryPtr();
-                    // The channel offset selects the channel inside the frame memory.
-                    ptr += chanDescr.MemoryOffset.BytesInc;
-
-                    UInt32 val;
-                    bool bFirstValue = true;
-
-                    if (isHistogram)
+                    for (int x = 0; x < xSize; x++)
                     {
-                        byte* currentPtr = ptr;
-
-                        for (int x = 0; x < xSize; x++)
+                        switch (iResolution)
                         {
-                            switch (iResolution)
-                            {
-                                case 8:
-                                    {
-                                        val = (UInt32)(*currentPtr);
-                                        break;
-                                    }
-                                case 16:
-                                    {
-                                        val = (UInt32)(*(UInt16*)currentPtr);
-                                        break;
-                                    }
-                                case 32:
-                                    {
-                                        val = (UInt32)(*(UInt32*)currentPtr);
-                                        break;
-                                    }
-                                default:
-                                    {
-                                        val = 0;
-                                        LMSTrace.Assert(false, "Inavalid image format");
-                                        break;
-                                    }
-                            }
-
-                            // In histogram images, Min and Max are the first and last non-empty bin
-                            // indices, not raw pixel values.
-                            if (val > 0)
-                            {
-                                if (bFirstValue)
+                            case 8:
                                 {
-                                    ret.Min = ret.Max = x;
-                                    bFirstValue = false;
+                                    val = (UInt32)(*currentPtr);
+                                    break;
                                 }
-                                else
+                            case 16:
                                 {
-                                    ret.Max = x;
+                                    val = (UInt32)(*(UInt16*)currentPtr);
+                                    break;
                                 }
-                            }
-
-                            ret.PixelSum += val * x;
-                            ret.PixelCount += val;
-
-                            ret.Histogram[x] = val;
-
-                            currentPtr += xInc;
+                            case 32:
+                                {
+                                    val = (UInt32)(*(UInt32*)currentPtr);
+                                    break;
+                                }
+                            default:
+                                {
+                                    val = 0;
+                                    LMSTrace.Assert(false, "Inavalid image format");
+                                    break;
+                                }
                         }
 
-                    }
-                    else
-                    {
-                        byte* base_ptr = ptr;
-                        bool read8Bit = true;
-
-                        // Only sample depths up to 16 bits are read here; anything deeper throws.
-                        if (iResolution <= 8)
+                        // In histogram images, Min and Max are the first and last non-empty bin
+                        // indices, not raw pixel values.
+                        if (val > 0)
                         {
-                            read8Bit = true;
-                        }
-                        else
-                        {
-                            if (iResolution <= 16)
+                            if (bFirstValue)
                             {
-                                read8Bit = false;
+                                ret.Min = ret.Max = x;
+                                bFirstValue = false;
                             }
                             else
                             {
-                                throw new Exception("ImageEvaluator: Image format not supported");
+                                ret.Max = x;
                             }
                         }
 
-                        for (int y = 0; y < ySize; y++)
-                        {
-                            byte* ptrRow = base_ptr + y * yInc;
+                        ret.PixelSum += val * x;
+                        ret.PixelCount += val;
 
-                            for (int x = 0; x < xSize; x++)
-                            {
-                                if (read8Bit)
-                                {
-                                    val = (UInt32)(*ptrRow);
-                                }
-                                else
-                                {
-                                    val = (UInt32)(*(UInt16*)ptrRow);
-                                }
+                        ret.Histogram[x] = val;
 
-
-                                if (bFirstValue)
-                                {
-                                    ret.Min = ret.Max = val;
-                                    bFirstValue = false;
-                                }
-
-                                ret.Min = System.Math.Min( ret.Min,val );
-                                ret.Max = System.Math.Max( ret.Max,val );
-
-                                ret.PixelSum += val;
-                                ret.PixelCount++;
-
-                                // The raw value is the bin index, which relies on values staying below
-                                // 2^resolution.
-                                ret.Histogram[val]++;
-
-                                ptrRow += xInc;
-                            }
-                        }
-                    }
-                    // cut from the top
-                    if( m_percentileTopCut > 0.0 )
-                    {
-                        // The cut is rounded to whole pixels. For example, 10000 pixels with a cut of
-                        // 0.005 gives 50, and Max becomes the highest bin where the running count from
-                        // the top reaches 50.
-                        int iTargetCutNumber = (int)( ret.PixelCount * m_percentileTopCut + 0.5 );
-
-                        for( int i = (histArrayLen - 1 );i >= 0;--i )
-                        {
-                            iTargetCutNumber -= (int)ret.Histogram[(int)i];
-                            if( iTargetCutNumber <= 0 )
-                            {
-                                ret.Max = i;
-                                break;
-                            }
-                        }
+                        currentPtr += xInc;
                     }
 
-                    if (ret.PixelCount == 0.0)
+                }
+                else
+                {
+                    byte* base_ptr = ptr;
+                    bool read8Bit = true;
+
+                    // Only sample depths up to 16 bits are read here; anything deeper throws.
+                    if (iResolution <= 8)
                     {
-                        ret.MeanValue = 0;
+                        read8Bit = true;
                     }
                     else
                     {
-                        // The mean of the raw values is converted to physical units with the same
-                        // offset and factor. The top cut does not change the mean.
-                        ret.MeanValue = offset + factor * (ret.PixelSum / ret.PixelCount);
+                        if (iResolution <= 16)
+                        {
+                            read8Bit = false;
+                        }
+                        else
+                        {
+                            throw new Exception("ImageEvaluator: Image format not supported");
+                        }
+                    }
+
+                    for (int y = 0; y < ySize; y++)
+                    {
+                        byte* ptrRow = base_ptr + y * yInc;
+
+                        for (int x = 0; x < xSize; x++)
+                        {
+                            if (read8Bit)
+                            {
+                                val = (UInt32)(*ptrRow);
+                            }
+                            else
+                            {
+                                val = (UInt32)(*(UInt16*)ptrRow);
+                            }
+
+
+                            if (bFirstValue)
+                            {
+                                ret.Min = ret.Max = val;
+                                bFirstValue = false;
+                            }
+
+                            ret.Min = System.Math.Min( ret.Min,val );
+                            ret.Max = System.Math.Max( ret.Max,val );
+
+                            ret.PixelSum += val;
+                            ret.PixelCount++;
+
+                            // The raw value is the bin index, which relies on values staying below
+                            // 2^resolution.
+                            ret.Histogram[val]++;
+
+                            ptrRow += xInc;
+                        }
+                    }
+                }
+                // cut from the top
+                if( m_percentileTopCut > 0.0 )
+                {
+                    // The cut is rounded to whole pixels. For example, 10000 pixels with a cut of
+                    // 0.005 gives 50, and Max becomes the highest bin where the running count from
+                    // the top reaches 50.
+                    int iTargetCutNumber = (int)( ret.PixelCount * m_percentileTopCut + 0.5 );
+
+                    for( int i = (histArrayLen - 1 );i >= 0;--i )
+                    {
+                        iTargetCutNumber -= (int)ret.Histogram[(int)i];
+                        if( iTargetCutNumber <= 0 )
+                        {
+                            ret.Max = i;
+                            break;
+                        }
                     }
                 }
 
-                return ret;
+                if (ret.PixelCount == 0.0)
+                {
+                    ret.MeanValue = 0;
+                }
+                else
+                {
+                    // The mean of the raw values is converted to physical units with the same
+                    // offset and factor. The top cut does not change the mean.
+                    ret.MeanValue = offset + factor * (ret.PixelSum / ret.PixelCount);
+                }
             }
-            finally
-            {
-                // Clean Up
-                memoryAccess.Dispose();
-            }
+
+            // Clean Up
+            memoryAccess.Dispose();
+            return ret;
         }
 
         /// <summary>
