@@ -11,16 +11,21 @@ namespace Quantification
     public class PostMessage_ObjectTrackChange : IPostMessage, IPostMessageFireControl
     {
         static ObjectTrackChange s_Timer = null;
+        static readonly object s_Lock = new object();
 
         /// <summary>
         /// The first request starts the single background timer thread, which keeps firing while
-        /// someone subscribes.
+        /// someone subscribes. The lock makes the started thread's own request wait until s_Timer
+        /// is assigned, so it starts no second timer.
         /// </summary>
         public static PostMessageEvent GetHandler()
         {
-            if (s_Timer == null)
+            lock (s_Lock)
             {
-                s_Timer = new ObjectTrackChange();
+                if (s_Timer == null)
+                {
+                    s_Timer = new ObjectTrackChange();
+                }
             }
             return MessageDecoupler.GetHandler(typeof(PostMessage_ObjectTrackChange));
         }
@@ -126,11 +131,12 @@ namespace Quantification
             if (disposing)
             {
                 // The flag is set before the event, so the woken thread sees the shutdown and ends
-                // the loop. Join then waits for it to finish.
+                // the loop. Join then waits for it to finish, after which the event is closed.
                 m_bShutdown = true;
 
                 m_Event.Set();
                 m_Thread.Join();
+                m_Event.Close();
             }
         }
     }

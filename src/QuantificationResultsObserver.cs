@@ -234,12 +234,16 @@ namespace Quantification
 
         /// <summary>
         /// The first call starts the timer thread. After SwitchTimerOff the next call starts a new
-        /// one.
+        /// one. The lock makes the started thread's own call wait until s_Timer is assigned, so it
+        /// starts no second timer.
         /// </summary>
         static public PostMessageEvent GetHandler()
         {
-            if (s_Timer == null)
-                s_Timer = new QuantificationTimer();
+            lock (s_Lock)
+            {
+                if (s_Timer == null)
+                    s_Timer = new QuantificationTimer();
+            }
 
             return MessageDecoupler.GetHandler(typeof(PostMessage_QuantificationTimer));
         }
@@ -273,6 +277,7 @@ namespace Quantification
         }
 
         static private QuantificationTimer s_Timer;
+        static private readonly object s_Lock = new object();
         #endregion
     }
 
@@ -352,6 +357,7 @@ namespace Quantification
                 m_Event.Set();
                 // Blocks until the thread exits, which can take one sleep of up to about 150 ms.
                 m_Thread.Join();
+                m_Event.Close();
             }
 
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using CommonDataStructures;
@@ -124,6 +125,12 @@ namespace Quantification.Tests
                 Assert.All(Enumerable.Range(0, 3), i => Assert.Equal(Math.Sqrt(13) * 1e-7, graph.GetPhysValAt((uint)i).Value, 12));
                 Assert.Equal(3u, graph.Count);
                 Assert.Equal(1.0, ModuleThread.Host.Source.Progress.Value);
+
+                // Each click starts the tracker's timer thread and the calculation ends it: none is left over.
+                int threads = Process.GetCurrentProcess().Threads.Count;
+                for (int i = 0; i < 10; i++)
+                    Click(24 + i % 2, 24);
+                Assert.Equal(threads, Process.GetCurrentProcess().Threads.Count);
             });
         }
 

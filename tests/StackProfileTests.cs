@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using CommonDataStructures;
@@ -93,6 +94,16 @@ namespace Quantification.Tests
                 Assert.Equal(2u, marker.AxisIndex);
                 Assert.Equal(2.0, marker.AxisValue);
                 Assert.False(SoftwarePatterns.MessageDecoupler.GetHandler(typeof(PostMessage_QuantificationTimer)).HasEventSubscribers());
+
+                // The profiles' timer runs one thread; switched off and requested again, it still runs one.
+                PostMessage_QuantificationTimer.GetHandler();
+                int threads = Process.GetCurrentProcess().Threads.Count;
+                for (int i = 0; i < 10; i++)
+                {
+                    PostMessage_QuantificationTimer.SwitchTimerOff();
+                    PostMessage_QuantificationTimer.GetHandler();
+                }
+                Assert.Equal(threads, Process.GetCurrentProcess().Threads.Count);
             });
         }
 
