@@ -348,7 +348,10 @@ namespace Quantification
         private void CheckStackProfile()
         {
             EQuantifyIntensityToolType CurrentIntensityToolType = m_QuantifyEntries.CurrentIntensityTool.Value;
-            EATLUIMode m_EATLUIMode = (EATLUIMode)HWServerConnection.ServerStateNode_Root.Instance.Acquire.ATL.ATLMode.Value;
+            // Without a hardware server state (the constructor allows it) the ATL mode counts as none.
+            EATLUIMode m_EATLUIMode = EATLUIMode.None;
+            if( HWServerConnection.ServerStateNode_Root.Instance != null )
+                m_EATLUIMode = (EATLUIMode)HWServerConnection.ServerStateNode_Root.Instance.Acquire.ATL.ATLMode.Value;
             bool m_boWorkingInOnlineMode = m_EATLUIMode == EATLUIMode.ESTED;
             // The split-charts option is shown only for the stack profile; the image gallery
             // option also needs ATL mode ESTED.
@@ -377,7 +380,8 @@ namespace Quantification
         /// <summary>
         /// Keeps the quantification ROI set's allowed ROI type in step with the chosen intensity
         /// tool, resets the stack profile axis when a new acquisition starts, and works out from
-        /// the ROI counts and statuses whether line or area ROIs were just added or edited.
+        /// the ROI counts and statuses whether line or area ROIs were just added or edited, and
+        /// switches the intensity tool to fit them.
         /// </summary>
         private void OnROITypeUpdateValidator(object sender, EventArgs e)
         {
@@ -414,7 +418,8 @@ namespace Quantification
                 UInt32 ImageID = m_QuantifySourceData.AcquisitionCurrentDCParentID.Value;
                 // A parent ID of 0 is not treated as a new acquisition. For any other ID the stack
                 // profile X axis is reset to 0..10 with auto scaling off, and the area flag is
-                // raised so the ROI set is re-examined below even if it did not change.
+                // raised so the ROI set is re-examined below even if it did not change; a line profile
+                // then gives way to the stack profile.
                 if (ImageID != 0)
                 {
                     GlobalChartDimensions STARTINGGlobalChartDimensions = new GlobalChartDimensions();
@@ -499,9 +504,9 @@ namespace Quantification
             m_NumberOfAreaROIs = NumberOfCurrentAreaROIs;
 
 
-            m_boWarningLine = false;
-            m_boWarningArea = false;
-            if(m_boWarningLine)
+            // The stack profile is left as it is: it works on line ROIs too (on a line scan only on
+            // those).
+            if(m_boWarningLine && m_QuantifyEntries.CurrentIntensityTool.Value != EQuantifyIntensityToolType.eStackProfile)
             {
                 m_QuantifyEntries.CurrentIntensityTool.Value = EQuantifyIntensityToolType.eLineProfile;
             }

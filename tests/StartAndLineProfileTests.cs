@@ -68,6 +68,15 @@ namespace Quantification.Tests
                 SoftwarePatterns.SubjectManager.Update();
                 Assert.True(((QuantifyBase)typeof(QuanificationLogic).GetField("m_Histogram", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(q)).PreventUpdate.Value);
                 q.CalculationEnabledEntry.Value = true;
+
+                // A line ROI added under an area tool switches to the line profile, an area ROI then
+                // back to the last area tool.
+                ShowGradient();
+                ModuleThread.Host.AddROI(EROIType.eLine, new PointF(10.5f, 5.5f), new PointF(50.5f, 5.5f));
+                Assert.Equal("Line Profile", q.CurrentToolName);
+                ModuleThread.Host.AddROI(EROIType.eRectangle, new PointF(0, 0), new PointF(10, 10));
+                Assert.Equal("Histogram", q.CurrentToolName);
+                ModuleThread.Host.ClearROIs();
                 ModuleThread.Host.SelectTool("line");
             });
         }
