@@ -78,13 +78,11 @@ namespace Quantification
             return result;
         }
         /// <summary>
-        /// The hash comes from object identity and not from the fields compared in Equals, so two
-        /// equal instances can hash differently. Used as a dictionary or set key, they are not
-        /// found as the same key.
+        /// The hash comes from the fields compared in Equals, so equal instances hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return GlobalXMin.GetHashCode() ^ GlobalXMax.GetHashCode() ^ ViewXMin.GetHashCode() ^ ViewXMax.GetHashCode() ^ (XUnit ?? "").GetHashCode();
         }
         /// <summary>
         /// Returns a duplicate of this object, so that this object can't be modified through methods of the returned object.

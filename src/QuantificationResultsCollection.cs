@@ -271,6 +271,7 @@ namespace Quantification
             m_IsDisposed = true;
 
             m_ChangeHelper.Dispose();
+            m_EventMarkers.Dispose();
             m_bIgnoreDisposingResults = true;
             if (m_Subject != null)
                 m_Subject.Dispose();

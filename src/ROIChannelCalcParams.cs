@@ -118,15 +118,15 @@ namespace Quantification
             };
         }
         /// <summary>
-        /// This throws if either graph map is null, although Equals and Clone accept null maps.
-        /// KDunit is not part of the hash.
+        /// The graph maps enter by their number of entries (0 when null), as Equals compares them
+        /// by content. KDunit is not part of the hash.
         /// </summary>
         public override int GetHashCode()
         {
             return 
                 CalculationName.GetHashCode() ^
-                NumeratorGraphMap.GetHashCode() ^
-                NominatorGraphMap.GetHashCode() ^
+                (NumeratorGraphMap != null ? NumeratorGraphMap.Count : 0) ^
+                (NominatorGraphMap != null ? NominatorGraphMap.Count : 0) ^
                 NumeratorDefault.GetHashCode() ^
                 NominatorDefault.GetHashCode() ^
                 NumeratorBackground.GetHashCode() ^
@@ -147,8 +147,7 @@ namespace Quantification
         // deep compare, returns true if all fields are identical
         public override bool Equals(CommonDataStructures.EqualityBase other)
         {
-            // Equals compares selector maps by content, while GetHashCode hashes the map
-            // references.
+            // Equals compares selector maps by content, GetHashCode only their sizes.
             if (!BaseEqualTest(other))
                 return false;
 

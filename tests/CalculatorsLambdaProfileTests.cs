@@ -117,6 +117,9 @@ namespace Quantification.Tests
                 // ROI: KD (R - Rmin) Fo / ((Rmax - R) Fs); 0 (and "-" in the table) from R = Rmax on.
                 QuantificationResults calciumResults = CreateDestination("Calcium");
                 ParamsImageRatioCalculator calcium = (ParamsImageRatioCalculator)parameters.Clone();
+                // Equal parameter sets hash alike: a clone, and the chart's default without graph maps.
+                Assert.Equal(parameters.GetHashCode(), calcium.GetHashCode());
+                Assert.Equal(new ParamsImageRatioCalculator().GetHashCode(), QuanificationLogic.Instance.QuantifyEntries.StackProfileEntries.CalculatorImageRatioParameterSet.Value.GetHashCode());
                 calcium.UseBackgroundROI = false;
                 calcium.NumeratorBackground = 10;
                 calcium.NominatorBackground = 5;
