@@ -72,13 +72,13 @@ namespace Quantification
                 switch (currentTool)
                 {
                     case EQuantifyIntensityToolType.eHistogram:
-                        qEntries = QuanificationLogic.Instance.QuantifyEntries.LineProfileEntries;
+                        qEntries = QuanificationLogic.Instance.QuantifyEntries.HistogramEntries;
                         break;
                     case EQuantifyIntensityToolType.eLineProfile:
-                        qEntries = QuanificationLogic.Instance.QuantifyEntries.StackProfileEntries;
+                        qEntries = QuanificationLogic.Instance.QuantifyEntries.LineProfileEntries;
                         break;
                     case EQuantifyIntensityToolType.eStackProfile:
-                        qEntries = QuanificationLogic.Instance.QuantifyEntries.HistogramEntries;
+                        qEntries = QuanificationLogic.Instance.QuantifyEntries.StackProfileEntries;
                         break;
                 }
 
@@ -327,7 +327,13 @@ namespace Quantification
                     for (int i = 0; i < results.Count; i++)
                     {
                         IGraph g = ((ResultObject)results[i]).Object as IGraph;
-                        if (g != null)
+                        if (g != null && y >= g.Count)
+                        {
+                            // A graph with no value in this row leaves its cells empty.
+                            writer.Write(first ? "{0}{0}" : "{0}", FieldSeperator);
+                            first = false;
+                        }
+                        else if (g != null)
                         {
                             PhysicalGraphValue pgv = g.GetPhysValAt(y);
                             if (first)
@@ -417,7 +423,7 @@ namespace Quantification
 
 
 
-            // Rows continue while any graph writes a cell. For profiles, shorter graphs pad with
+            // Rows continue while any graph writes a cell. Shorter graphs pad with
             // empty cells. For example, lengths 3 and 5 give data rows 0–4, then one row of empty
             // cells before the loop ends.
             do
@@ -428,7 +434,13 @@ namespace Quantification
                     switch (tool)
                     {
                         case EQuantifyIntensityToolType.eHistogram:
-                            if (i == 0)
+                            if (count >= graphs[i].Count)
+                            {
+                                // Past its last bin a graph leaves its cells empty (the first
+                                // one its axis cell too).
+                                writer.Write(i == 0 ? "{0}{0}" : "{0}", FieldSeperator);
+                            }
+                            else if (i == 0)
                             {
                                 PhysicalGraphValue pgv1 = graphs[i].GetPhysValAt(count);
                                 writer.Write("{0}{2}{1}{2}", pgv1.AxisValue.ToString(Culture.NumberFormat), pgv1.Value.ToString(Culture.NumberFormat), FieldSeperator);
@@ -550,9 +562,9 @@ namespace Quantification
                 }
 
             }
-            catch(Exception e)
+            catch(Exception)
             {
-                var s = e.Message;
+                throw;
             }
         }
     }

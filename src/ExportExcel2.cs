@@ -209,7 +209,7 @@ namespace Quantification
 				{
 					// A metre axis whose last value is below 1e-6 is shown in nanometres, so
 					// 2.5e-7 m is written as 250.
-					if (graph.Axis.Unit == "m" && graph.Axis[graph.Axis.Count - 1] < 0.000001)
+					if (graph.Axis.Unit == "m" && graph.Axis.Count > 0 && graph.Axis[graph.Axis.Count - 1] < 0.000001)
 					{
 						writer.Write( "Axis [nm]" + m_fieldSeperator );
 						axisfactor = 1e9;
@@ -282,7 +282,7 @@ namespace Quantification
 						// The first pass walks forward and the second walks backward. Each pass
 						// stops as soon as the distance to the wanted index grows, and a cell
 						// stays empty unless an exact index match is found.
-						for (int j = 0; j < 2; j++)
+						for (int j = 0; j < 2 && graph.Count > 0; j++)
 						{
 							long inc = 1;
 							long end = graph.Count - 1L;

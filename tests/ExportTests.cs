@@ -37,6 +37,17 @@ namespace Quantification.Tests
             return text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).Select(l => l.Split(separator)).ToArray();
         }
 
+        private static string[][] Export(ArrayList graphs, EQuantifyDisplaySort sort, EQuantifyIntensityToolType tool)
+        {
+            string file = Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid() + ".csv");
+            try
+            {
+                new ExportExcel(true).Export(graphs, sort, tool, file);
+                return Rows(File.ReadAllText(file), ',');
+            }
+            finally { File.Delete(file); }
+        }
+
         private static void InGermanCulture(Action work)
         {
             CultureInfo previous = Thread.CurrentThread.CurrentCulture;
@@ -108,6 +119,59 @@ namespace Quantification.Tests
                 Assert.Equal(new[] { "111", "0.444", "1.07E-07", "0.443" },
                              Rows(Clipboard.GetText(), '\t')[3].Select(v => double.Parse(v, CultureInfo.InvariantCulture).ToString("G3", CultureInfo.InvariantCulture)).ToArray());
             }));
+        }
+
+        [Fact]
+        public void AGraphWithoutValuesGetsEmptyCellsOnTheSharedAxis()
+        {
+            ModuleThread.Run(() =>
+            {
+                StartAndLineProfileTests.ShowGradient();
+                ModuleThread.Host.SelectTool("line");
+                ModuleThread.Host.AddROI(EROIType.eLine, new PointF(100.5f, 5.5f), new PointF(120.5f, 5.5f)); // off the image
+                ModuleThread.Host.AddROI(EROIType.eLine, new PointF(10.5f, 5.5f), new PointF(20.5f, 5.5f));
+                ModuleThread.Host.Settle();
+                ArrayList graphs = ((QuantificationResults)QuanificationLogic.Instance.LineProfileResults.MainQuantResult).Select(new Hashtable(), "Line Profile Graph");
+                string file = Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid() + ".csv");
+                new ExportExcel2(true).Export(graphs, "Line Profile", "", file, false);
+                string[][] rows = Rows(File.ReadAllText(file), ',');
+                File.Delete(file);
+                Assert.Equal(new[] { "Axis [m]", "Channel.001/ROI 1 []", "Channel.001/ROI 2 []" }, rows[1]);
+                Assert.Equal(new[] { "0", "", "40" }, rows[2]);
+                Assert.Equal(new[] { "", "80" }, rows[11].Skip(1));
+            });
+        }
+
+        [Fact]
+        public void GraphsAreExportedByChannelByROIAndAllInOneWithTheToolsSelection()
+        {
+            ModuleThread.Run(() =>
+            {
+                StartAndLineProfileTests.ShowGradient();
+                ModuleThread.Host.SelectTool("histogram");
+                ModuleThread.Host.AddROI(EROIType.eRectangle, new PointF(10, 5), new PointF(12, 7));
+                ModuleThread.Host.AddROI(EROIType.eRectangle, new PointF(10, 5), new PointF(14, 7));
+                ModuleThread.Host.Settle();
+                ArrayList graphs = ((QuantificationResults)QuanificationLogic.Instance.HistogramResults.MainQuantResult).Select(new Hashtable(), "Histogram Graph");
+                // Pixels x 10..11 (ROI 1) and 10..13 (ROI 2) on two rows: 2 pixels of 40, 44 (and 48, 52) each.
+                string[][] rows = Export(graphs, EQuantifyDisplaySort.eChannnels, EQuantifyIntensityToolType.eHistogram);
+                Assert.Equal(new[] { "", "Channel.001 ROI 1", "Channel.001 ROI 2", "" }, rows[0]);
+                Assert.Equal(new[] { "48", "0", "2", "" }, rows[49]);
+                Assert.Equal(new[] { "", "", "", "" }, rows[257]); // after 256 bins, the empty row that ends the loop
+                rows = Export(graphs, EQuantifyDisplaySort.eROIs, EQuantifyIntensityToolType.eHistogram);
+                Assert.Equal(new[] { "", "ROI 1 Channel.001", "" }, rows[0]);
+                Assert.Equal(new[] { "48", "0", "2", "" }, rows[49]);
+                rows = Export(graphs, EQuantifyDisplaySort.eAll, EQuantifyIntensityToolType.eHistogram);
+                Assert.Equal(new[] { "", "ROI 1 Channel.001", "", "ROI 2 Channel.001", "" }, rows[0]);
+                Assert.Equal(new[] { "48", "0", "48", "2", "" }, rows[49]);
+                // Two ROIs are selected but only one graph is given.
+                Assert.ThrowsAny<Exception>(() => Export(new ArrayList { graphs[0] }, EQuantifyDisplaySort.eAll, EQuantifyIntensityToolType.eHistogram));
+
+                // The second profile is shorter than the first.
+                rows = Export(LineProfiles(15.5f, 13.5f).Select(new Hashtable(), "Line Profile Graph"), EQuantifyDisplaySort.eROIs, EQuantifyIntensityToolType.eLineProfile);
+                Assert.Equal(new[] { "", "" }, rows[5].Skip(2));
+                Assert.Equal(7, rows.Length); // title, 5 values, end of text
+            });
         }
 
         [Fact]
