@@ -117,7 +117,8 @@ namespace Quantification
                 else if (mObserver.HasEntryChanged(QuanificationLogic.Instance.SourceData.ViewerInputElementID))
                 {
                     // A new input image invalidates the old trajectory, so the positions, vectors
-                    // and graph are reset to empty.
+                    // and graph are reset to empty, and the selected point is forgotten.
+                    mSelectPoint = new Point(-1, -1);
                     List<PointF> vectors = new List<PointF>();
                     List<PointF> points = new List<PointF>();
                     mBlobPos.Object = points;
@@ -129,16 +130,19 @@ namespace Quantification
         }
 
         /// <summary>
-        /// Only the update event is detached here. The result collection and the post-message
-        /// handler are left as they are.
+        /// The observer and a pending post-message handler are released here. The result
+        /// collection is left as it is.
         /// </summary>
         public void Dispose()
         {
             if (mObserver != null)
             {
                 mObserver.UpdateEvent -= ObserverUpdateEvent;
+                mObserver.Dispose();
                 mObserver = null;
             }
+            MessageDecoupler.GetHandler(typeof(PostMessage_ObjectTrackChange)).Event -= QuantificationObjectTracker_TriggerCalculation;
+            PostMessage_ObjectTrackChange.SwitchTimerOff();
         }
 
         private void QuantificationObjectTracker_TriggerCalculation(object source, PostMessageArgs Args)
@@ -169,7 +173,8 @@ namespace Quantification
             
             DMImage img = (Obj as DMImage);
 
-            DimensionVector< ulong> nCurrent = QuanificationLogic.Instance.SourceData.ViewerDimPositions.Value;
+            // A copy, so that advancing it below leaves the viewer's position as it is.
+            DimensionVector< ulong> nCurrent = (DimensionVector<ulong>)QuanificationLogic.Instance.SourceData.ViewerDimPositions.Value.Clone();
              
 
             if (mBlobSelection.Object is Point && img.GetImageDescription().HasDimension(EDimIdentifier.EDimZ))
@@ -181,7 +186,7 @@ namespace Quantification
                 if (nextPoint.X == mSelectPoint.X && nextPoint.Y == mSelectPoint.Y) return;
 
                 mSelectPoint = (Point)mBlobSelection.Object;
-
+                uint nStart = (uint)nCurrent.Get(EDimIdentifier.EDimZ);
 
                 List<PointF> points = CalcBlobPositions(GetSubImage(img, nCurrent));
 
@@ -244,7 +249,7 @@ namespace Quantification
                 mBlobPos.Object = pointList;
                 mBlobVec.Object = vectors;
 
-                MakeGraph(vectors, img);
+                MakeGraph(vectors, img, nStart);
 
                 SubjectManager.Update(mObserver);
             }
@@ -253,7 +258,7 @@ namespace Quantification
         /// <summary>
         /// Build a list of pixel-velocities into a single Graph.
         /// </summary>
-        private void MakeGraph(List<PointF> vecList, DMImage image)
+        private void MakeGraph(List<PointF> vecList, DMImage image, uint nStart)
         {
             Axis axis = GetAxis(image);
 
@@ -282,18 +287,19 @@ namespace Quantification
                 GraphValue val;
                 if (FrameAsUnit)
                 {
-                    axis.Add(i);
+                    axis.Add(nStart + i);
                     val.AxisIndex = i;
                     val.Value = speed;
                     g.Unit = "pixel/frame";
                 }
                 else
                 {
-                    val.AxisIndex = i;
-                    // axis[i + 1] exists because the axis holds one stamp per frame while the
-                    // vectors are fewer. Example: 3 pixels with an X length of 1e-4 over 1000
-                    // elements and 0.5 s between frames gives 3*1e-7/0.5 = 6e-7 m/s.
-                    val.Value = speed * t.Length / t.NumberOfElements / (axis[i + 1] - axis[i]);
+                    val.AxisIndex = nStart + i;
+                    // Vector i leads from frame nStart + i to the next one; axis[nStart + i + 1]
+                    // exists because the vectors end at the last frame. Example: 3 pixels with an
+                    // X length of 1e-4 over 1000 elements and 0.5 s between frames gives
+                    // 3*1e-7/0.5 = 6e-7 m/s.
+                    val.Value = speed * t.Length / t.NumberOfElements / (axis[nStart + i + 1] - axis[nStart + i]);
                     g.Unit = "m/s";
                 }
 
@@ -332,10 +338,15 @@ namespace Quantification
             DateTime tlast = origin;
             for (int d = 0; d < (int)dim.NumberOfElements; d++)
             {
-                // When exactly one stamp is missing, the last frame reuses the previous stamp.
+                // When exactly one stamp is missing, the last frame follows the previous stamp by
+                // the interval before it.
                 if (d < Stamps.Count)
                 {
                     tlast = (DateTime)Stamps[d];
+                }
+                else if (d > 1)
+                {
+                    tlast = tlast.Add(tlast.Subtract((DateTime)Stamps[d - 2]));
                 }
 
 

@@ -16,14 +16,16 @@ namespace Quantification.Tests
         private static readonly string[] Ring = { "..#..", ".##..", ".#.##", ".###." };
 
         /// <summary>
-        /// A size x size stack (value 200 where on(frame, x, y), else 0), one second per frame.
+        /// Shows a size x size stack (value 200 where on(frame, x, y), else 0), one second per frame;
+        /// returns its pixels.
         /// </summary>
-        private static void Show(int size, int frames, bool framesAreT, Func<int, int, int, bool> on)
+        private static ushort[] Show(int size, int frames, bool framesAreT, Func<int, int, int, bool> on)
         {
             ushort[] pixels = new ushort[size * size * frames];
             for (int i = 0; i < pixels.Length; i++)
                 pixels[i] = (ushort)(on(i / (size * size), i % size, i / size % size) ? 200 : 0);
             ModuleThread.Host.AddImage(pixels, size, size, 1, frames, framesAreT);
+            return pixels;
         }
 
         private static bool Square(int x, int y, int x0, int y0, int side)
@@ -112,7 +114,7 @@ namespace Quantification.Tests
             ModuleThread.Run(() =>
             {
                 // Square A moves by (3, 2) per plane, square B stays; planes are one second apart.
-                Show(64, 4, false, (f, x, y) => Square(x, y, 20 + 3 * f, 20 + 2 * f, 8) || Square(x, y, 45, 5, 5));
+                ushort[] pixels = Show(64, 4, false, (f, x, y) => Square(x, y, 20 + 3 * f, 20 + 2 * f, 8) || Square(x, y, 45, 5, 5));
                 ModuleThread.Host.SelectTool("tracking");
                 ModuleThread.Host.Source.Progress.Value = 0;
                 Click(24, 24);
@@ -124,6 +126,19 @@ namespace Quantification.Tests
                 Assert.All(Enumerable.Range(0, 3), i => Assert.Equal(Math.Sqrt(13) * 1e-7, graph.GetPhysValAt((uint)i).Value, 12));
                 Assert.Equal(3u, graph.Count);
                 Assert.Equal(1.0, ModuleThread.Host.Source.Progress.Value);
+
+                // Square B next: tracking starts again at the viewed plane 0.
+                Click(47, 7);
+                Assert.Equal(Enumerable.Repeat(new PointF(47, 7), 3), (List<PointF>)Tracking("BlobPos"));
+
+                // Stamps 0, 1 and 3 s, the last one missing, from plane 1: each step takes 2 s.
+                DateTime t0 = new DateTime(2024, 1, 1);
+                ModuleThread.Host.Show(DataContainerClient.Instance().GetFactory().CreateImage(ModuleThread.Host.ImageDescription, pixels, "Image", 0, new[] { t0, t0.AddSeconds(1), t0.AddSeconds(3) }));
+                ModuleThread.Host.DimPositions.Value = ModuleThread.Host.ImageDescription.CalculateDimPositions(1);
+                Click(27, 26);
+                graph = (IGraph)Tracking("mBlobGraph");
+                Assert.Equal(new[] { 1.0, 3.0 }, StartAndLineProfileTests.Points(graph).Select(v => v.AxisValue));
+                Assert.All(StartAndLineProfileTests.Points(graph), v => Assert.Equal(Math.Sqrt(13) * 0.5e-7, v.Value, 12));
             });
         }
 
