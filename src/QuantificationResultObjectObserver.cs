@@ -37,13 +37,19 @@ namespace Quantification
 
         protected override void UpdateAll()
         {
+            // A new observed object of another selection gets its table under that selection.
+            if (m_ObservedObject != null && !m_TableResult.CheckSelect(m_ObservedObject.SelectorMap, ""))
+            {
+                m_TableResult.Dispose();
+                m_TableResult = m_Results.CreateResultObject(m_ObservedObject.SelectorMap, "RangeTable");
+            }
             SetTable();
         }
 
         protected override void OnUpdateObserver(object source, EventArgs e)
         {
-            // Changes are ignored while the observed entry is invalid.
-            if (!m_ObservedObject.SubjectEntry.IsValid)
+            // Changes are ignored while there is no observed object or its entry is invalid.
+            if (m_ObservedObject == null || !m_ObservedObject.SubjectEntry.IsValid)
                 return;
 
             // Several changes in one notification each call SetTable again. The result is the
@@ -98,8 +104,9 @@ namespace Quantification
                 Right = swap;
             }
 
-            IGraph Graph = m_ObservedObject.Object as IGraph;
-            // If the observed object is not a graph, the previous table is left in place.
+            IGraph Graph = m_ObservedObject?.Object as IGraph;
+            // If there is no observed object or it is not a graph, the previous table is left in
+            // place.
             if (Graph != null)
             {
                 YLeft = GraphConvert.GetIntensityByAxisIndex(Left, Graph);

@@ -475,9 +475,8 @@ namespace Quantification
 						}
 						else
 						{
-							// Other graphs widen only the minimum. Their maximum counts only when
-							// no main graph was found.
 							fMin = Math.Min(fMin, fLocalMin);
+							fMax = Math.Max(fMax, fLocalMax);
 						}
 					}
 				}
@@ -700,8 +699,7 @@ namespace Quantification
 		}
 
 		/// <summary>
-		/// Only the main validator is released here. The min/max validator is released by the next
-		/// CheckMinMaxOfChannelRoiGraphs, not by Dispose.
+		/// Releases the main validator and the min/max validator.
 		/// </summary>
 		public void Dispose()
 		{
@@ -711,6 +709,7 @@ namespace Quantification
 				m_Validator.Dispose();
 				m_Validator = null;
 			}
+			DisposeMinMaxValidator();
 		}
 
 #endregion

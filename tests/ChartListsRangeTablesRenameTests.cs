@@ -85,6 +85,14 @@ namespace Quantification.Tests
                 ModuleThread.Host.Settle();
                 AssertRange(chart, 0, 2e-6, 0, 2e-6, 9);
 
+                // A graph of another result that reaches further widens the range.
+                Axis far = new Axis();
+                far.Add(0);
+                far.Add(3e-6);
+                ratio.Object = new Graph(far);
+                ModuleThread.Host.Settle();
+                AssertRange(chart, 0, 3e-6, 0, 3e-6, 9);
+
                 other.Dispose();
                 ModuleThread.Host.Settle();
                 Assert.Empty(chart.OtherGraphSelection.Value);
@@ -158,6 +166,54 @@ namespace Quantification.Tests
                 ModuleThread.Host.Settle();
                 Assert.Empty(tables());
                 QuantificationSubjectNode.Instance.RangeMarkerActiveState.Value = false;
+            });
+        }
+
+        [Fact]
+        public void ChartRangeAndRangeTablesStopOrMoveWithTheirGraphs()
+        {
+            ModuleThread.Run(() =>
+            {
+                QuanificationLogic q = QuanificationLogic.Instance;
+                QuantificationResultsCollection collection = new QuantificationResultsCollection(q.StackProfileResults.SystemOfUnits);
+                QuantificationResults results = collection.CreateQuantificationResults(new ArrayList { SelectorName.Channels, SelectorName.ROIs });
+                // A graph 0 .. end with the value 10 x.
+                Func<int, Graph> curve = end =>
+                {
+                    Axis axis = new Axis();
+                    Graph g = new Graph(axis);
+                    for (uint x = 0; x <= end; x++)
+                        g.Add(new GraphValue { AxisIndex = axis.Add(x), Value = 10 * x });
+                    return g;
+                };
+                Func<string, ResultObject> result = roi => results.CreateResultObject(new Hashtable { { SelectorName.Channels, "Ch1" }, { SelectorName.ROIs, roi } }, "Stack Profile");
+                ResultObject r1 = result("R1"), r2 = result("R2");
+                r1.Object = curve(4);
+                r2.Object = curve(4);
+
+                // A disposed chart validator no longer follows the graphs.
+                ChartSubjectEntries chart = new ChartSubjectEntries("RangeTest");
+                chart.XAutoScalingTypeEntry.Value = EAutoScalingType.eScaling;
+                QuantifyChannnelROIValidator validator = new QuantifyChannnelROIValidator(chart.Sorting, chart.ROISelection, chart.ChannelSelection, chart.OtherGraphSelection,
+                                                                                          chart.GlobalChartDimensionEntry, chart.XAutoScalingTypeEntry, results, collection, null);
+                Assert.Equal(4, chart.GlobalChartDimensionEntry.Value.GlobalXMax);
+                validator.Dispose();
+                r1.Object = curve(8);
+                SubjectManager.Update();
+                Assert.Equal(4, chart.GlobalChartDimensionEntry.Value.GlobalXMax);
+
+                // A range table moves to the selection of a new observed graph and stays without one.
+                Func<string, int> tables = roi => results.Select(new Hashtable { { SelectorName.ROIs, roi } }, "RangeTable").Count;
+                QuantificationResultObjectObserver observer = new QuantificationResultObjectObserver(r1, results);
+                observer.ObservedObject = r2;
+                Assert.Equal(new[] { 0, 1 }, new[] { tables("R1"), tables("R2") });
+                observer.ObservedObject = null;
+                q.QuantifyEntries.StackProfileEntries.ChartCommonRangeData.Value = new TwoValues { val1 = 1, val2 = 2 };
+                SubjectManager.Update();
+                Assert.Equal(1, tables("R2"));
+
+                observer.Dispose();
+                collection.Dispose();
             });
         }
 
