@@ -392,12 +392,13 @@ namespace Quantification
             // Calculate standard deviation of measurements by dividing the quadratic
             // sum of deviation from mean value by number of motion vectors:
             
+            // YMeanSpeed still holds the weighted sum here.
+            double MeanBin = YMeanSpeed / XNumberMotions;
             foreach (DictionaryEntry entry in Values)
             {
                 int Key = (int)entry.Key;
                 
-                // YMeanSpeed still holds the weighted sum here, so the mean bin index is YMeanSpeed / XNumberMotions.
-                StdDev += (double)Values[Key] * ((int)(entry.Key) - YMeanSpeed / XNumberMotions) * ((int)(entry.Key) - YMeanSpeed / XNumberMotions);
+                StdDev += (double)Values[Key] * ((int)(entry.Key) - MeanBin) * ((int)(entry.Key) - MeanBin);
             }
 
 
