@@ -198,8 +198,8 @@ namespace Quantification {
             // the first channel's resolution is read, so both channels are assumed to share it.
             switch (res) {
               case 8:
-                val0 = *(byte*)(pX + offset0);
-                val1 = *(byte*)(pX + offset1);
+                val0 = *(pX + offset0);
+                val1 = *(pX + offset1);
                 col0 = (byte)val0;
                 col1 = (byte)val1;
                 break;
@@ -315,13 +315,13 @@ namespace Quantification {
 
         for (int runIdx = 0; runIdx < PixelRunTable.Length; runIdx++) {
 
-          byte* pRun = (byte*)(pBase + PixelRunTable[runIdx].MemOffset);
+          byte* pRun = pBase + PixelRunTable[runIdx].MemOffset;
           for (ushort pixelIdx = 0; pixelIdx < PixelRunTable[runIdx].RunLength; pixelIdx++) {
 
           switch (res) {
             case 8:
-              val0 = *(byte*)(pRun + offset0);
-              val1 = *(byte*)(pRun + offset1);
+              val0 = *(pRun + offset0);
+              val1 = *(pRun + offset1);
               col0 = (byte)val0;
               col1 = (byte)val1;
               break;
@@ -424,20 +424,20 @@ namespace Quantification {
         // This is the overlap coefficient Σ(a·b) / √(Σa² · Σb²), computed on uncentred sums.
         result = stats.intensityProductSum / Math.Sqrt(stats.intensitySqrSumChan0 * stats.intensitySqrSumChan1);
         table.OverlapCoefficient.Set(result.ToString("f4"));
-        meanIntensityOverall = (double)stats.intensitySumChan0 / (double)(stats.overallPixelCount);
-        meanIntensityOverallCh1 = (double)stats.intensitySumChan1 / (double)(stats.overallPixelCount);
+        meanIntensityOverall = stats.intensitySumChan0 / (double)(stats.overallPixelCount);
+        meanIntensityOverallCh1 = stats.intensitySumChan1 / (double)(stats.overallPixelCount);
         // This is Pearson's r written with raw sums: Σ(a-ā)(b-b̄) expands to Σab - b̄Σa - āΣb +
         // n·ā·b̄. The denominator expands the same way to Σa² - 2āΣa + n·ā² for each channel.
         result = (stats.intensityProductSum 
-                  - meanIntensityOverallCh1 * (double)stats.intensitySumChan0 
-                  - meanIntensityOverall * (double)stats.intensitySumChan1
+                  - meanIntensityOverallCh1 * stats.intensitySumChan0 
+                  - meanIntensityOverall * stats.intensitySumChan1
                   + (double)stats.overallPixelCount * meanIntensityOverall * meanIntensityOverallCh1)
                / Math.Sqrt((stats.intensitySqrSumChan0 
-                            - 2 * meanIntensityOverall * (double)stats.intensitySumChan0
-                            + (double)stats.overallPixelCount * (double)meanIntensityOverall * meanIntensityOverall)
+                            - 2 * meanIntensityOverall * stats.intensitySumChan0
+                            + (double)stats.overallPixelCount * meanIntensityOverall * meanIntensityOverall)
                            * (stats.intensitySqrSumChan1
-                              - 2 * meanIntensityOverallCh1 * (double)stats.intensitySumChan1
-                              + (double)stats.overallPixelCount * (double)meanIntensityOverallCh1 * meanIntensityOverallCh1));
+                              - 2 * meanIntensityOverallCh1 * stats.intensitySumChan1
+                              + (double)stats.overallPixelCount * meanIntensityOverallCh1 * meanIntensityOverallCh1));
         table.PearsonsCorrelation.Set(result.ToString("f4"));
 
       } catch (Exception ex) {
@@ -456,9 +456,9 @@ namespace Quantification {
       try {
         // Mean coloc intensity is the coloc sum divided by the coloc pixel count. With zero coloc
         // pixels this produces NaN rather than an exception.
-        double meanIntensityColoc = (double)stats.intensitySumColocChan0 / (double)stats.colocPixelCount;
+        double meanIntensityColoc = stats.intensitySumColocChan0 / (double)stats.colocPixelCount;
         table0.MeanIntensityColoc.Set(meanIntensityColoc.ToString("f2"));
-        meanIntensityColoc = (double)stats.intensitySumColocChan1 / (double)stats.colocPixelCount;
+        meanIntensityColoc = stats.intensitySumColocChan1 / (double)stats.colocPixelCount;
         table1.MeanIntensityColoc.Set(meanIntensityColoc.ToString("f2"));
       } catch (Exception ex) {
         tracer = new DebugTracer();
@@ -543,7 +543,7 @@ namespace Quantification {
         return;
 
       DimensionVector<ulong> dimPosVector = this.m_ResourceInfoData.ViewerDimPositions.Value;
-      DMImageDescription imDesc = (DMImageDescription)this.m_CurrentImage.GetImageDescription();
+      DMImageDescription imDesc = this.m_CurrentImage.GetImageDescription();
       // If the viewer position does not fit this image's dimensions, the sub-image stays null and
       // no calculation runs.
       if (!dimPosVector.Contains(imDesc.GetDimensions())) {

@@ -208,7 +208,7 @@ namespace Quantification
                 {
                     LMSBitArray mask = new LMSBitArray(aam.Count);
                     // create a mask with the new channel enabled
-                    mask.Set((int)currentChannelIndex, true);
+                    mask.Set(currentChannelIndex, true);
 
                     // If the selected channel is not among the channels currently being acquired,
                     // the last completed position is shown instead of the one still being written.

@@ -125,7 +125,7 @@ namespace Quantification
       Graph ExtractedGraph = new Graph(this.m_Axis);
       ExtractedGraph.Label = LanguageService.Instance.GetLocalizedString("ID_CalculatorHistogram_Label");
 
-      int MaxNoOfElements = (int)roiStatistic.Histogram.Length;               // count of amplitude cells
+      int MaxNoOfElements = roiStatistic.Histogram.Length;               // count of amplitude cells
       DMImageDescription cur_ImgDesc = this.m_CurrentSubImage.GetImageDescription();
 
       DMChannelDescription cur_ChanDesc = evaluator.InputImage.GetImageDescription().GetChannelDescription(0);
@@ -142,7 +142,7 @@ namespace Quantification
 
       // With Min 0, Max 4095 and 4096 cells, the step is 1. A histogram with a single cell divides
       // by zero here.
-      double AmplStep = Math.Abs((Max_Ampl - Min_Ampl) / ((int)MaxNoOfElements - 1));      // physical width of an amplitude cell
+      double AmplStep = Math.Abs((Max_Ampl - Min_Ampl) / (MaxNoOfElements - 1));      // physical width of an amplitude cell
 
       DMDimensionDescription cur_DimDesc0 = cur_ImgDesc.GetDimDescription(0);
       DMDimensionDescription cur_DimDesc1 = cur_ImgDesc.GetDimDescription(1);
@@ -413,7 +413,7 @@ namespace Quantification
       }
 
       // An empty histogram (NumPix 0) gives NaN here.
-      double meanamplitude = (double)UnscaledMeanAmplitude / NumPix;
+      double meanamplitude = UnscaledMeanAmplitude / NumPix;
       idx = 0;
 
       for (idx = 0; idx < noOfElements; idx++)
@@ -432,7 +432,7 @@ namespace Quantification
       double analyserange = TheGraph.Axis.Max - TheGraph.Axis.Min;
       uint div = noOfElements - 1;
 
-      double AverageDispersion = (double)UnscaledDispersion / NumPix;
+      double AverageDispersion = UnscaledDispersion / NumPix;
       // Turns an index distance into a fraction of the range. For example, with 256 bins the
       // divisor is 255.
       AverageDispersion /= div;

@@ -150,15 +150,15 @@ namespace Quantification
             // Create PSF result
             Table_PSF l_Table = new Table_PSF();
 
-            double Theshold = (double)m_Params.PeakFinder_Threshold.Get();
-            uint Width = (uint)m_Params.PeakFinder_Width.Get();
+            double Theshold = m_Params.PeakFinder_Threshold.Get();
+            uint Width = m_Params.PeakFinder_Width.Get();
             EventMarkers l_EventMarkers = Results.OwnerCollection.EventMarkers;
             List<AcquisitionEvent> l_Events = Results.OwnerCollection.EventMarkers.Events;
             PSFAnalyse a_PSFAnalyse = new PSFAnalyse(TheGraph, Theshold, Width);
 
-            bool Show_Weight = (bool)m_Params.Show_Weight.Get();
-            bool Show_Threshold = (bool)m_Params.Show_Threshold.Get();
-            bool Show_HalfMaxima = (bool)m_Params.Show_HalfMaxima.Get();
+            bool Show_Weight = m_Params.Show_Weight.Get();
+            bool Show_Threshold = m_Params.Show_Threshold.Get();
+            bool Show_HalfMaxima = m_Params.Show_HalfMaxima.Get();
 
             AcquisitionEvent l_Event = null;
             int l_Index = 0;
@@ -226,7 +226,7 @@ namespace Quantification
                             // Both differences are taken above the ground level Min. Example: with
                             // Max 60, Min 10 and GlobalMax 110, the ratio is 50 / 100 * 100 = 50
                             // %.
-                            l_ratio = (double)((Peak.Max - Peak.Min) / (Peak.GlobalMax - Peak.Min)) * 100.0d;
+                            l_ratio = ((Peak.Max - Peak.Min) / (Peak.GlobalMax - Peak.Min)) * 100.0d;
                         }
 
                         l_PeakTable.RatioToMainPeak.SetValue(l_ratio, "%", 1, l_QuantityConfig);
@@ -379,7 +379,7 @@ namespace Quantification
 
             DMDimensionDescription DimInfoPixels, DimInfoLines;
             int MinPixel, NumPixels, MinLine, NumLines;
-            EPSFAverageProjectionMode l_Mode = (EPSFAverageProjectionMode)m_Params.AverProjectionMode.Get();
+            EPSFAverageProjectionMode l_Mode = m_Params.AverProjectionMode.Get();
 
             // In the horizontal mode each profile point averages a row across X, and the profile runs along Y.
             // The other mode swaps the axes.

@@ -230,7 +230,7 @@ namespace Quantification
       if (m_ResourceInfoData.CalculationEnabledEntry != null)
       {
         reset |= m_Observer.HasEntryChanged(m_ResourceInfoData.CalculationEnabledEntry);
-        calculationIsEnabled &= (bool)m_ResourceInfoData.CalculationEnabledEntry.Get();
+        calculationIsEnabled &= m_ResourceInfoData.CalculationEnabledEntry.Get();
       }
       if (PreventUpdate != null)
       {

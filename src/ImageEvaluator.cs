@@ -127,7 +127,7 @@ namespace Quantification
                 histArrayLen = (int) xSize; // -- one element for each possible value
 
                 // -- calculate new resolution/number of bits
-                iOriginalResolution = (int)System.Math.Round(System.Math.Log((double)histArrayLen) / System.Math.Log(2.0));
+                iOriginalResolution = (int)System.Math.Round(System.Math.Log(histArrayLen) / System.Math.Log(2.0));
             }
 
             ROIStatistics ret = new ROIStatistics(iOriginalResolution);
@@ -166,17 +166,17 @@ namespace Quantification
                         {
                             case 8:
                                 {
-                                    val = (UInt32)(*currentPtr);
+                                    val = *currentPtr;
                                     break;
                                 }
                             case 16:
                                 {
-                                    val = (UInt32)(*(UInt16*)currentPtr);
+                                    val = *(UInt16*)currentPtr;
                                     break;
                                 }
                             case 32:
                                 {
-                                    val = (UInt32)(*(UInt32*)currentPtr);
+                                    val = *(UInt32*)currentPtr;
                                     break;
                                 }
                             default:
@@ -241,11 +241,11 @@ namespace Quantification
                         {
                             if (read8Bit)
                             {
-                                val = (UInt32)(*ptrRow);
+                                val = *ptrRow;
                             }
                             else
                             {
-                                val = (UInt32)(*(UInt16*)ptrRow);
+                                val = *(UInt16*)ptrRow;
                             }
 
 
@@ -279,7 +279,7 @@ namespace Quantification
 
                     for( int i = (histArrayLen - 1 );i >= 0;--i )
                     {
-                        iTargetCutNumber -= (int)ret.Histogram[(int)i];
+                        iTargetCutNumber -= (int)ret.Histogram[i];
                         if( iTargetCutNumber <= 0 )
                         {
                             ret.Max = i;

@@ -40,7 +40,7 @@ namespace Quantification
 
 		public Table_MotionHistogram()
 			:
-			base((uint)1)
+			base(1)
 		{
             MinSpeed = CreateCommonEntry("Min Speed", false);
             AverageSpeed = CreateCommonEntry("Mean Speed", false);
@@ -267,7 +267,7 @@ namespace Quantification
                 for (uint ElementIdx = 0; ElementIdx < XDescription.NumberOfElements; ElementIdx++)
                 {
                     pMoX = (sbyte*)pMotionElement;
-                    pMoY = (sbyte*)((byte*)pMotionElement + IncY);
+                    pMoY = (sbyte*)(pMotionElement + IncY);
                     
                     // Each component is read as a signed byte. A pixel counts as moving only when
                     // one component exceeds 1 pixel in either direction, so vectors with both

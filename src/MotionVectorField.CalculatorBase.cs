@@ -83,7 +83,7 @@ namespace Quantification
             m_CurrentSubImage = null;
             
             if (m_CurrentImage != null)
-                ((DMObject)m_CurrentImage).Dispose();
+                m_CurrentImage.Dispose();
             
             m_CurrentImage = null;
 		    
@@ -209,7 +209,7 @@ namespace Quantification
 				m_CurrentSubImage = null;
 				
 				if (m_CurrentImage != null)
-					((DMObject)m_CurrentImage).Dispose();
+					m_CurrentImage.Dispose();
 
 				m_CurrentImage = null;
 				
@@ -309,8 +309,8 @@ namespace Quantification
             double BinX = Desc.GetDimDescription(0).NumberOfElements / 256;
             double BinY = Desc.GetDimDescription(1).NumberOfElements / 256;
             
-            newPars.BinningX = (byte)Math.Max(1, (double)BinX);
-            newPars.BinningY = (byte)Math.Max(1, (double)BinY);
+            newPars.BinningX = (byte)Math.Max(1, BinX);
+            newPars.BinningY = (byte)Math.Max(1, BinY);
             
             // Divides by the element count, 2, unlike the histogram, which divides by count minus
             // one.

@@ -205,7 +205,7 @@ namespace Quantification
             uint BeginSum = 0;
             uint EndSum = 0;
             uint Level = 0;
-            double Min = (double)GlobalMin;
+            double Min = GlobalMin;
             double GlobalMax = 0;
             int GlobalMaxPos = -1;
             double GroundSignalValue = 0;
@@ -273,7 +273,7 @@ namespace Quantification
                     CalculatedWeightPos = AvgVsWeightPos / LineTotalValue;
                 }
 
-                Info.Average = (double)LineTotalValue / Info.Length;
+                Info.Average = LineTotalValue / Info.Length;
                 // This is the intensity-weighted centre, rounded. Example: values 1, 3, 1 at
                 // offsets 0..2 give 3 / 5 = 0.6, which rounds to offset 1.
                 Info.WeightPos = Info.StartPos + (int)(CalculatedWeightPos + 0.5);
@@ -296,7 +296,7 @@ namespace Quantification
                 Info.GlobalMaxPos = GlobalMaxPos;
                 // Half height above ground, plus 0.5. Example: with Max 100 and Min 20, the target
                 // is 60.5.
-                double wantedHalfFullValue = (double)((double)Info.Max - Min) / 2.0 + Min + 0.5;
+                double wantedHalfFullValue = (Info.Max - Min) / 2.0 + Min + 0.5;
                 int CurrentPos = 0;
 
 
@@ -341,8 +341,8 @@ namespace Quantification
             if (LastVal == Val)
                 return 0.0;
 
-            double Diff = (double)Val - LastVal;
-            return ((double)Wanted - LastVal) / Diff;
+            double Diff = Val - LastVal;
+            return (Wanted - LastVal) / Diff;
         }
     }
 }

@@ -147,13 +147,13 @@ namespace Quantification
             bool parentCalcEnabled = true;
             if (this.m_ResourceInfo.CalculationEnabledEntry != null)
             {
-                parentCalcEnabled = (bool)this.m_ResourceInfo.CalculationEnabledEntry.Get();
+                parentCalcEnabled = this.m_ResourceInfo.CalculationEnabledEntry.Get();
             }
 
             bool isCorrectTool = true;
             if (m_CurrentQuantifyToolEntry != null)
             {
-                EQuantifyMotionToolType t = (EQuantifyMotionToolType)m_CurrentQuantifyToolEntry.Get();
+                EQuantifyMotionToolType t = m_CurrentQuantifyToolEntry.Get();
 
                 isCorrectTool = (t == EQuantifyMotionToolType.eVector);
             }
