@@ -198,8 +198,7 @@ namespace Quantification
                 if (this.m_CurrentImage == null)
                     return;
 
-                DimensionVector<ulong> lastPos = null;
-                lastPos = this.m_CurrentDimPosition;
+                DimensionVector<ulong> lastPos = this.m_CurrentDimPosition;
 
                 int currentChannelIndex = this.m_CurrentChannelIndex.Value;
                 bool showLastDimPosition = false;
@@ -431,8 +430,6 @@ namespace Quantification
 
                 try
                 {
-                    Action dodefaultpeak = null;
-
                     CommonDataStructures.ROIs.ROIStatistics stat = roiEvaluator.GetStatistics();
 
                     int histogramCount = stat.Histogram.Length;
@@ -459,7 +456,7 @@ namespace Quantification
                     {
                         _Dispatcher.BeginInvoke(
                             DispatcherPriority.Normal,
-                            dodefaultpeak ?? (dodefaultpeak = () =>
+                            new Action(() =>
                             {
                                 RO.Object = graph;
                                 SubjectManager.Update();

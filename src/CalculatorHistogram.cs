@@ -414,7 +414,6 @@ namespace Quantification
 
       // An empty histogram (NumPix 0) gives NaN here.
       double meanamplitude = UnscaledMeanAmplitude / NumPix;
-      idx = 0;
 
       for (idx = 0; idx < noOfElements; idx++)
       {
@@ -443,8 +442,7 @@ namespace Quantification
         UnscaledStandard_Deviation = UnscaledVariance / (NumPix - 1);
       else
         UnscaledStandard_Deviation = 0; //If NumPix == 1, UnscaledStandard_Deviation = 0 so we avoid Div/0
-      double negsqrt = Math.Sqrt(UnscaledStandard_Deviation);
-      double standard_deviation_temp = negsqrt;
+      double standard_deviation_temp = Math.Sqrt(UnscaledStandard_Deviation);
       standard_deviation_temp /= div;
       standard_deviation = (Math.Abs(analyserange) * standard_deviation_temp);
 

@@ -35,8 +35,7 @@ namespace Quantification
     {
       uint noOfElements = TheGraph.Count;
 
-      double fwhm = Math.Abs(TheGraph.Axis.Max - TheGraph.Axis.Min);
-      PhysicalLength = fwhm;
+      PhysicalLength = Math.Abs(TheGraph.Axis.Max - TheGraph.Axis.Min);
       NumberOfPixels = noOfElements;
 
       uint idx = 0;

@@ -431,11 +431,6 @@ namespace Quantification
 
             CommonDataStructures.Graph GraphDirection = new CommonDataStructures.Graph(XAxisDirection);
 
-            if (DirectionValues.Count > 0)
-            {
-                int key1 = (int)DirectionValues.GetByIndex(0);
-            }
-            
             // Direction bins are 20 degrees wide.
             int HelpDirectionMin = 20;
             

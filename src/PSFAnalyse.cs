@@ -77,13 +77,12 @@ namespace Quantification
         /// Keeps at most the three widest runs that are at least Width samples long, then computes
         /// their weights, ground level and half maxima.
         /// </summary>
-        public PSFAnalyse(IGraph TheGraph, double Theshold, uint Width)
+        public PSFAnalyse(IGraph TheGraph, double Threshold, uint Width)
         {
             Result.Clear();
-            double peakDetectionThreshold = Theshold;            
 
             // Find peaks according to threshold and edge
-            PSFPeakMap m_Map = FindPeaks(TheGraph, peakDetectionThreshold, Width);
+            PSFPeakMap m_Map = FindPeaks(TheGraph, Threshold, Width);
 
             // Sorts peaks by its widths, most wide peaks are considered first:
             PSFPeakMap m_SortedResult = new PSFPeakMap();
