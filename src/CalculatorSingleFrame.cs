@@ -96,7 +96,7 @@ namespace Quantification
         for (int i = 0; i < currentImages.Count; i++)
         {
           // -1 marks single-image mode, which turns off multi-image colour shading.
-          int multiImageIndex = currentImages.Count > 1 ? i : -1;
+          int multiImageIndex = currentImages.Count > 1 ? i : InvalidMultiImageIndex;
           SubCalculatorSingleFrame subCalculator = null;
 
           if (_SubImageCalculator.Count > i)

@@ -136,7 +136,7 @@ namespace Quantification
     /// Returns the saturated (last) colour of the channel's lookup table. It falls back to the
     /// default colour on a null image, an unknown lookup table or any error.
     /// </summary>
-    public static Color GetChannelColor(IImage Image, int ChannelIndex, int multiimageIndex = -1, int multiimageCount = 1)
+    public static Color GetChannelColor(IImage Image, int ChannelIndex, int multiimageIndex = CalculatorBase.InvalidMultiImageIndex, int multiimageCount = 1)
     {
       if (Image == null)
         return QuantificationColor.Default;
@@ -167,7 +167,7 @@ namespace Quantification
 
         Color color = Color.FromArgb((int)rgbSat.R, (int)rgbSat.G, (int)rgbSat.B);
 
-        if (multiimageIndex != -1)
+        if (multiimageIndex != CalculatorBase.InvalidMultiImageIndex)
         {
           color = ChangeColor(color, multiimageIndex, multiimageCount);
         }

@@ -438,7 +438,7 @@ namespace Quantification
             
             // Put all "direction keys" into sorted list:
             
-            for (int Key = -180; Key <= 180; Key += 20)
+            for (int Key = -180; Key <= 180; Key += HelpDirectionMin)
                 DirValues[Key] = 0.0;
               
                 
