@@ -241,17 +241,17 @@ namespace Quantification
             
             // Time per frame step: the T axis length spread over the gaps between its frames. Two
             // frames of total length 0.5 give 0.5 per step; a single frame would divide by zero.
-            double FrameRate = (TDescription.Length / (TDescription.NumberOfElements - 1));
+            double FrameInterval = (TDescription.Length / (TDescription.NumberOfElements - 1));
             // Byte offset from the X motion component to the Y component of the same pixel, taken
             // from the second channel.
-            ulong IncY = HelpImageDescription.GetChannelDescription(1).MemoryOffset.BytesInc;
+            ulong YComponentOffset = HelpImageDescription.GetChannelDescription(1).MemoryOffset.BytesInc;
             
             SortedList SpeedValues = new SortedList();
             SortedList DirectionValues = new SortedList();
             
             uint Events = 0;
             
-            int Max = (int)YDescription.NumberOfElements * (int)XDescription.NumberOfElements;
+            int TotalPixels = (int)YDescription.NumberOfElements * (int)XDescription.NumberOfElements;
             
             MemoryAccess Memory = MotionImage.GetMemory(false);
             byte* pMotionElement = (byte*)Memory.GetMemoryPtr();
@@ -267,7 +267,7 @@ namespace Quantification
                 for (uint ElementIdx = 0; ElementIdx < XDescription.NumberOfElements; ElementIdx++)
                 {
                     pMoX = (sbyte*)pMotionElement;
-                    pMoY = (sbyte*)(pMotionElement + IncY);
+                    pMoY = (sbyte*)(pMotionElement + YComponentOffset);
                     
                     // Each component is read as a signed byte. A pixel counts as moving only when
                     // one component exceeds 1 pixel in either direction, so vectors with both
@@ -285,7 +285,7 @@ namespace Quantification
 
                         // Speed is keyed by its exact double value, so equal speeds share one
                         // counter.
-                        double Key = Speed / FrameRate;
+                        double Key = Speed / FrameInterval;
                         
                         if (!SpeedValues.Contains(Key))
                             SpeedValues[Key] = 0;
@@ -317,7 +317,7 @@ namespace Quantification
 
             CommonDataStructures.Graph GraphSpeed = new CommonDataStructures.Graph(XAxisSpeed);
             
-            double XMin = 0;
+            double SpeedRange = 0;
             double YMin = 2000000;
             double YMax = -2000000;
             
@@ -330,18 +330,18 @@ namespace Quantification
             if (SpeedValues.Count > 0)
             {
                 // The largest measured speed is taken here but overwritten on the next line.
-                XMin = (double)SpeedValues.GetKeyList()[SpeedValues.Count - 1];
+                SpeedRange = (double)SpeedValues.GetKeyList()[SpeedValues.Count - 1];
                 
                 // The histogram range is fixed to 30 pixels per frame step on the coarser axis,
-                // not to the measured maximum. When no pixel moved, XMin stays 0, so HelpValueMin
+                // not to the measured maximum. When no pixel moved, SpeedRange stays 0, so SpeedBinWidth
                 // is 0 and the divisions below give infinities or NaN.
-                XMin = Math.Max((30 * XDescription.Length) / (XDescription.NumberOfElements * FrameRate),
-                                (30 * YDescription.Length) / (YDescription.NumberOfElements * FrameRate));
+                SpeedRange = Math.Max((30 * XDescription.Length) / (XDescription.NumberOfElements * FrameInterval),
+                                      (30 * YDescription.Length) / (YDescription.NumberOfElements * FrameInterval));
             }
             
-            // The speed histogram has 40 bins, each HelpValueMin wide.
+            // The speed histogram has 40 bins, each SpeedBinWidth wide.
             int ValueCount = 40;
-            double HelpValueMin =  (XMin / ValueCount);
+            double SpeedBinWidth =  (SpeedRange / ValueCount);
 
             SortedList Values = new SortedList();
             
@@ -356,7 +356,7 @@ namespace Quantification
             {
                 // Bin index by truncation. Speeds above the fixed range get indices of 40 or more,
                 // and new bins are added for them.
-                int Key = (int)((double)entry.Key / HelpValueMin);
+                int Key = (int)((double)entry.Key / SpeedBinWidth);
 
                 if (!Values.Contains(Key))
                     Values[Key] = 0.0;
@@ -404,13 +404,13 @@ namespace Quantification
 
             // Mean bin index times bin width gives the mean speed. With no motion events,
             // XNumberMotions is 0 and the result is NaN.
-            YMeanSpeed = (HelpValueMin*YMeanSpeed) / XNumberMotions;
+            YMeanSpeed = (SpeedBinWidth*YMeanSpeed) / XNumberMotions;
             StdDev     = StdDev / XNumberMotions;
-            StdDev     = HelpValueMin * Math.Sqrt(StdDev);
+            StdDev     = SpeedBinWidth * Math.Sqrt(StdDev);
             
             
-            YMin       = HelpValueMin*YMin;
-            YMax       = HelpValueMin*YMax;
+            YMin       = SpeedBinWidth*YMin;
+            YMax       = SpeedBinWidth*YMax;
             
             // Add all the calculated values to the graph:
             
@@ -419,9 +419,9 @@ namespace Quantification
                 GraphValue helpGV = new GraphValue();
                 
                 // X position is the lower edge of the bin in speed units.
-                helpGV.AxisIndex  = XAxisSpeed.Add(HelpValueMin * (int)(entry.Key));
+                helpGV.AxisIndex  = XAxisSpeed.Add(SpeedBinWidth * (int)(entry.Key));
                 // Percentage of all image pixels that fall in this bin.
-                helpGV.Value      = (100*(double)entry.Value) / Max;
+                helpGV.Value      = (100*(double)entry.Value) / TotalPixels;
                 
                 GraphSpeed.Add(helpGV);
             }
@@ -432,13 +432,13 @@ namespace Quantification
             CommonDataStructures.Graph GraphDirection = new CommonDataStructures.Graph(XAxisDirection);
 
             // Direction bins are 20 degrees wide.
-            int HelpDirectionMin = 20;
+            int DirectionBinWidth = 20;
             
             SortedList DirValues = new SortedList();
             
             // Put all "direction keys" into sorted list:
             
-            for (int Key = -180; Key <= 180; Key += HelpDirectionMin)
+            for (int Key = -180; Key <= 180; Key += DirectionBinWidth)
                 DirValues[Key] = 0.0;
               
                 
@@ -452,7 +452,7 @@ namespace Quantification
             foreach (DictionaryEntry entry in DirectionValues)
             {
                 // Rounds to the nearest bin centre. For example, 29 becomes 20 and 31 becomes 40.
-                int Key = (int)Math.Round((int)entry.Key/(double)HelpDirectionMin) * HelpDirectionMin;
+                int Key = (int)Math.Round((int)entry.Key/(double)DirectionBinWidth) * DirectionBinWidth;
                 
                 if (!DirValues.Contains(Key))
                     DirValues[Key] = 0.0;
@@ -485,7 +485,7 @@ namespace Quantification
                 
                 helpGV.AxisIndex  = XAxisDirection.Add((int)entry.Key);
                 // Fraction of all pixels, not a percentage, unlike the speed graph.
-                helpGV.Value      = (double)entry.Value / Max;
+                helpGV.Value      = (double)entry.Value / TotalPixels;
                 
                 GraphDirection.Add(helpGV);
             }

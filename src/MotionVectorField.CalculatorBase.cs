@@ -134,7 +134,7 @@ namespace Quantification
             
             ulong SubAddr = 0;
             
-            bool nonAdjacentPair = false;
+            bool hasFramePair = false;
 
             for (int i = 0; i < nDims; ++i)
             {
@@ -157,12 +157,12 @@ namespace Quantification
                 
                     if (DimDesc.DimID == EDimIdentifier.EDimT)
                     {
-                        nonAdjacentPair = true;
+                        hasFramePair = true;
                         
                         // The pair needs the next frame. On the last time point no pair exists,
                         // and no sub-image is made.
                         if (coord + 1 >= DimDesc.NumberOfElements)
-                            nonAdjacentPair = false;
+                            hasFramePair = false;
                         
                         // Keeps the per-step duration, so the two-frame window has the length of
                         // one step.
@@ -181,7 +181,7 @@ namespace Quantification
             } // for
             
             // Without a T dimension, or on its last frame, nothing is computed.
-            if (!nonAdjacentPair)
+            if (!hasFramePair)
                 return;
             
             m_CurrentSubImage = m_CurrentImage.GetSubImage(SubAddr, newIDesc);
@@ -220,18 +220,18 @@ namespace Quantification
 				
 
 				// Only a DMImage is kept; any other element fetched is disposed.
-				DMObject tmp = DataContainerClient.Instance().GetFactory().GetElement(Id);
+				DMObject element = DataContainerClient.Instance().GetFactory().GetElement(Id);
 				
-				if (tmp is DMImage) 
+				if (element is DMImage) 
 				{
-					m_CurrentImage = (DMImage)tmp;
+					m_CurrentImage = (DMImage)element;
 				    
 					ResetSubImage();
 				} 
 				else
 				{
-					if (tmp != null)
-						tmp.Dispose();
+					if (element != null)
+						element.Dispose();
 				} // if 
 			} catch (DMException) {
 
