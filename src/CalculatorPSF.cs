@@ -150,11 +150,11 @@ namespace Quantification
             // Create PSF result
             Table_PSF l_Table = new Table_PSF();
 
-            double Theshold = m_Params.PeakFinder_Threshold.Get();
+            double Threshold = m_Params.PeakFinder_Threshold.Get();
             uint Width = m_Params.PeakFinder_Width.Get();
             EventMarkers l_EventMarkers = Results.OwnerCollection.EventMarkers;
             List<AcquisitionEvent> l_Events = Results.OwnerCollection.EventMarkers.Events;
-            PSFAnalyse a_PSFAnalyse = new PSFAnalyse(TheGraph, Theshold, Width);
+            PSFAnalyse l_PSFAnalyse = new PSFAnalyse(TheGraph, Threshold, Width);
 
             bool Show_Weight = m_Params.Show_Weight.Get();
             bool Show_Threshold = m_Params.Show_Threshold.Get();
@@ -166,7 +166,7 @@ namespace Quantification
             // Orders the peaks by weight position from left to right. A duplicate WeightPos would
             // make Add throw, and the catch in CreateOutputs would then drop this channel.
             SortedList SortedPeaks = new SortedList();
-            foreach (PSFPeakInfo Peak in a_PSFAnalyse.Result)
+            foreach (PSFPeakInfo Peak in l_PSFAnalyse.Result)
             {
                 SortedPeaks.Add(Peak.WeightPos, Peak);
             }

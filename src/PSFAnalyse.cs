@@ -82,21 +82,21 @@ namespace Quantification
             Result.Clear();
 
             // Find peaks according to threshold and edge
-            PSFPeakMap m_Map = FindPeaks(TheGraph, Threshold, Width);
+            PSFPeakMap Peaks = FindPeaks(TheGraph, Threshold, Width);
 
             // Sorts peaks by its widths, most wide peaks are considered first:
-            PSFPeakMap m_SortedResult = new PSFPeakMap();
-            for (int i = 0; i < m_Map.Count; i++)
+            PSFPeakMap SortedPeaks = new PSFPeakMap();
+            for (int i = 0; i < Peaks.Count; i++)
             {
-                PSFPeakInfo Info = m_Map[i];
+                PSFPeakInfo Info = Peaks[i];
                 if (Info.Length < Width)
                 {
                     // discard to small peaks
                     break;
                 }
-                m_SortedResult.Insert(Info);
+                SortedPeaks.Insert(Info);
 
-                if (m_SortedResult.Count >= 3)
+                if (SortedPeaks.Count >= 3)
                 {
                     break;
                 }
@@ -107,13 +107,13 @@ namespace Quantification
             double ValScaleFactor = 1;
             GetMinMax(TheGraph, out Min, out Max);                                    
             // ValScaleFactor is passed but not used inside Analyse.
-            Analyse(TheGraph, Min, ValScaleFactor, m_SortedResult);
+            Analyse(TheGraph, Min, ValScaleFactor, SortedPeaks);
 
 
             // Result drops peaks whose WeightPos is negative.
-            for (int i = 0; i < m_SortedResult.Count; i++)
+            for (int i = 0; i < SortedPeaks.Count; i++)
             {
-                PSFPeakInfo Info = m_SortedResult[i];
+                PSFPeakInfo Info = SortedPeaks[i];
                 if (Info.WeightPos >= 0)
                 {
                     Result.Add(Info);
@@ -201,8 +201,8 @@ namespace Quantification
         /// </summary>
         private bool Analyse(IGraph Graph, double GlobalMin, double ValScaleFactor, PSFPeakMap SortedResult)
         {
-            uint BeginSum = 0;
-            uint EndSum = 0;
+            uint BeginPos = 0;
+            uint EndPos = 0;
             uint Level = 0;
             double Min = GlobalMin;
             double GlobalMax = 0;
@@ -212,17 +212,17 @@ namespace Quantification
             for (int i = 0; i < SortedResult.Count; i++)
             {
                 PSFPeakInfo Info = SortedResult[i];
-                BeginSum = EndSum;
-                EndSum = (uint)Info.StartPos;
+                BeginPos = EndPos;
+                EndPos = (uint)Info.StartPos;
                 if (Level > 0)
                 {
                     if (Level == 1)
                     {
-                        Min = Graph[BeginSum].Value;
+                        Min = Graph[BeginPos].Value;
                     }
                     // Peaks are visited in width order, not by position: the gap is scanned between
                     // the two peak starts whichever comes first.
-                    for (uint CurrentPos = Math.Min(BeginSum, EndSum); CurrentPos <= Math.Max(BeginSum, EndSum); CurrentPos++)
+                    for (uint CurrentPos = Math.Min(BeginPos, EndPos); CurrentPos <= Math.Max(BeginPos, EndPos); CurrentPos++)
                     {
                         double Value = Graph[CurrentPos].Value;
                         if (Value < Min)
