@@ -181,11 +181,11 @@ namespace Quantification {
         byte col0 = 0, col1 = 0;
         // The thresholds are fractions of full scale turned into 0..255 scatterplot units and
         // rounded to nearest. Example: 0.2 * 255 + 0.5 = 51.5, truncated to 51.
-        ulong val1square = (ulong)(backgroundThreshCh1 * 255 + 0.5f);
-        ulong val0square = (ulong)(backgroundThreshCh0 * 255 + 0.5f);
+        ulong threshold1 = (ulong)(backgroundThreshCh1 * 255 + 0.5f);
+        ulong threshold0 = (ulong)(backgroundThreshCh0 * 255 + 0.5f);
         // This is t0²·t1², the right-hand side of the ellipse test below. If either threshold
         // rounds to 0, this product is 0 and no pixel is ever counted as background.
-        ulong backgroundThreshSquared = val0square * val0square * val1square * val1square;
+        ulong backgroundThreshSquared = threshold0 * threshold0 * threshold1 * threshold1;
         byte* pBase = (byte*)mA.GetMemoryPtr();
         byte* pChannel = pBase;
         byte* pX;
@@ -238,7 +238,7 @@ namespace Quantification {
             // ellipse in scatterplot space with semi-axes t0 and t1. Both sides are multiplied by
             // t0²·t1² to stay in integers. Example: t0 = 51, t1 = 102, col0 = 30, col1 = 60 gives
             // 900·10404 + 3600·2601 = 18727200 against 27060804, so the pixel is background.
-            if ((ulong)col0 * col0 * val1square * val1square + (ulong)col1 * col1 * val0square * val0square >= backgroundThreshSquared) {
+            if ((ulong)col0 * col0 * threshold1 * threshold1 + (ulong)col1 * col1 * threshold0 * threshold0 >= backgroundThreshSquared) {
               // Only non-background pixels whose scatterplot cell is marked are counted as
               // colocalized. A non-background pixel with an unmarked cell adds to no coloc sum,
               // but it still counts as foreground.
@@ -308,9 +308,9 @@ namespace Quantification {
         uint incX = (uint)imDesc.GetDimDescription(0).MemoryIncrement.BytesInc;
         uint incY = (uint)imDesc.GetDimDescription(1).MemoryIncrement.BytesInc;
         byte col0 = 0, col1 = 0;
-        ulong val1square = (ulong)(backgroundThreshCh1 * 255 + 0.5f);
-        ulong val0square = (ulong)(backgroundThreshCh0 * 255 + 0.5f);
-        ulong backgroundThreshSquared = val0square * val0square * val1square * val1square;
+        ulong threshold1 = (ulong)(backgroundThreshCh1 * 255 + 0.5f);
+        ulong threshold0 = (ulong)(backgroundThreshCh0 * 255 + 0.5f);
+        ulong backgroundThreshSquared = threshold0 * threshold0 * threshold1 * threshold1;
         byte* pBase = (byte*)mA.GetMemoryPtr();
 
         for (int runIdx = 0; runIdx < PixelRunTable.Length; runIdx++) {
@@ -358,7 +358,7 @@ namespace Quantification {
             stats.intensitySqrSumChan0 += (double)val0 * val0;
             stats.intensitySqrSumChan1 += (double)val1 * val1;
             stats.intensityProductSum += (double)val0 * val1;
-            if ((ulong)col0 * col0 * val1square * val1square + (ulong)col1 * col1 * val0square * val0square >= backgroundThreshSquared) {
+            if ((ulong)col0 * col0 * threshold1 * threshold1 + (ulong)col1 * col1 * threshold0 * threshold0 >= backgroundThreshSquared) {
               if (ScatterplotMatrix[col0, col1] > 0) {
                 stats.intensitySumColocChan0 += val0;
                 stats.intensitySumColocChan1 += val1;

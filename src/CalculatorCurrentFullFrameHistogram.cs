@@ -202,16 +202,16 @@ namespace Quantification
 
                 int currentChannelIndex = this.m_CurrentChannelIndex.Value;
                 bool showLastDimPosition = false;
-                LMSBitArray aam = this.m_AquisitionChannelMask.Value;
-                if (aam.GetNumberOfSetBits() > 0)
+                LMSBitArray acquisitionMask = this.m_AquisitionChannelMask.Value;
+                if (acquisitionMask.GetNumberOfSetBits() > 0)
                 {
-                    LMSBitArray mask = new LMSBitArray(aam.Count);
+                    LMSBitArray mask = new LMSBitArray(acquisitionMask.Count);
                     // create a mask with the new channel enabled
                     mask.Set(currentChannelIndex, true);
 
                     // If the selected channel is not among the channels currently being acquired,
                     // the last completed position is shown instead of the one still being written.
-                    if (!mask.AnyTrueOfAnd(aam))
+                    if (!mask.AnyTrueOfAnd(acquisitionMask))
                     {
                         showLastDimPosition = true;
                     }

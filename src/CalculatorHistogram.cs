@@ -96,7 +96,7 @@ namespace Quantification
     /// only when it is newly created, so later ROIs of the same image and channel reuse its axis
     /// values.
     /// </summary>
-    private void CalculateHistogram(ROIEvaluator evaluator, int iChannel, ResultObject GraphResult, ResultObject TabelResult,
+    private void CalculateHistogram(ROIEvaluator evaluator, int iChannel, ResultObject GraphResult, ResultObject TableResult,
                                     ResultObject TopoResult)
     {
       ROIStatistics roiStatistic = evaluator.GetStatistics();
@@ -152,12 +152,12 @@ namespace Quantification
       // factors when both of their units match.
       double factor = length / noOfElements;
       double factor_x = 1, factor_y = 1;
-      string s1_x_Unit = null, s2_x_Unit = null;
-      cur_ImgDesc.GetWorldToPixelFactors(1, ref factor_x, ref factor_y, ref s1_x_Unit, ref s2_x_Unit);
+      string unitX = null, unitY = null;
+      cur_ImgDesc.GetWorldToPixelFactors(1, ref factor_x, ref factor_y, ref unitX, ref unitY);
 
-      if (s1_x_Unit == s2_x_Unit)
+      if (unitX == unitY)
       {
-        factor = s1_x_Unit == s2_x_Unit ? factor_x * factor_y : 0;
+        factor = unitX == unitY ? factor_x * factor_y : 0;
       }
 
       // ROI area in squared length units. It is also the denominator of the surface-to-area ratio.
@@ -225,7 +225,7 @@ namespace Quantification
         Tab_Histogram.RoiArea.SetValue(roiStatistic.RoiArea, cur_DimDesc0.Unit, 2, systemOfUnits);
       }
       Tab_Histogram.RoiPixelCount.SetValue(roiStatistic.RoiPixelCount, "pixel", 1, systemOfUnits);
-      TabelResult.Object = Tab_Histogram;
+      TableResult.Object = Tab_Histogram;
 
       // A topography result exists only for channels whose unit is "m"; see CreateOutputs.
       if (TopoResult != null)
@@ -314,7 +314,7 @@ namespace Quantification
         }
 
         ResultObject histogramResult = (ResultObject)Info.ChannelGraphResults[iChannel];
-        ResultObject tabelResult = (ResultObject)Info.ChannelTableResults[iChannel];
+        ResultObject tableResult = (ResultObject)Info.ChannelTableResults[iChannel];
 
         ResultObject topoResult = null;
         // OtherResults holds the topography tables of the metre channels only, in channel order.
@@ -328,7 +328,7 @@ namespace Quantification
           // Images named "AutoFocusHS" keep their result objects, but they are never calculated.
           if (m_CurrentImage.GetName() != "AutoFocusHS")
           {
-            CalculateHistogram(evaluator, iChannel, histogramResult, tabelResult, topoResult);
+            CalculateHistogram(evaluator, iChannel, histogramResult, tableResult, topoResult);
           }
         }
         catch (Exception eh)

@@ -142,9 +142,9 @@ namespace Quantification
           }
         }
 
-        foreach (SubCalculatorSingleFrame subImageCalclator in _SubImageCalculator)
+        foreach (SubCalculatorSingleFrame subImageCalculator in _SubImageCalculator)
         {
-          subImageCalclator.CreateRelativeValues = !allMaxPossValueTheSame;
+          subImageCalculator.CreateRelativeValues = !allMaxPossValueTheSame;
         }
 
         if (_SubImageCalculator.Count > 0)

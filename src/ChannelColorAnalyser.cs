@@ -40,8 +40,8 @@ namespace Quantification
 
       uint idx = 0;
 
-      double value = 0.0;
-      double relval = 0.0;
+      double valueSum = 0.0;
+      double weightedPosSum = 0.0;
 
       for (idx = 0; idx < noOfElements; idx++)
       {
@@ -54,9 +54,9 @@ namespace Quantification
           PosMax = gv.AxisValue;
         }
 
-        value += gv.Value;
+        valueSum += gv.Value;
 
-        relval += gv.AxisValue * gv.Value;
+        weightedPosSum += gv.AxisValue * gv.Value;
 
         if (gv.Value > MaxAmplitude)
         {
@@ -74,16 +74,16 @@ namespace Quantification
       // Center Of Mass
       CenterOfMassPos = 0.0;
       // Zero total weight leaves the centre of mass at 0.
-      if (value != 0.0)
-        CenterOfMassPos = relval / value;
+      if (valueSum != 0.0)
+        CenterOfMassPos = weightedPosSum / valueSum;
 
       //Mean
       double mean = 0.0;
 
       if (noOfElements > 0)
-        mean = value / noOfElements;
+        mean = valueSum / noOfElements;
 
-      double temp = 0.0;
+      double absDeviationSum = 0.0;
       Mean = mean;
       Variance = 0.0;
 
@@ -91,7 +91,7 @@ namespace Quantification
       {
         PhysicalGraphValue gv = TheGraph.GetPhysValAt(i);
 
-        temp += System.Math.Abs(gv.Value - mean);
+        absDeviationSum += System.Math.Abs(gv.Value - mean);
         Variance += (gv.Value - mean) * (gv.Value - mean);
       }
 
@@ -103,7 +103,7 @@ namespace Quantification
 
       if (noOfElements > 1)
       {
-        Average_Deviation = temp / noOfElements;
+        Average_Deviation = absDeviationSum / noOfElements;
       }
 
       Standard_Deviation = System.Math.Sqrt(Variance);
@@ -212,11 +212,11 @@ namespace Quantification
 
       // Steps move towards the middle. High values go down and low values go up by (100 - v) /
       // count.
-      int minChange = satShift > 50 ? -1 * (satShift / multiimageCount) : (100 - satShift) / multiimageCount;
-      int maxChange = lightnessShift > 50 ? -1 * (lightnessShift / multiimageCount) : (100 - lightnessShift) / multiimageCount;
+      int satStep = satShift > 50 ? -1 * (satShift / multiimageCount) : (100 - satShift) / multiimageCount;
+      int lightnessStep = lightnessShift > 50 ? -1 * (lightnessShift / multiimageCount) : (100 - lightnessShift) / multiimageCount;
 
-      satShift += multiimageIndex * minChange;
-      lightnessShift += multiimageIndex * maxChange;
+      satShift += multiimageIndex * satStep;
+      lightnessShift += multiimageIndex * lightnessStep;
 
       ROIHSVColorCreator.Hsv2RgbConv(ref r, ref g, ref b, hueShift, satShift, lightnessShift, 359, 100, 255);
       color = Color.FromArgb(r, g, b);

@@ -52,13 +52,13 @@ namespace Quantification
             resultSelectors.Add(SelectorName.Colocalization);
             // The first result container created here is not named or kept.
             m_ResultsCollection.CreateQuantificationResults(resultSelectors);
-            QuantificationResults Colocalization1 = m_ResultsCollection.CreateQuantificationResults(resultSelectors);
-            Colocalization1.Name = "ColocalizationChannels";
+            QuantificationResults channelResults = m_ResultsCollection.CreateQuantificationResults(resultSelectors);
+            channelResults.Name = "ColocalizationChannels";
             // Max possible value 0 for both channel and overall results.
-            Colocalization1.SetMaximalPossibleValue("ColocalizationChannels", 0);
-            QuantificationResults Colocalization2 = m_ResultsCollection.CreateQuantificationResults(resultSelectors);
-            Colocalization2.Name = "ColocalizationOverall";
-            Colocalization2.SetMaximalPossibleValue("ColocalizationOverall", 0);
+            channelResults.SetMaximalPossibleValue("ColocalizationChannels", 0);
+            QuantificationResults overallResults = m_ResultsCollection.CreateQuantificationResults(resultSelectors);
+            overallResults.Name = "ColocalizationOverall";
+            overallResults.SetMaximalPossibleValue("ColocalizationOverall", 0);
             CalculatorSourceData calcSourceData = m_ResourceInfo;
             // The calculator gets this class's own enable entry in place of the shared one, so
             // colocalization runs only while its tool is selected.
