@@ -98,8 +98,8 @@ namespace Quantification
             m_SpeedResults          = this.m_ResultsCollection.CreateQuantificationResults(selectorNames); 
             m_DirectionResults      = this.m_ResultsCollection.CreateQuantificationResults(selectorNames); 
 
-            // Assigning the entry changes this.m_ResourceInfo itself if CalculatorSourceData is a
-            // class. The parent's entry was registered on the validator first, so it still drives
+            // CalculatorSourceData is a struct, so only this copy gets the motion enable entry. The
+            // parent's entry was registered on the validator first, so it still drives
             // recalculation.
             CalculatorSourceData resourceInfo = this.m_ResourceInfo;
             resourceInfo.CalculationEnabledEntry = m_MotionCalcEnabled;
