@@ -121,11 +121,11 @@ namespace Quantification
         /// </summary>
         public static string CreateChannelSelectorValue(int multiImageIndex, int channelIndex, bool shortChannelDesc = false)
         {
-            string shortImgImage = "";
+            string imagePrefix = "";
             if (multiImageIndex > InvalidMultiImageIndex)
-                shortImgImage = "Img" + ValueSeparator + (multiImageIndex + 1).ToString() + ImageChannelSeparator;
+                imagePrefix = "Img" + ValueSeparator + (multiImageIndex + 1).ToString() + ImageChannelSeparator;
             
-            return CreateChannelSelectorValue(shortImgImage, channelIndex, shortChannelDesc);
+            return CreateChannelSelectorValue(imagePrefix, channelIndex, shortChannelDesc);
         }
 
         /// <summary>

@@ -437,12 +437,12 @@ namespace Quantification
       AverageDispersion /= div;
       average_deviation = (Math.Abs(analyserange) * AverageDispersion);
 
-      double UnscaledStandard_Deviation = 0;
+      double UnscaledSampleVariance = 0;
       if (NumPix > 1)
-        UnscaledStandard_Deviation = UnscaledVariance / (NumPix - 1);
+        UnscaledSampleVariance = UnscaledVariance / (NumPix - 1);
       else
-        UnscaledStandard_Deviation = 0; //If NumPix == 1, UnscaledStandard_Deviation = 0 so we avoid Div/0
-      double standard_deviation_temp = Math.Sqrt(UnscaledStandard_Deviation);
+        UnscaledSampleVariance = 0; //If NumPix == 1, UnscaledSampleVariance = 0 so we avoid Div/0
+      double standard_deviation_temp = Math.Sqrt(UnscaledSampleVariance);
       standard_deviation_temp /= div;
       standard_deviation = (Math.Abs(analyserange) * standard_deviation_temp);
 
