@@ -708,7 +708,7 @@ namespace Quantification
                 {
                 }
 
-                //### {flow_drill_down -m quantification} ###4 1a. Type check for image data casting
+                // Type check for image data casting
                 DMImage CurrentDMImage = tempObj as DMImage;
                 if (CurrentDMImage != null)
                 {
@@ -716,10 +716,10 @@ namespace Quantification
                     bool hasAttach = CurrentDMImage.GetAttachment(att);
 
                     // update axis
-                    //### {flow_drill_down -m quantification} ###4 1b. Retrieve stack dimension
+                    // Retrieve stack dimension
                     EStackProfileDimIdentifier CurrentDim = m_WorkingStackDimension.Value;
 
-                    //### {flow_drill_down -m quantification} ###4 1c. Check number of frames as a basis for following axis arrangements 
+                    // Check number of frames as a basis for following axis arrangements
                     if (m_CurrentImageFrame == 0)
                     {
                         // An image is appended to the axis only when the axis has not reached the
@@ -751,7 +751,7 @@ namespace Quantification
 
                     IImage CurrentImage = CurrentDMImage.GetSubImage(offsetByte, localImageDesc);
 
-                    //### {flow_drill_down -m quantification} ###5 1e.Compute offsets to points in memory
+                    // Compute offsets to points in memory
                     UInt64 numberOfElems = 0;
                     UInt64 spaceIncrement = 0;
                     DMDimensionDescription cycleDimDesc = null;
@@ -777,7 +777,7 @@ namespace Quantification
                         }
 
                         numberOfElems = cycleDimDesc.NumberOfElements;
-                        //### {flow_drill_down -m quantification} ###5 1f. Calculate Z cycle
+                        // Calculate Z cycle
                         spaceIncrement = cycleDimDesc.MemoryIncrement.BytesInc;
                     }
 
@@ -807,7 +807,7 @@ namespace Quantification
                         {
                             EStackProfileDimIdentifier dim = (EStackProfileDimIdentifier)kvp.Key;
                             UInt64 index = kvp.Value;
-                            //### {flow_drill_down -m quantification} ###5 1g. Calculate influence of other dimensions
+                            // Calculate influence of other dimensions
                             if (HasDescriptionDimension(localImageDesc, dim))
                             {
                                 LMSDataContainerWrapper.DMDimensionDescription otherDim = GetDimDescription(localImageDesc, dim);
@@ -828,7 +828,7 @@ namespace Quantification
                             offDepthByte = localImageDesc.CalculateFrameOffset(m_CurrentImageFrame);
                         }
 
-                        //### {flow_drill_down -m quantification} ###5 1h. Create channel bit array
+                        // Create channel bit array
 
                         CommonDataStructures.LMSBitArray channelMask = new LMSBitArray(false);
 
@@ -868,16 +868,16 @@ namespace Quantification
                             }
                         }
                         
-                        //#### {flow_drill_down -m quantification} ###4 2. Check out user interface update interval
+                        // Check out user interface update interval
                         if (calcCounter > CNT_CALC_MAX)
                         {
-                            //#### {flow_drill_down -m quantification} ###4 2a. Update user interface
+                            // Update user interface
                             AnalyseGraphs(HolderList);
                             SubjectManager.Update();
                             return true;
                         }
                         
-                        //### {flow_drill_down -m quantification} ###4 3. cycle along the dimension. 
+                        // cycle along the dimension.
 
                         // if sampled all elements, stop processing entire experiment
                         if (m_CurrentGlobalFrameCount >= MaxFramesToRunThrough)
@@ -889,7 +889,7 @@ namespace Quantification
 
                         foreach (KeyValuePair<ulong, ROI> kvp in m_ROITable)
                         {
-                            //### {flow_drill_down -m quantification} ###5 3b. Evaluate single ROI Graphs
+                            // Evaluate single ROI Graphs
 
                             ROIEvaluator evaluator = evaluators[kvp.Key];
                             evaluator.InputImage = inputImg;
@@ -905,7 +905,7 @@ namespace Quantification
                             else
                                 CNT_CALC_MAX = (UInt32)((m_CurrentGlobalFrameCount < 100) ? 5 : 20);
 
-                            //#### {flow_drill_down -m quantification} ###5 3c.  Calculate and save computation points           
+                            // Calculate and save computation points
                             UInt32 numChannels = 1;
                             if (CurrentDim != EStackProfileDimIdentifier.eDim_LogicalChannel)
                                 numChannels = (UInt32)localImageDesc.NumberOfChannels;
@@ -957,7 +957,7 @@ namespace Quantification
                             }
                         }                        
 
-                        //### {flow_drill_down -m quantification} ###4 4. Increment computed frames
+                        // Increment computed frames
                         offDepthByte += spaceIncrement;
                         m_CurrentGlobalFrameCount++;
                         m_CurrentGraphIndex++;
@@ -973,7 +973,7 @@ namespace Quantification
                         m_CurrentImageFrame++;
                     }
 
-                    //### {flow_drill_down -m quantification} ###4 5. Continue with next Image
+                    // Continue with next Image
                     m_CurrentImageFrame = 0;
                 }
 
