@@ -292,14 +292,14 @@ namespace Quantification
 
                 double ratioValue = 0.0;
                 // Starting values for the channels that have no graph.
-                double valueNominator = m_Params.NumeratorDefault;
-                double valueNominatorBackground = m_Params.NominatorDefault;
-                double valueDenominatorBackground = m_Params.NominatorBackground;
+                double valueNumerator = m_Params.NumeratorDefault;
+                double valueDenominatorBackground = m_Params.NominatorDefault;
+                double valueNumeratorBackground = m_Params.NominatorBackground;
                 double valueDenominator = m_Params.NominatorDefault;
                 if (bAllValid)
                 {
                     if (m_CurrentGraph1 != null)
-                        bAllValid &= FindGraphValue(m_CurrentGraph1, (uint)pm1.AxisIndex, out valueNominator);
+                        bAllValid &= FindGraphValue(m_CurrentGraph1, (uint)pm1.AxisIndex, out valueNumerator);
                     
                     if (m_CurrentGraph2 != null)
                         bAllValid &= FindGraphValue(m_CurrentGraph2, (uint)pm2.AxisIndex, out valueDenominator);
@@ -308,24 +308,24 @@ namespace Quantification
                     {
                         // Background constants apply unless the background graph has a value at
                         // the marker's axis index.
-                        valueDenominatorBackground = m_Params.NumeratorBackground;
-                        valueNominatorBackground = m_Params.NominatorBackground;
+                        valueNumeratorBackground = m_Params.NumeratorBackground;
+                        valueDenominatorBackground = m_Params.NominatorBackground;
                         double valueBkgrd = 0.0;
                         if ((m_CurrBkgrdGraph1 != null) && FindGraphValue(m_CurrBkgrdGraph1, (uint)pm1.AxisIndex, out valueBkgrd))
-                            valueDenominatorBackground = valueBkgrd;
+                            valueNumeratorBackground = valueBkgrd;
 
                         if ((m_CurrBkgrdGraph2 != null) && FindGraphValue(m_CurrBkgrdGraph2, (uint)pm2.AxisIndex, out valueBkgrd))
-                            valueNominatorBackground = valueBkgrd;
+                            valueDenominatorBackground = valueBkgrd;
 
                         // Subtract backgrounds
-                        valueNominator -= valueDenominatorBackground;
-                        valueDenominator -= valueNominatorBackground;
+                        valueNumerator -= valueNumeratorBackground;
+                        valueDenominator -= valueDenominatorBackground;
 
                         // Update numeric results
-                        TableRatio.Numerator.Set((int)valueNominator);
+                        TableRatio.Numerator.Set((int)valueNumerator);
                         TableRatio.Denominator.Set((int)valueDenominator);
-                        TableRatio.NumeratorBackground.Set((int)valueDenominatorBackground);
-                        TableRatio.NominatorBackground.Set((int)valueNominatorBackground);
+                        TableRatio.NumeratorBackground.Set((int)valueNumeratorBackground);
+                        TableRatio.NominatorBackground.Set((int)valueDenominatorBackground);
                         TableRatio.KD.Set("-");
                         TableRatio.Rmin.Set("-");
                         TableRatio.Rmax.Set("-");
@@ -335,10 +335,10 @@ namespace Quantification
 
                         // The ratio needs a positive denominator and a non-negative numerator
                         // after background subtraction.
-                        if ((valueDenominator > 0) && (valueNominator >= 0))
+                        if ((valueDenominator > 0) && (valueNumerator >= 0))
                         {
                             bool bCalcAfterGrynkiewiz = m_Params.bCalculateAfterGrynkiewiz;
-                            ratioValue = valueNominator / valueDenominator;
+                            ratioValue = valueNumerator / valueDenominator;
                             TableRatio.Ratio.SetValue(ratioValue, "", 1, 2);
 
                             if (bCalcAfterGrynkiewiz)
@@ -352,11 +352,11 @@ namespace Quantification
                                 // Grynkiewicz: KD*(R-Rmin)*Fo / ((Rmax-R)*Fs). Example: KD=200,
                                 // R=1, Rmin=0.5, Rmax=2, Fo=Fs=1 gives 200*0.5/1 = 100. A ratio at
                                 // or above Rmax leaves the concentration as "-".
-                                valueNominator = (m_Params.KD * (ratioValue - m_Params.Rmin) * m_Params.Fo);
+                                valueNumerator = (m_Params.KD * (ratioValue - m_Params.Rmin) * m_Params.Fo);
                                 valueDenominator = (m_Params.Rmax - ratioValue) * m_Params.Fs;
-                                if ((valueDenominator > 0) && (valueNominator >= 0))
+                                if ((valueDenominator > 0) && (valueNumerator >= 0))
                                 {
-                                    ratioValue = valueNominator / valueDenominator;
+                                    ratioValue = valueNumerator / valueDenominator;
                                     TableRatio.Grynkiewiz.SetValue(ratioValue, "", 1, 2);
                                 }
                                 else
@@ -399,7 +399,7 @@ namespace Quantification
             {
                 (m_DestResults as IQuantificationResults).SetMaximalPossibleValue("Image_Ratio_Calculator", 0.0);
 
-                ResultObject NumeratorResult = null; // Nominatorname
+                ResultObject NumeratorResult = null; // Numeratorname
                 ResultObject DenominatorResult = null; // Denominatorname
 
                 m_LastGraph = null;
@@ -429,19 +429,19 @@ namespace Quantification
                 // Find channel graph selected as denominator
                 if ((m_Params.NominatorGraphMap != null) && (m_Params.NominatorGraphMap.Count) > 0)
                 {
-                    string nominatorIndex = (string)m_Params.NominatorGraphMap[SelectorName.Channels];
-                    if (m_ChannelGraphs.ContainsKey(nominatorIndex))
+                    string denominatorIndex = (string)m_Params.NominatorGraphMap[SelectorName.Channels];
+                    if (m_ChannelGraphs.ContainsKey(denominatorIndex))
                     {
-                        _MultiImageIndexGraph2 = CalculatorBase.GetImageFromSelectorValue(nominatorIndex);
-                        DenominatorResult = m_ChannelGraphs[nominatorIndex];
+                        _MultiImageIndexGraph2 = CalculatorBase.GetImageFromSelectorValue(denominatorIndex);
+                        DenominatorResult = m_ChannelGraphs[denominatorIndex];
                         m_CurrentGraph2 = DenominatorResult.Object as IGraph;
                         // Runs after the numerator, so the denominator graph wins as the axis
                         // source.
                         m_LastGraph = m_CurrentGraph2;
                     }
-                    if (m_ChannelBkgrdGraphs.ContainsKey(nominatorIndex))
+                    if (m_ChannelBkgrdGraphs.ContainsKey(denominatorIndex))
                     {
-                        m_CurrBkgrdGraph2 = m_ChannelBkgrdGraphs[nominatorIndex].Object as IGraph;
+                        m_CurrBkgrdGraph2 = m_ChannelBkgrdGraphs[denominatorIndex].Object as IGraph;
                     }
                 }
 
@@ -487,48 +487,48 @@ namespace Quantification
                 tmpGraph.Label = ResLibrary.ViewModel.LanguageService.Instance.GetLocalizedString("ID_QuantificationComputers_Label");
                 for (uint gi = 0; gi < m_LastGraph.Count; gi++)
                 {
-                    double valueNominator = m_Params.NumeratorDefault;
+                    double valueNumerator = m_Params.NumeratorDefault;
                     double valueDenominator = m_Params.NominatorDefault;
                     bool bAllValid = true;
                     double ratioValue = 0.0;
 
                     uint Index = m_LastGraph[gi].AxisIndex;
                     if (m_CurrentGraph1 != null)
-                        bAllValid &= FindGraphValue(m_CurrentGraph1, Index, out valueNominator);
+                        bAllValid &= FindGraphValue(m_CurrentGraph1, Index, out valueNumerator);
                     if (m_CurrentGraph2 != null)
                         bAllValid &= FindGraphValue(m_CurrentGraph2, Index, out valueDenominator);
 
                     if (bAllValid)
                     {
-                        double valueDenominatorBackground = m_Params.NumeratorBackground;
-                        double valueNominatorBackground = m_Params.NominatorBackground;
+                        double valueNumeratorBackground = m_Params.NumeratorBackground;
+                        double valueDenominatorBackground = m_Params.NominatorBackground;
                         double valueBkgrd = 0.0;
                         if ((m_CurrBkgrdGraph1 != null) && FindGraphValue(m_CurrBkgrdGraph1, (uint)Index, out valueBkgrd))
-                            valueDenominatorBackground = valueBkgrd;
+                            valueNumeratorBackground = valueBkgrd;
 
                         if ((m_CurrBkgrdGraph2 != null) && FindGraphValue(m_CurrBkgrdGraph2, (uint)Index, out valueBkgrd))
-                            valueNominatorBackground = valueBkgrd;
+                            valueDenominatorBackground = valueBkgrd;
 
-                        valueNominator -= valueDenominatorBackground;
-                        valueDenominator -= valueNominatorBackground;
+                        valueNumerator -= valueNumeratorBackground;
+                        valueDenominator -= valueDenominatorBackground;
 
 
                         // Points with a non-positive denominator or a negative numerator after
                         // background subtraction are plotted as 0.
-                        bAllValid &=  valueDenominator > 0  &&  valueNominator >= 0;                        
+                        bAllValid &=  valueDenominator > 0  &&  valueNumerator >= 0;                        
                         if (bAllValid)
                         {
-                            ratioValue = valueNominator / valueDenominator;
+                            ratioValue = valueNumerator / valueDenominator;
                             if (bCalcAfterGrynkiewiz)
                             {
                                 // With Grynkiewicz the graph is in KD units rather than a unitless
                                 // ratio.
                                 tmpGraph.Unit = m_Params.KDunit;
-                                valueNominator = (m_Params.KD * (ratioValue - m_Params.Rmin) * m_Params.Fo);
+                                valueNumerator = (m_Params.KD * (ratioValue - m_Params.Rmin) * m_Params.Fo);
                                 valueDenominator = (m_Params.Rmax - ratioValue) * m_Params.Fs;
-                                if ((valueDenominator > 0) && (valueNominator >= 0))
+                                if ((valueDenominator > 0) && (valueNumerator >= 0))
                                 {
-                                    ratioValue = valueNominator / valueDenominator;
+                                    ratioValue = valueNumerator / valueDenominator;
                                 }
                                 else
                                 {
