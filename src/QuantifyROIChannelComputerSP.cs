@@ -91,8 +91,8 @@ namespace Quantification
         {
             ArrayList ResultZA = null;
             ArrayList ResultZB = null;
-            ArrayList Result2A = null;
-            ArrayList Result2B = null;
+            ArrayList ResultNA = null;
+            ArrayList ResultNB = null;
 
             bool bAllValid = true;
 
@@ -119,38 +119,38 @@ namespace Quantification
             if (m_ParameterSet.Selection_ZA != null)
             {
                 ResultZA = m_SourceResult.Select(m_ParameterSet.Selection_ZA, "");
-                ResultObject RO_1 = ExtractGraphResultObject(ResultZA);
+                ResultObject RO_ZA = ExtractGraphResultObject(ResultZA);
                 // A selection that yields no graph makes the whole set invalid and adds a null
                 // entry, which the else branch below clears.
-                bAllValid &= (RO_1 != null);
-                m_RegisteredResultObjectList.Add(RO_1);
+                bAllValid &= (RO_ZA != null);
+                m_RegisteredResultObjectList.Add(RO_ZA);
             }
             // ZB
             //
             if (m_ParameterSet.Selection_ZB != null)
             {
                 ResultZB = m_SourceResult.Select(m_ParameterSet.Selection_ZB, "");
-                ResultObject RO1 = ExtractGraphResultObject(ResultZB);
-                bAllValid &= (RO1 != null);
-                m_RegisteredResultObjectList.Add(RO1);
+                ResultObject RO_ZB = ExtractGraphResultObject(ResultZB);
+                bAllValid &= (RO_ZB != null);
+                m_RegisteredResultObjectList.Add(RO_ZB);
             }
             // NA
             //
             if (m_ParameterSet.Selection_NA != null)
             {
-                Result2A = m_SourceResult.Select(m_ParameterSet.Selection_NA, "");
-                ResultObject RO_2 = ExtractGraphResultObject(Result2A);
-                bAllValid &= (RO_2 != null);
-                m_RegisteredResultObjectList.Add(RO_2);
+                ResultNA = m_SourceResult.Select(m_ParameterSet.Selection_NA, "");
+                ResultObject RO_NA = ExtractGraphResultObject(ResultNA);
+                bAllValid &= (RO_NA != null);
+                m_RegisteredResultObjectList.Add(RO_NA);
             }
             // NB
             //
             if (m_ParameterSet.Selection_NB != null)
             {
-                Result2B = m_SourceResult.Select(m_ParameterSet.Selection_NB, "");
-                ResultObject RO2 = ExtractGraphResultObject(Result2B);
-                bAllValid &= (RO2 != null);
-                m_RegisteredResultObjectList.Add(RO2);
+                ResultNB = m_SourceResult.Select(m_ParameterSet.Selection_NB, "");
+                ResultObject RO_NB = ExtractGraphResultObject(ResultNB);
+                bAllValid &= (RO_NB != null);
+                m_RegisteredResultObjectList.Add(RO_NB);
             }
 
             // All-or-nothing registration; the foreach would fail on the null entries added for
@@ -219,42 +219,42 @@ namespace Quantification
                                         double Const_ZB,
                                         double Const_NA,
                                         double Const_NB,
-                                        double CV1, double CV2, double CV3, double CV4,
-                                        Hashtable HT_1, Hashtable HT_2, Hashtable HT_3, Hashtable HT_4)
+                                        double DefaultZA, double DefaultZB, double DefaultNA, double DefaultNB,
+                                        Hashtable SelectionZA, Hashtable SelectionZB, Hashtable SelectionNA, Hashtable SelectionNB)
         {
             ArrayList ResultZA = null;
             ArrayList ResultZB = null;
-            ArrayList Result2A = null;
-            ArrayList Result2B = null;
+            ArrayList ResultNA = null;
+            ArrayList ResultNB = null;
 
             // Reset so a graph found in an earlier run cannot serve as the axis of this one.
             m_LastGraph = null;
 
-            IGraph Graph1 = null;
-            IGraph Graph2 = null;
-            IGraph Graph3 = null;
-            IGraph Graph4 = null;
+            IGraph GraphZA = null;
+            IGraph GraphZB = null;
+            IGraph GraphNA = null;
+            IGraph GraphNB = null;
 
-            // A null or empty selection means the slot uses its default constant CV1..CV4.
-            if (HT_1 != null && HT_1.Count > 0)
+            // A null or empty selection means the slot uses its default value.
+            if (SelectionZA != null && SelectionZA.Count > 0)
             {
-                ResultZA = SourceResult.Select(HT_1, "");
-                Graph1 = ExtractGraph(ResultZA);
+                ResultZA = SourceResult.Select(SelectionZA, "");
+                GraphZA = ExtractGraph(ResultZA);
             }
-            if (HT_2 != null && HT_2.Count > 0)
+            if (SelectionZB != null && SelectionZB.Count > 0)
             {
-                ResultZB = SourceResult.Select(HT_2, "");
-                Graph2 = ExtractGraph(ResultZB);
+                ResultZB = SourceResult.Select(SelectionZB, "");
+                GraphZB = ExtractGraph(ResultZB);
             }
-            if (HT_3 != null && HT_3.Count > 0)
+            if (SelectionNA != null && SelectionNA.Count > 0)
             {
-                Result2A = SourceResult.Select(HT_3, "");
-                Graph3 = ExtractGraph(Result2A);
+                ResultNA = SourceResult.Select(SelectionNA, "");
+                GraphNA = ExtractGraph(ResultNA);
             }
-            if (HT_4 != null && HT_4.Count > 0)
+            if (SelectionNB != null && SelectionNB.Count > 0)
             {
-                Result2B = SourceResult.Select(HT_4, "");
-                Graph4 = ExtractGraph(Result2B);
+                ResultNB = SourceResult.Select(SelectionNB, "");
+                GraphNB = ExtractGraph(ResultNB);
             }
             if (m_LastGraph == null)
                 return null;
@@ -267,32 +267,31 @@ namespace Quantification
             {
                 double
                 Value = 0.0,
-                tmpZA = CV1,
-                tmpZB = CV2,
-                tmpNA = CV3,
-                tmpNB = CV4;
+                tmpZA = DefaultZA,
+                tmpZB = DefaultZB,
+                tmpNA = DefaultNA,
+                tmpNB = DefaultNB;
                 uint Index = m_LastGraph[gi].AxisIndex;
                 bool bValidResult = true;
 
-                if (Graph1 != null)
-                    bValidResult &= FindGraphValue(Graph1, Index, out tmpZA);
-                if (Graph2 != null)
-                    bValidResult &= FindGraphValue(Graph2, Index, out tmpZB);
-                if (Graph3 != null)
-                    bValidResult &= FindGraphValue(Graph3, Index, out tmpNA);
-                if (Graph4 != null)
-                    bValidResult &= FindGraphValue(Graph4, Index, out tmpNB);
+                if (GraphZA != null)
+                    bValidResult &= FindGraphValue(GraphZA, Index, out tmpZA);
+                if (GraphZB != null)
+                    bValidResult &= FindGraphValue(GraphZB, Index, out tmpZB);
+                if (GraphNA != null)
+                    bValidResult &= FindGraphValue(GraphNA, Index, out tmpNA);
+                if (GraphNB != null)
+                    bValidResult &= FindGraphValue(GraphNB, Index, out tmpNB);
 
                 if (bValidResult)
                 {
-                    // tmp_Nom holds the NA/NB difference and is used as the divisor, and tmp_Denom
-                    // holds the ZA/ZB difference and is used as the dividend.
-                    double tmp_Nom = tmpNA * Const_NA - tmpNB * Const_NB;
-                    double tmp_Denom = tmpZA * Const_ZA - tmpZB * Const_ZB;
+                    // The NA/NB difference is the divisor and the ZA/ZB difference the dividend.
+                    double denominator = tmpNA * Const_NA - tmpNB * Const_NB;
+                    double numerator = tmpZA * Const_ZA - tmpZB * Const_ZB;
 
                     // A zero divisor gives a 0 output point, not infinity or NaN.
-                    if (tmp_Nom != 0.0)
-                        Value = Const_V * tmp_Denom / tmp_Nom;
+                    if (denominator != 0.0)
+                        Value = Const_V * numerator / denominator;
                     else
                         bValidResult = false;
                 }
