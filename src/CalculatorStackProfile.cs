@@ -275,15 +275,15 @@ namespace Quantification
 
 				if (m_ResourceInfoData.ROISetEntryBackground != null)
 				{
-					ObjectChangeDescription BroundSetChanged = m_ResourceInfoData.ROISetEntryBackground.Value;
-					if (BroundSetChanged.Object != null)
+					ObjectChangeDescription BackgroundSetChanged = m_ResourceInfoData.ROISetEntryBackground.Value;
+					if (BackgroundSetChanged.Object != null)
 					{
-						ROISet BroundSetOfROIs = (ROISet)(BroundSetChanged.Object);
-						if (BroundSetOfROIs != null && BroundSetOfROIs.Count > 0)
+						ROISet BackgroundSetOfROIs = (ROISet)(BackgroundSetChanged.Object);
+						if (BackgroundSetOfROIs != null && BackgroundSetOfROIs.Count > 0)
 						{
 							// Only the first ROI of the background set is used; it is tagged so it
 							// can be told apart from the normal ROIs.
-							ROI ROIToAdd = (ROI)(BroundSetOfROIs[0]);
+							ROI ROIToAdd = (ROI)(BackgroundSetOfROIs[0]);
 							ROIToAdd.Tag = SelectorName.BackGroundROILabel;
 							ListOfROIs.Add(ROIToAdd);
 						}

@@ -315,24 +315,24 @@ namespace Quantification
 				if (ShouldAddLineDimIdentifier(inputList))
 					stackProfileDims.Add(EStackProfileDimIdentifier.eDim_lines);
 
-				EStackProfileDimIdentifier[] mp_currentArray = new EStackProfileDimIdentifier[stackProfileDims.Count];
+				EStackProfileDimIdentifier[] newStackDims = new EStackProfileDimIdentifier[stackProfileDims.Count];
 
 				EStackProfileDimIdentifier[] currentStackDims = m_StackDimensionArray.Value;
 
 				int indx = 0;
 				// A length change alone marks the array as changed; otherwise it is compared
 				// element by element.
-				bool changed = (currentStackDims == null || mp_currentArray.Length != currentStackDims.Length);
+				bool changed = (currentStackDims == null || newStackDims.Length != currentStackDims.Length);
 
 				foreach (EStackProfileDimIdentifier val in stackProfileDims)
 				{
 					{
-						mp_currentArray[indx] = val;
+						newStackDims[indx] = val;
 
 						if (currentStackDims != null)
 						{
 							changed |= (indx >= currentStackDims.Length)
-								|| currentStackDims[indx] != mp_currentArray[indx];
+								|| currentStackDims[indx] != newStackDims[indx];
 						}
 
 						indx++;
@@ -341,7 +341,7 @@ namespace Quantification
 
 				if (changed)
 				{
-					m_StackDimensionArray.Value = mp_currentArray;
+					m_StackDimensionArray.Value = newStackDims;
 				}
 			}
 			catch (Exception ex)
@@ -438,15 +438,15 @@ namespace Quantification
 
 		private void OnUpdateWorkDimValidator(object sender, EventArgs e)
 		{
-			bool oldCalcEnabled = false;
+			bool showsAcquiredImage = false;
 
 			int curr = (int)m_AcquisitionCurrentDCImageID.Value;
 			int viewerID = m_ResourceInfo.ViewerInputElementID.Value;
 
 			// When the viewer shows the image currently acquired, offline calculation is switched
 			// off and the array is reduced to void.
-			oldCalcEnabled = (curr == viewerID);
-			m_OfflineCalcEnabled.Value = (!oldCalcEnabled);
+			showsAcquiredImage = (curr == viewerID);
+			m_OfflineCalcEnabled.Value = (!showsAcquiredImage);
 
 			if (m_WorkDimValidator.HasEntryChanged(m_ResourceInfo.ViewerInputElementID))
 			{
@@ -457,7 +457,7 @@ namespace Quantification
 					m_WorkingStackDimension.Value = EStackProfileDimIdentifier.eDim_void;
 			}
 
-			if (oldCalcEnabled)
+			if (showsAcquiredImage)
 			{
 				m_StackDimensionArray.Value = new EStackProfileDimIdentifier[1] { EStackProfileDimIdentifier.eDim_void };
 			}

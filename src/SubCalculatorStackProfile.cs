@@ -1942,26 +1942,26 @@ namespace Quantification
                     selectAbles.Add(SelectorName.Channels, CalculatorBase.CreateChannelSelectorValue(_MultiImageIndex, channel, false));
                 }
 
-                ResultObject roghMean = m_Results.CreateResultObject(selectAbles, CalculatorStackProfile.CalculatorResultName);
+                ResultObject graphResult = m_Results.CreateResultObject(selectAbles, CalculatorStackProfile.CalculatorResultName);
 
-                roghMean.Name = QuantifySelectionInfo.CreateName(selectAbles);
+                graphResult.Name = QuantifySelectionInfo.CreateName(selectAbles);
                 Color col = QuantificationColor.Default;
                 if (roi != null)
                     col = roi.ROIColor;
 
-                roghMean.SetSelectorColor(SelectorName.ROIs, col);
-                roghMean.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_MostChannelsImage, channel, MultiImageIndex, MultiImageCount));
+                graphResult.SetSelectorColor(SelectorName.ROIs, col);
+                graphResult.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_MostChannelsImage, channel, MultiImageIndex, MultiImageCount));
                 // Line styles cycle through five dash styles by channel number.
-                roghMean.SetSelectorLineStyle(SelectorName.Channels, (System.Drawing.Drawing2D.DashStyle)((int)(channel % 5)));
+                graphResult.SetSelectorLineStyle(SelectorName.Channels, (System.Drawing.Drawing2D.DashStyle)((int)(channel % 5)));
 
 
-                ResultObject roghValues = m_Results.CreateResultObject(selectAbles, CalculatorStackProfile.CalculatorResultName);
-                roghValues.SetSelectorColor(SelectorName.ROIs, col);
-                roghValues.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_MostChannelsImage, channel, MultiImageIndex, MultiImageCount));
-                roghValues.SetSelectorColor(SelectorName.ROIs, col);
+                ResultObject tableResult = m_Results.CreateResultObject(selectAbles, CalculatorStackProfile.CalculatorResultName);
+                tableResult.SetSelectorColor(SelectorName.ROIs, col);
+                tableResult.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_MostChannelsImage, channel, MultiImageIndex, MultiImageCount));
+                tableResult.SetSelectorColor(SelectorName.ROIs, col);
 
 
-                StackProfileGraphHolder holder = new StackProfileGraphHolder(roghMean, roghValues);
+                StackProfileGraphHolder holder = new StackProfileGraphHolder(graphResult, tableResult);
                 holder.ChannelNumber = channel;
                 holder.ROIID = id;
  
