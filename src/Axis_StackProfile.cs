@@ -62,9 +62,8 @@ namespace Quantification
             m_bAxisChanged = false;
             m_Min = m_Max = m_Values[0];
 
-            foreach (double p in m_Values)
+            foreach (double pv in m_Values)
             {
-                double pv = (double)p;
                 if (pv > m_Max)
                 {
                     m_Max = pv;
@@ -120,7 +119,7 @@ namespace Quantification
             {
                 return null;
             }
-            return (object)m_Attachments[Name];
+            return m_Attachments[Name];
         }
 
         /// <summary>

@@ -233,8 +233,7 @@ namespace Quantification
 		{
 			SubCalculatorStackProfile subCalculator = new SubCalculatorStackProfile(Results, m_ResourceInfoData.SystemOfUnits.Value, m_WorkingStackDimension, currentElementID, multiImageIndex, multiImageCount);
 			m_SubImageCalculator.Add(subCalculator);
-			bool bDone = subCalculator.Init(statusEntries, currentImageID, viewerDimPositions);
-			return bDone;
+			return subCalculator.Init(statusEntries, currentImageID, viewerDimPositions);
 		}
 
 		void Reset()

@@ -31,7 +31,7 @@ namespace Quantification
 		{
 			get
 			{
-				return m_Axis; ;
+				return m_Axis;
 			}
 		}
 
@@ -243,7 +243,7 @@ namespace Quantification
 				// Besides the axis's extra pause, a gap is forced whenever the next value is not
 				// on a neighbouring axis index, e.g. axis indices 4 then 7 give a distance of 3
 				// and break the line.
-				res.PauseAfter = ((uint)Index == ExtraPauseIndex);
+				res.PauseAfter = (Index == ExtraPauseIndex);
 
 				if (Index < (iValCount - 1))
 				{
@@ -261,8 +261,7 @@ namespace Quantification
 		{
 			// NOTE(Hr): This might not be the best choice, it is too slow ...
 			GraphValue gv = this[Index];
-			PointF ptf = new PointF((float)Axis[gv.AxisIndex], (float)gv.Value);
-			return ptf;
+			return new PointF((float)Axis[gv.AxisIndex], (float)gv.Value);
 		}
 
 		public PhysicalGraphValue GetGraphValueByAxisIndex(uint iAxisIndex)

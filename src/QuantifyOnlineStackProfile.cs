@@ -228,8 +228,7 @@ namespace Quantification
 
 			// An ignored update turns calculation off. It is not just skipped, so the calculator
 			// stops until the IDs match again.
-			bool calc = ignoreUpdate ? false : parentCalcEnabled;
-			m_OnlineCalcEnabled.Value = calc;
+			m_OnlineCalcEnabled.Value = ignoreUpdate ? false : parentCalcEnabled;
 		}
 	
 	

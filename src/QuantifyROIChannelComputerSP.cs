@@ -178,7 +178,7 @@ namespace Quantification
             // The first two selections form the numerator and the last two the denominator. An
             // unselected slot uses its default value instead of a graph. Example: V=1, ZA=10,
             // Const_ZA=1, ZB=2, Const_ZB=1, NA=4, Const_NA=1, NB=0 gives 1*(10-2)/4 = 2.
-            IGraph tmp = Calculate(SourceResults,
+            return Calculate(SourceResults,
                                              Params.Const_V,
                                              Params.Const_ZA,
                                              Params.Const_ZB,
@@ -186,7 +186,6 @@ namespace Quantification
                                              Params.Const_NB,
                                              Params.Default_ZA_Val, Params.Default_ZB_Val, Params.Default_NA_Val, Params.Default_NB_Val,
                                              Params.Selection_ZA, Params.Selection_ZB, Params.Selection_NA, Params.Selection_NB);
-            return tmp;
         }
 
         void CreateObserver()

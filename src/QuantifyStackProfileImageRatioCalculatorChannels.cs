@@ -284,8 +284,8 @@ namespace Quantification
                 bAllValid &= (pm2 != null);
                 if (bAllValid)
                 {
-                    bAllValid &= (bool)pm1.Enabled;
-                    bAllValid &= (bool)pm2.Enabled;
+                    bAllValid &= pm1.Enabled;
+                    bAllValid &= pm2.Enabled;
                     graphResutl = m_GraphResult.Object as IGraph;
                 }
                 bAllValid &= (graphResutl != null);
@@ -299,10 +299,10 @@ namespace Quantification
                 if (bAllValid)
                 {
                     if (m_CurrentGraph1 != null)
-                        bAllValid &= FindGraphValue(m_CurrentGraph1, (uint)pm1.AxisIndex, out valueNumerator);
+                        bAllValid &= FindGraphValue(m_CurrentGraph1, pm1.AxisIndex, out valueNumerator);
                     
                     if (m_CurrentGraph2 != null)
-                        bAllValid &= FindGraphValue(m_CurrentGraph2, (uint)pm2.AxisIndex, out valueDenominator);
+                        bAllValid &= FindGraphValue(m_CurrentGraph2, pm2.AxisIndex, out valueDenominator);
 
                     if (bAllValid)
                     {
@@ -311,10 +311,10 @@ namespace Quantification
                         valueNumeratorBackground = m_Params.NumeratorBackground;
                         valueDenominatorBackground = m_Params.NominatorBackground;
                         double valueBkgrd = 0.0;
-                        if ((m_CurrBkgrdGraph1 != null) && FindGraphValue(m_CurrBkgrdGraph1, (uint)pm1.AxisIndex, out valueBkgrd))
+                        if ((m_CurrBkgrdGraph1 != null) && FindGraphValue(m_CurrBkgrdGraph1, pm1.AxisIndex, out valueBkgrd))
                             valueNumeratorBackground = valueBkgrd;
 
-                        if ((m_CurrBkgrdGraph2 != null) && FindGraphValue(m_CurrBkgrdGraph2, (uint)pm2.AxisIndex, out valueBkgrd))
+                        if ((m_CurrBkgrdGraph2 != null) && FindGraphValue(m_CurrBkgrdGraph2, pm2.AxisIndex, out valueBkgrd))
                             valueDenominatorBackground = valueBkgrd;
 
                         // Subtract backgrounds
@@ -397,7 +397,7 @@ namespace Quantification
         {
             try
             {
-                (m_DestResults as IQuantificationResults).SetMaximalPossibleValue("Image_Ratio_Calculator", 0.0);
+                m_DestResults.SetMaximalPossibleValue("Image_Ratio_Calculator", 0.0);
 
                 ResultObject NumeratorResult = null; // Numeratorname
                 ResultObject DenominatorResult = null; // Denominatorname
@@ -503,10 +503,10 @@ namespace Quantification
                         double valueNumeratorBackground = m_Params.NumeratorBackground;
                         double valueDenominatorBackground = m_Params.NominatorBackground;
                         double valueBkgrd = 0.0;
-                        if ((m_CurrBkgrdGraph1 != null) && FindGraphValue(m_CurrBkgrdGraph1, (uint)Index, out valueBkgrd))
+                        if ((m_CurrBkgrdGraph1 != null) && FindGraphValue(m_CurrBkgrdGraph1, Index, out valueBkgrd))
                             valueNumeratorBackground = valueBkgrd;
 
-                        if ((m_CurrBkgrdGraph2 != null) && FindGraphValue(m_CurrBkgrdGraph2, (uint)Index, out valueBkgrd))
+                        if ((m_CurrBkgrdGraph2 != null) && FindGraphValue(m_CurrBkgrdGraph2, Index, out valueBkgrd))
                             valueDenominatorBackground = valueBkgrd;
 
                         valueNumerator -= valueNumeratorBackground;

@@ -590,9 +590,9 @@ namespace Quantification
 							int IntX = (int)( CurrentX );
 							int IntY = (int)( CurrentY );
 
-							double x_alpha = CurrentX - (double)IntX;
+							double x_alpha = CurrentX - IntX;
 							double x__alpha = 1.0 - x_alpha;
-							double y_alpha = CurrentY - (double)IntY;
+							double y_alpha = CurrentY - IntY;
 							double y__alpha = 1.0 - y_alpha;
 
 							// The four neighbour values are read again only when the cell changes;
@@ -643,8 +643,8 @@ namespace Quantification
 						{
 							// When oversampling is not 1, the nearest pixel is used with no
 							// interpolation.
-							int IntX = (int)( Math.Round( (double)CurrentX ) );
-							int IntY = (int)( Math.Round( (double)CurrentY ) );
+							int IntX = (int)( Math.Round( CurrentX ) );
+							int IntY = (int)( Math.Round( CurrentY ) );
 
 							//Dont access an image out of memory range !!!
 							if( ( IntX ) > -1 && ( IntY ) > -1 )
@@ -760,13 +760,13 @@ namespace Quantification
 								// offset increment y so that using uint should be fastest
 								for( uint i = 0; i < Det; ++i )
 									value += *( (byte*)( pFrameData + Pixel ) + dimDescX.MemoryIncrement.BytesInc * i );
-								value /= ( (uint)Det );
+								value /= Det;
 								break;
 
 							case 2:
 								for( uint i = 0; i < Det; ++i )
 									value += *( (UInt16*)( (byte*)( pFrameData + Pixel ) + dimDescX.MemoryIncrement.BytesInc * i ) );
-								value /= ( (uint)Det );
+								value /= Det;
 								break;
 						}
 					}

@@ -526,7 +526,7 @@ namespace Quantification
                     {
                         DateTime timeStamp = DateTime.MinValue;
                         if (img.TimeStampList.Count > 0)
-                            timeStamp = (DateTime)img.TimeStampList[(int)0];
+                            timeStamp = (DateTime)img.TimeStampList[0];
                         AddSubLoopImage(new SubLoopImageNode(img, UInt64.MaxValue,timeStamp, UInt64.MaxValue));
                     }
 
@@ -612,7 +612,7 @@ namespace Quantification
             StackProfileAnalyseResult ar = Holder.Graph.Analyse();
 
             Holder.Table.MeanValue.SetValue(ar.MeanValue, Holder.IntensityUnit, 1, SystemOfUnits);
-            Holder.Table.PixelCount.SetValue((double)ar.PixelCount, "pixel", 1, 0);
+            Holder.Table.PixelCount.SetValue(ar.PixelCount, "pixel", 1, 0);
             Holder.Table.PixelSum.SetValue(ar.PixelSum, Holder.IntensityUnit, 1, SystemOfUnits);
 
             GraphAnalyse a = new GraphAnalyse(Holder.Graph);
@@ -1031,7 +1031,7 @@ namespace Quantification
                 {
                     // Frame numbers are 1-based and run on across images, e.g. a second image
                     // after 10 frames starts at 11.
-                    m_Axis[(UInt32)(index + j)] = (UInt32)(index + j + 1);
+                    m_Axis[index + j] = index + j + 1;
                     j++;
                 }
 
@@ -1069,7 +1069,7 @@ namespace Quantification
                         if (i < timeStamps.Count)
                             actual = (DateTime)timeStamps[i];
                         TimeSpan spanActual = actual.Subtract(m_FirstTimeStamp);
-                        m_Axis[(UInt32)(index + j)] = spanActual.TotalSeconds;
+                        m_Axis[index + j] = spanActual.TotalSeconds;
                         j++;
                     }
                 }
@@ -1155,7 +1155,7 @@ namespace Quantification
                     m_Axis.Unit = "";
                     for (UInt32 i = 0; i < dimDesc.NumberOfElements; i++)
                     {
-                        m_Axis[(UInt32)(index + i)] = (UInt32)(index + i + 1);
+                        m_Axis[index + i] = index + i + 1;
                     }
                 }
                 else
@@ -1169,7 +1169,7 @@ namespace Quantification
                             {
                                 for (UInt32 iCounter = 0; iCounter < dimDesc.NumberOfElements; iCounter++)
                                 {
-                                    m_Axis[(UInt32)(index + iCounter)] = dimDesc.GetPhysicalValueOfElement(iCounter);
+                                    m_Axis[index + iCounter] = dimDesc.GetPhysicalValueOfElement(iCounter);
                                 }
                                 break;
                             }
@@ -1204,7 +1204,7 @@ namespace Quantification
                                         if (i < indStart || i > indEnd)
                                         {
                                             TimeSpan spanActual = actual.Subtract(m_FirstTimeStamp);
-                                            m_Axis[(UInt32)(index + iCounter)] = spanActual.TotalSeconds;
+                                            m_Axis[index + iCounter] = spanActual.TotalSeconds;
                                             iCounter++;
                                         }
                                     }
@@ -1285,9 +1285,9 @@ namespace Quantification
 
                                         for (UInt64 j = 0; j < lineCount; j++)
                                         {
-                                            m_Axis[(UInt32)(index + iCounter)] = secondsFromZero;
+                                            m_Axis[index + iCounter] = secondsFromZero;
                                             secondsFromZero += lineTimeStep;
-                                            m_LastTime = m_Axis[(UInt32)(index + iCounter)];
+                                            m_LastTime = m_Axis[index + iCounter];
                                             iCounter++;
                                         }
                                     }
@@ -1319,7 +1319,7 @@ namespace Quantification
                         {
                             if (i < indStart || i > indEnd)
                             {
-                                m_Axis[(UInt32)(index + iCounter)] =
+                                m_Axis[index + iCounter] =
                                 Math.Abs(dimDesc.GetPhysicalValueOfElement(i) - dimDesc.Origin) + tOffset;
                                 iCounter++;
                             }
@@ -1365,8 +1365,8 @@ namespace Quantification
                         if (i < indStart || i > indEnd)
                         {
                             TimeSpan spanActual = actual.Subtract(m_FirstTimeStamp);
-                            m_Axis[(UInt32)(index + iCounter)] = spanActual.TotalSeconds;
-                            m_LastTime = m_Axis[(UInt32)(index + iCounter)];
+                            m_Axis[index + iCounter] = spanActual.TotalSeconds;
+                            m_LastTime = m_Axis[index + iCounter];
                             iCounter++;
                         }
                     }
@@ -1381,9 +1381,9 @@ namespace Quantification
                     {
                         if ((Int32)i < indStart || (Int32)i > indEnd)
                         {
-                            m_Axis[(UInt32)(index + iCounter)] =
+                            m_Axis[index + iCounter] =
                               Math.Abs(lastTime + dimDesc.GetPhysicalValueOfElement(i) - dimDesc.Origin);
-                            m_LastTime = m_Axis[(UInt32)(index + iCounter)];
+                            m_LastTime = m_Axis[index + iCounter];
                             // iCounter is used for correct indexations during this loop!
                             iCounter++;
                         }
@@ -1452,9 +1452,9 @@ namespace Quantification
                         // step, so the axis holds lineCount entries per frame element.
                         for (UInt64 j = 0; j < lineCount; j++)
                         {
-                            m_Axis[(UInt32)(index + iCounter)] = secondsFromZero;
+                            m_Axis[index + iCounter] = secondsFromZero;
                             secondsFromZero += lineTimeStep;
-                            m_LastTime = m_Axis[(UInt32)(index + iCounter)];
+                            m_LastTime = m_Axis[index + iCounter];
                             iCounter++;
                         }
                     }
@@ -1464,7 +1464,7 @@ namespace Quantification
             {
                 for (UInt32 i = 0; i < dimDesc.NumberOfElements; i++)
                 {
-                    m_Axis[(UInt32)(index + i)] = (UInt32)(index + i + 1);
+                    m_Axis[index + i] = index + i + 1;
                 }
             }
             #endregion
@@ -1952,7 +1952,7 @@ namespace Quantification
                 graphResult.SetSelectorColor(SelectorName.ROIs, col);
                 graphResult.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_MostChannelsImage, channel, MultiImageIndex, MultiImageCount));
                 // Line styles cycle through five dash styles by channel number.
-                graphResult.SetSelectorLineStyle(SelectorName.Channels, (System.Drawing.Drawing2D.DashStyle)((int)(channel % 5)));
+                graphResult.SetSelectorLineStyle(SelectorName.Channels, (System.Drawing.Drawing2D.DashStyle)(channel % 5));
 
 
                 ResultObject tableResult = m_Results.CreateResultObject(selectAbles, CalculatorStackProfile.CalculatorResultName);
