@@ -232,7 +232,7 @@ namespace Quantification
 
                     // now set the additional distinguishing features.
                     robj.SetSelectorColor(SelectorName.ROIs, roiColor);
-                    robj.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_CurrentImage, ChannelIndex, -1, 1));
+                    robj.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_CurrentImage, ChannelIndex, InvalidMultiImageIndex, 1));
                     // Five line styles cycle across channels, so channel 5 draws like channel 0.
                     robj.SetSelectorLineStyle(SelectorName.Channels, (DashStyle)(ChannelIndex % 5));
 

@@ -198,7 +198,7 @@ namespace Quantification
 
 					// A single image gets multi image index -1, matching the check in
 					// CheckDimsChanged.
-					bDone |= CreateSubCalculator(statusEntries, (iCnt == 1 ? -1 : i), iCnt, currentElementID, currentImageID, listCurrentDimPos[i]);
+					bDone |= CreateSubCalculator(statusEntries, (iCnt == 1 ? InvalidMultiImageIndex : i), iCnt, currentElementID, currentImageID, listCurrentDimPos[i]);
 				}
 				m_StatusImagesChangedHelper.UpdateEntryList(statusEntries);
 
@@ -333,7 +333,7 @@ namespace Quantification
 				int iCnt = System.Math.Min(listElements.Count, listCurrentImages.Count);
 				for (int i = 0; i < iCnt; ++i)
 				{
-					int iMultiImgIdx = (iCnt == 1 ? -1 : i);
+					int iMultiImgIdx = (iCnt == 1 ? InvalidMultiImageIndex : i);
 					int currentElementID = listElements[i];
 					foreach (SubCalculatorStackProfile sub in m_SubImageCalculator)
 					{

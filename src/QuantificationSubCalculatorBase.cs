@@ -15,7 +15,7 @@ namespace Quantification
     /// </summary>
     public abstract class SubCalculatorBase : IDisposable
     {
-        protected int _MultiImageIndex = -1;
+        protected int _MultiImageIndex = CalculatorBase.InvalidMultiImageIndex;
 
         public int MultiImageIndex
         {

@@ -104,8 +104,8 @@ namespace Quantification
         /// Image indexes of the numerator and denominator channels, used to find the position
         /// marker of each. They stay -1 until Update finds a graph.
         /// </summary>
-        int _MultiImageIndexGraph1 = -1;
-        int _MultiImageIndexGraph2 = -1;
+        int _MultiImageIndexGraph1 = CalculatorBase.InvalidMultiImageIndex;
+        int _MultiImageIndexGraph2 = CalculatorBase.InvalidMultiImageIndex;
 
 
         public CalculatorChannelRatio(QuantificationResults SourceResults, QuantificationResults Results, ParamsImageRatioCalculator parameterSet, string ROIName, string bkgrdROIName)
