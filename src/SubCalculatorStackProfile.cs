@@ -1142,7 +1142,7 @@ namespace Quantification
             Int32 indStart = -1;
             Int32 indEnd = -1;
 
-            #region refactored
+            #region Axis values of this image
             // Exactly one sub-loop image: the axis can use physical values or per-element time
             // stamps. With several images only T and NA get time handling; all other dimensions
             // are numbered 1..n.
