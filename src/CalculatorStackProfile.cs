@@ -198,7 +198,7 @@ namespace Quantification
 
 					// A single image gets multi image index -1, matching the check in
 					// CheckDimsChanged.
-					bDone |= CreateSubCalculator(statusEntries, (iCnt == 1 ? -1 : i), iCnt, currentElementID, currentImageID, listCurrentDimPos[i]);
+					bDone |= CreateSubCalculator(statusEntries, (iCnt == 1 ? InvalidMultiImageIndex : i), iCnt, currentElementID, currentImageID, listCurrentDimPos[i]);
 				}
 				m_StatusImagesChangedHelper.UpdateEntryList(statusEntries);
 
@@ -233,8 +233,7 @@ namespace Quantification
 		{
 			SubCalculatorStackProfile subCalculator = new SubCalculatorStackProfile(Results, m_ResourceInfoData.SystemOfUnits.Value, m_WorkingStackDimension, currentElementID, multiImageIndex, multiImageCount);
 			m_SubImageCalculator.Add(subCalculator);
-			bool bDone = subCalculator.Init(statusEntries, currentImageID, viewerDimPositions);
-			return bDone;
+			return subCalculator.Init(statusEntries, currentImageID, viewerDimPositions);
 		}
 
 		void Reset()
@@ -275,15 +274,15 @@ namespace Quantification
 
 				if (m_ResourceInfoData.ROISetEntryBackground != null)
 				{
-					ObjectChangeDescription BroundSetChanged = m_ResourceInfoData.ROISetEntryBackground.Value;
-					if (BroundSetChanged.Object != null)
+					ObjectChangeDescription BackgroundSetChanged = m_ResourceInfoData.ROISetEntryBackground.Value;
+					if (BackgroundSetChanged.Object != null)
 					{
-						ROISet BroundSetOfROIs = (ROISet)(BroundSetChanged.Object);
-						if (BroundSetOfROIs != null && BroundSetOfROIs.Count > 0)
+						ROISet BackgroundSetOfROIs = (ROISet)(BackgroundSetChanged.Object);
+						if (BackgroundSetOfROIs != null && BackgroundSetOfROIs.Count > 0)
 						{
 							// Only the first ROI of the background set is used; it is tagged so it
 							// can be told apart from the normal ROIs.
-							ROI ROIToAdd = (ROI)(BroundSetOfROIs[0]);
+							ROI ROIToAdd = (ROI)(BackgroundSetOfROIs[0]);
 							ROIToAdd.Tag = SelectorName.BackGroundROILabel;
 							ListOfROIs.Add(ROIToAdd);
 						}
@@ -334,7 +333,7 @@ namespace Quantification
 				int iCnt = System.Math.Min(listElements.Count, listCurrentImages.Count);
 				for (int i = 0; i < iCnt; ++i)
 				{
-					int iMultiImgIdx = (iCnt == 1 ? -1 : i);
+					int iMultiImgIdx = (iCnt == 1 ? InvalidMultiImageIndex : i);
 					int currentElementID = listElements[i];
 					foreach (SubCalculatorStackProfile sub in m_SubImageCalculator)
 					{

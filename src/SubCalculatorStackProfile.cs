@@ -526,7 +526,7 @@ namespace Quantification
                     {
                         DateTime timeStamp = DateTime.MinValue;
                         if (img.TimeStampList.Count > 0)
-                            timeStamp = (DateTime)img.TimeStampList[(int)0];
+                            timeStamp = (DateTime)img.TimeStampList[0];
                         AddSubLoopImage(new SubLoopImageNode(img, UInt64.MaxValue,timeStamp, UInt64.MaxValue));
                     }
 
@@ -612,7 +612,7 @@ namespace Quantification
             StackProfileAnalyseResult ar = Holder.Graph.Analyse();
 
             Holder.Table.MeanValue.SetValue(ar.MeanValue, Holder.IntensityUnit, 1, SystemOfUnits);
-            Holder.Table.PixelCount.SetValue((double)ar.PixelCount, "pixel", 1, 0);
+            Holder.Table.PixelCount.SetValue(ar.PixelCount, "pixel", 1, 0);
             Holder.Table.PixelSum.SetValue(ar.PixelSum, Holder.IntensityUnit, 1, SystemOfUnits);
 
             GraphAnalyse a = new GraphAnalyse(Holder.Graph);
@@ -708,7 +708,7 @@ namespace Quantification
                 {
                 }
 
-                //### {flow_drill_down -m quantification} ###4 1a. Type check for image data casting
+                // Type check for image data casting
                 DMImage CurrentDMImage = tempObj as DMImage;
                 if (CurrentDMImage != null)
                 {
@@ -716,10 +716,10 @@ namespace Quantification
                     bool hasAttach = CurrentDMImage.GetAttachment(att);
 
                     // update axis
-                    //### {flow_drill_down -m quantification} ###4 1b. Retrieve stack dimension
+                    // Retrieve stack dimension
                     EStackProfileDimIdentifier CurrentDim = m_WorkingStackDimension.Value;
 
-                    //### {flow_drill_down -m quantification} ###4 1c. Check number of frames as a basis for following axis arrangements 
+                    // Check number of frames as a basis for following axis arrangements
                     if (m_CurrentImageFrame == 0)
                     {
                         // An image is appended to the axis only when the axis has not reached the
@@ -751,7 +751,7 @@ namespace Quantification
 
                     IImage CurrentImage = CurrentDMImage.GetSubImage(offsetByte, localImageDesc);
 
-                    //### {flow_drill_down -m quantification} ###5 1e.Compute offsets to points in memory
+                    // Compute offsets to points in memory
                     UInt64 numberOfElems = 0;
                     UInt64 spaceIncrement = 0;
                     DMDimensionDescription cycleDimDesc = null;
@@ -777,7 +777,7 @@ namespace Quantification
                         }
 
                         numberOfElems = cycleDimDesc.NumberOfElements;
-                        //### {flow_drill_down -m quantification} ###5 1f. Calculate Z cycle
+                        // Calculate Z cycle
                         spaceIncrement = cycleDimDesc.MemoryIncrement.BytesInc;
                     }
 
@@ -807,7 +807,7 @@ namespace Quantification
                         {
                             EStackProfileDimIdentifier dim = (EStackProfileDimIdentifier)kvp.Key;
                             UInt64 index = kvp.Value;
-                            //### {flow_drill_down -m quantification} ###5 1g. Calculate influence of other dimensions
+                            // Calculate influence of other dimensions
                             if (HasDescriptionDimension(localImageDesc, dim))
                             {
                                 LMSDataContainerWrapper.DMDimensionDescription otherDim = GetDimDescription(localImageDesc, dim);
@@ -828,7 +828,7 @@ namespace Quantification
                             offDepthByte = localImageDesc.CalculateFrameOffset(m_CurrentImageFrame);
                         }
 
-                        //### {flow_drill_down -m quantification} ###5 1h. Create channel bit array
+                        // Create channel bit array
 
                         CommonDataStructures.LMSBitArray channelMask = new LMSBitArray(false);
 
@@ -868,16 +868,16 @@ namespace Quantification
                             }
                         }
                         
-                        //#### {flow_drill_down -m quantification} ###4 2. Check out user interface update interval
+                        // Check out user interface update interval
                         if (calcCounter > CNT_CALC_MAX)
                         {
-                            //#### {flow_drill_down -m quantification} ###4 2a. Update user interface
+                            // Update user interface
                             AnalyseGraphs(HolderList);
                             SubjectManager.Update();
                             return true;
                         }
                         
-                        //### {flow_drill_down -m quantification} ###4 3. cycle along the dimension. 
+                        // cycle along the dimension.
 
                         // if sampled all elements, stop processing entire experiment
                         if (m_CurrentGlobalFrameCount >= MaxFramesToRunThrough)
@@ -889,7 +889,7 @@ namespace Quantification
 
                         foreach (KeyValuePair<ulong, ROI> kvp in m_ROITable)
                         {
-                            //### {flow_drill_down -m quantification} ###5 3b. Evaluate single ROI Graphs
+                            // Evaluate single ROI Graphs
 
                             ROIEvaluator evaluator = evaluators[kvp.Key];
                             evaluator.InputImage = inputImg;
@@ -905,7 +905,7 @@ namespace Quantification
                             else
                                 CNT_CALC_MAX = (UInt32)((m_CurrentGlobalFrameCount < 100) ? 5 : 20);
 
-                            //#### {flow_drill_down -m quantification} ###5 3c.  Calculate and save computation points           
+                            // Calculate and save computation points
                             UInt32 numChannels = 1;
                             if (CurrentDim != EStackProfileDimIdentifier.eDim_LogicalChannel)
                                 numChannels = (UInt32)localImageDesc.NumberOfChannels;
@@ -957,7 +957,7 @@ namespace Quantification
                             }
                         }                        
 
-                        //### {flow_drill_down -m quantification} ###4 4. Increment computed frames
+                        // Increment computed frames
                         offDepthByte += spaceIncrement;
                         m_CurrentGlobalFrameCount++;
                         m_CurrentGraphIndex++;
@@ -973,7 +973,7 @@ namespace Quantification
                         m_CurrentImageFrame++;
                     }
 
-                    //### {flow_drill_down -m quantification} ###4 5. Continue with next Image
+                    // Continue with next Image
                     m_CurrentImageFrame = 0;
                 }
 
@@ -1031,7 +1031,7 @@ namespace Quantification
                 {
                     // Frame numbers are 1-based and run on across images, e.g. a second image
                     // after 10 frames starts at 11.
-                    m_Axis[(UInt32)(index + j)] = (UInt32)(index + j + 1);
+                    m_Axis[index + j] = index + j + 1;
                     j++;
                 }
 
@@ -1069,7 +1069,7 @@ namespace Quantification
                         if (i < timeStamps.Count)
                             actual = (DateTime)timeStamps[i];
                         TimeSpan spanActual = actual.Subtract(m_FirstTimeStamp);
-                        m_Axis[(UInt32)(index + j)] = spanActual.TotalSeconds;
+                        m_Axis[index + j] = spanActual.TotalSeconds;
                         j++;
                     }
                 }
@@ -1142,7 +1142,7 @@ namespace Quantification
             Int32 indStart = -1;
             Int32 indEnd = -1;
 
-            #region refactored
+            #region Axis values of this image
             // Exactly one sub-loop image: the axis can use physical values or per-element time
             // stamps. With several images only T and NA get time handling; all other dimensions
             // are numbered 1..n.
@@ -1155,7 +1155,7 @@ namespace Quantification
                     m_Axis.Unit = "";
                     for (UInt32 i = 0; i < dimDesc.NumberOfElements; i++)
                     {
-                        m_Axis[(UInt32)(index + i)] = (UInt32)(index + i + 1);
+                        m_Axis[index + i] = index + i + 1;
                     }
                 }
                 else
@@ -1169,7 +1169,7 @@ namespace Quantification
                             {
                                 for (UInt32 iCounter = 0; iCounter < dimDesc.NumberOfElements; iCounter++)
                                 {
-                                    m_Axis[(UInt32)(index + iCounter)] = dimDesc.GetPhysicalValueOfElement(iCounter);
+                                    m_Axis[index + iCounter] = dimDesc.GetPhysicalValueOfElement(iCounter);
                                 }
                                 break;
                             }
@@ -1204,7 +1204,7 @@ namespace Quantification
                                         if (i < indStart || i > indEnd)
                                         {
                                             TimeSpan spanActual = actual.Subtract(m_FirstTimeStamp);
-                                            m_Axis[(UInt32)(index + iCounter)] = spanActual.TotalSeconds;
+                                            m_Axis[index + iCounter] = spanActual.TotalSeconds;
                                             iCounter++;
                                         }
                                     }
@@ -1285,9 +1285,9 @@ namespace Quantification
 
                                         for (UInt64 j = 0; j < lineCount; j++)
                                         {
-                                            m_Axis[(UInt32)(index + iCounter)] = secondsFromZero;
+                                            m_Axis[index + iCounter] = secondsFromZero;
                                             secondsFromZero += lineTimeStep;
-                                            m_LastTime = m_Axis[(UInt32)(index + iCounter)];
+                                            m_LastTime = m_Axis[index + iCounter];
                                             iCounter++;
                                         }
                                     }
@@ -1319,7 +1319,7 @@ namespace Quantification
                         {
                             if (i < indStart || i > indEnd)
                             {
-                                m_Axis[(UInt32)(index + iCounter)] =
+                                m_Axis[index + iCounter] =
                                 Math.Abs(dimDesc.GetPhysicalValueOfElement(i) - dimDesc.Origin) + tOffset;
                                 iCounter++;
                             }
@@ -1365,8 +1365,8 @@ namespace Quantification
                         if (i < indStart || i > indEnd)
                         {
                             TimeSpan spanActual = actual.Subtract(m_FirstTimeStamp);
-                            m_Axis[(UInt32)(index + iCounter)] = spanActual.TotalSeconds;
-                            m_LastTime = m_Axis[(UInt32)(index + iCounter)];
+                            m_Axis[index + iCounter] = spanActual.TotalSeconds;
+                            m_LastTime = m_Axis[index + iCounter];
                             iCounter++;
                         }
                     }
@@ -1381,9 +1381,9 @@ namespace Quantification
                     {
                         if ((Int32)i < indStart || (Int32)i > indEnd)
                         {
-                            m_Axis[(UInt32)(index + iCounter)] =
+                            m_Axis[index + iCounter] =
                               Math.Abs(lastTime + dimDesc.GetPhysicalValueOfElement(i) - dimDesc.Origin);
-                            m_LastTime = m_Axis[(UInt32)(index + iCounter)];
+                            m_LastTime = m_Axis[index + iCounter];
                             // iCounter is used for correct indexations during this loop!
                             iCounter++;
                         }
@@ -1452,9 +1452,9 @@ namespace Quantification
                         // step, so the axis holds lineCount entries per frame element.
                         for (UInt64 j = 0; j < lineCount; j++)
                         {
-                            m_Axis[(UInt32)(index + iCounter)] = secondsFromZero;
+                            m_Axis[index + iCounter] = secondsFromZero;
                             secondsFromZero += lineTimeStep;
-                            m_LastTime = m_Axis[(UInt32)(index + iCounter)];
+                            m_LastTime = m_Axis[index + iCounter];
                             iCounter++;
                         }
                     }
@@ -1464,7 +1464,7 @@ namespace Quantification
             {
                 for (UInt32 i = 0; i < dimDesc.NumberOfElements; i++)
                 {
-                    m_Axis[(UInt32)(index + i)] = (UInt32)(index + i + 1);
+                    m_Axis[index + i] = index + i + 1;
                 }
             }
             #endregion
@@ -1942,26 +1942,26 @@ namespace Quantification
                     selectAbles.Add(SelectorName.Channels, CalculatorBase.CreateChannelSelectorValue(_MultiImageIndex, channel, false));
                 }
 
-                ResultObject roghMean = m_Results.CreateResultObject(selectAbles, CalculatorStackProfile.CalculatorResultName);
+                ResultObject graphResult = m_Results.CreateResultObject(selectAbles, CalculatorStackProfile.CalculatorResultName);
 
-                roghMean.Name = QuantifySelectionInfo.CreateName(selectAbles);
+                graphResult.Name = QuantifySelectionInfo.CreateName(selectAbles);
                 Color col = QuantificationColor.Default;
                 if (roi != null)
                     col = roi.ROIColor;
 
-                roghMean.SetSelectorColor(SelectorName.ROIs, col);
-                roghMean.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_MostChannelsImage, channel, MultiImageIndex, MultiImageCount));
+                graphResult.SetSelectorColor(SelectorName.ROIs, col);
+                graphResult.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_MostChannelsImage, channel, MultiImageIndex, MultiImageCount));
                 // Line styles cycle through five dash styles by channel number.
-                roghMean.SetSelectorLineStyle(SelectorName.Channels, (System.Drawing.Drawing2D.DashStyle)((int)(channel % 5)));
+                graphResult.SetSelectorLineStyle(SelectorName.Channels, (System.Drawing.Drawing2D.DashStyle)(channel % 5));
 
 
-                ResultObject roghValues = m_Results.CreateResultObject(selectAbles, CalculatorStackProfile.CalculatorResultName);
-                roghValues.SetSelectorColor(SelectorName.ROIs, col);
-                roghValues.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_MostChannelsImage, channel, MultiImageIndex, MultiImageCount));
-                roghValues.SetSelectorColor(SelectorName.ROIs, col);
+                ResultObject tableResult = m_Results.CreateResultObject(selectAbles, CalculatorStackProfile.CalculatorResultName);
+                tableResult.SetSelectorColor(SelectorName.ROIs, col);
+                tableResult.SetSelectorColor(SelectorName.Channels, ChannelColorAnalyser.GetChannelColor(m_MostChannelsImage, channel, MultiImageIndex, MultiImageCount));
+                tableResult.SetSelectorColor(SelectorName.ROIs, col);
 
 
-                StackProfileGraphHolder holder = new StackProfileGraphHolder(roghMean, roghValues);
+                StackProfileGraphHolder holder = new StackProfileGraphHolder(graphResult, tableResult);
                 holder.ChannelNumber = channel;
                 holder.ROIID = id;
  
