@@ -47,15 +47,15 @@ namespace Quantification
         protected override bool DoCommand()
         {
             // if the export failed this flag stays true
-            bool commandSucceded = true;
+            bool commandFailed = true;
             // Stays empty unless an exception is caught, so a plain false result shows only the
             // header.
             string detailMessage = "";
             try
             {
-                // Despite its name, the flag holds true when the inner command returned false or
+                // The flag holds true when the inner command returned false or
                 // threw. It then drives the error message and the negated return value.
-                commandSucceded = !DoInnerCommand();
+                commandFailed = !DoInnerCommand();
             }
             catch(Exception e)
             {
@@ -69,13 +69,13 @@ namespace Quantification
 
             // The error is shown only when a notificator is registered. Without one the failure is
             // silent, but the command still returns false.
-            if (commandSucceded && QuanificationLogic.Instance.MessageNotificator != null)
+            if (commandFailed && QuanificationLogic.Instance.MessageNotificator != null)
             {
                 QuanificationLogic.Instance.MessageNotificator.ShowMessage(ExportErrorHeader + detailMessage, ExportErrorTitle, LAS.UI.Messaging.Enums.MessageConfirmationAction.Ok,
                                 LAS.UI.Messaging.Enums.MessageIcon.Error);
             }
             // Negated back, so the caller receives true on success and false on failure.
-            return !commandSucceded;
+            return !commandFailed;
         }
 
     }
