@@ -247,7 +247,7 @@ namespace Quantification
 
             // Exactly one encoder parameter is passed, the compression setting.
             m_encoderParameters = new EncoderParameters(1);
-            m_encoderParameter = new EncoderParameter(m_encoder, 2L);
+            m_encoderParameter = new EncoderParameter(m_encoder, (long)EncoderValue.CompressionLZW);
             m_encoderParameters.Param[0] = m_encoderParameter;
 
             return true;
