@@ -381,7 +381,7 @@ namespace Quantification
             {
                 ResultObject resultObject = results[i] as ResultObject;
 
-                graphs[i] = ((ResultObject)results[i]).Object as IGraph;
+                graphs[i] = resultObject.Object as IGraph;
 
                 switch (tool)
                 {
@@ -519,7 +519,7 @@ namespace Quantification
                         {
                             // The row count becomes the longest graph's length. Shorter graphs get
                             // empty cells.
-                            count = (uint)graphs[i].Count;
+                            count = graphs[i].Count;
                         }
                     }
                 }

@@ -302,7 +302,7 @@ namespace Quantification
 
 								if (idiff == 0)
 								{
-									strValue = ((double)graph[(uint)pos].Value / factor).ToString(this.m_culture.NumberFormat);
+									strValue = (graph[(uint)pos].Value / factor).ToString(this.m_culture.NumberFormat);
 									break;
 								}
 
