@@ -110,11 +110,11 @@ namespace Quantification
         {
            
             // create list to hold all subtable information   
-            Hashtable tabletab = new Hashtable();
+            Hashtable tableInfoBySelector = new Hashtable();
             System.Collections.ArrayList tableInfoArray = new System.Collections.ArrayList();
 
-            // create list to hold chennels parameters
-            Hashtable channelHT = null;
+            // the selector map that all results' selectors are compared against
+            Hashtable referenceSelectorMap = null;
 
 
             // create merger    
@@ -131,16 +131,16 @@ namespace Quantification
                 {
 
                     // if reference for channel, roi table not set create
-                    if(channelHT == null)
+                    if(referenceSelectorMap == null)
                     {
                         // The first table's selector map becomes the reference that every result's
                         // selectors are compared against.
-                        channelHT = currentResult.SelectorMap;
+                        referenceSelectorMap = currentResult.SelectorMap;
                     }
 
                     // An empty selector string marks a result to skip. Results with equal strings
                     // are grouped into one TableInfo.
-                    string selectorInfo = QuantifySelectionInfo.GetSelectorValues(channelHT, currentResult.SelectorMap, true, "");
+                    string selectorInfo = QuantifySelectionInfo.GetSelectorValues(referenceSelectorMap, currentResult.SelectorMap, true, "");
                     
                     // if any table contains null this is to be ignored
 
@@ -148,31 +148,31 @@ namespace Quantification
                     {
 
 
-                        TableInfo drci = null;
+                        TableInfo tableInfo = null;
 
                         // find table
-                        if (tabletab.Contains(selectorInfo))
+                        if (tableInfoBySelector.Contains(selectorInfo))
                         {
                             // Reuses the existing group so sub-tables with the same selectors are
                             // merged into one column.
-                            drci = (TableInfo)tabletab[selectorInfo];
+                            tableInfo = (TableInfo)tableInfoBySelector[selectorInfo];
                         }
                         // create table 
                         else
                         {
-                            drci = new TableInfo();
-                            drci.ID = selectorInfo;
-                            drci.Name = selectorInfo;
-                            tabletab.Add(selectorInfo, drci);
+                            tableInfo = new TableInfo();
+                            tableInfo.ID = selectorInfo;
+                            tableInfo.Name = selectorInfo;
+                            tableInfoBySelector.Add(selectorInfo, tableInfo);
                             
 
                             // The Hashtable gives no order, so this list keeps columns in
                             // first-seen order.
-                            tableInfoArray.Add(drci);
+                            tableInfoArray.Add(tableInfo);
                         }
 
                         // add table to dataset and merge list
-                        drci.SubTables.Add(t);
+                        tableInfo.SubTables.Add(t);
                         mergeList.Add(t);
 
 
@@ -186,19 +186,19 @@ namespace Quantification
 
             // The merged name list fixes the number of output rows.
             System.Collections.ArrayList names = merge.NameList;
-            System.Collections.ArrayList results2 = new System.Collections.ArrayList();
+            System.Collections.ArrayList mergedTables = new System.Collections.ArrayList();
             foreach (TableInfo tableInfo in tableInfoArray)
             {
                 System.Collections.ArrayList tableResults = tableInfo.MergeTables();
-                results2.Add(tableResults);
+                mergedTables.Add(tableResults);
             }
 
             int tableCount = tableInfoArray.Count;
           
             WriteData(writer, "");
-            foreach(TableInfo drci in tableInfoArray)
+            foreach(TableInfo tableInfo in tableInfoArray)
             {
-                WriteData(writer, drci.Name);
+                WriteData(writer, tableInfo.Name);
 
                 if (!_ForceBaseUnit)
                     WriteData(writer, "Unit");
@@ -214,12 +214,12 @@ namespace Quantification
             for (int i = 0; i < names.Count; i++)
             {
                 tableNo = 0;
-                foreach (System.Collections.ArrayList results3 in results2)
+                foreach (System.Collections.ArrayList mergedValues in mergedTables)
                 {
-                    if (i < results3.Count)
+                    if (i < mergedValues.Count)
                     {
                         
-                        ITableEntry value = (ITableEntry)results3[i];
+                        ITableEntry value = (ITableEntry)mergedValues[i];
 
                         if (bFirst)
                         {
