@@ -30,7 +30,7 @@ namespace Quantification
 			    DebugSystem.Trace("Wrong Version in "+this.GetType().ToString()+"::OnSerialize\r\n");
 		    }
 
-		    ar.SerializeParam("LastSaveDirectory",ref m_LastSaveFile );
+		    ar.SerializeParam("LastSaveDirectory",ref m_LastSaveDirectory );
 			// The encoding flag lives in the shared subject node entry (the UI switch), so it is
 			// stored from and loaded into that entry.
 			bool bCVSExportInENEncoding = CVSExportInENEncoding;
@@ -38,30 +38,30 @@ namespace Quantification
 			CVSExportInENEncoding = bCVSExportInENEncoding;
 			// A stored directory that no longer exists falls back to the default save path when
 			// loading.
-			if (!ar.IsStoring && !System.IO.Directory.Exists(m_LastSaveFile)) m_LastSaveFile = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
+			if (!ar.IsStoring && !System.IO.Directory.Exists(m_LastSaveDirectory)) m_LastSaveDirectory = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
 	    }
 
 	    public override void Reset()
 	    {
-		    m_LastSaveFile = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
+		    m_LastSaveDirectory = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
 			CVSExportInENEncoding = false;
 	    }
 
-		string m_LastSaveFile;
+		string m_LastSaveDirectory;
 		/// <summary>
-		/// Gets or set the last save file path.
+		/// Gets or sets the last save directory.
 		/// </summary>
 		public string LastSaveFile {
 			get
 			{
 				// The getter also falls back to the default path if the directory was removed
 				// after it was set.
-				if (!System.IO.Directory.Exists(m_LastSaveFile)) m_LastSaveFile = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
-				return m_LastSaveFile;
+				if (!System.IO.Directory.Exists(m_LastSaveDirectory)) m_LastSaveDirectory = CommonDataStructures.AppEnvironment.GetDefaultSavePath();
+				return m_LastSaveDirectory;
 			}
 			set
 			{
-				m_LastSaveFile = value;
+				m_LastSaveDirectory = value;
 			}
 		}
 
