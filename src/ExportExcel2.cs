@@ -218,24 +218,24 @@ namespace Quantification
 						writer.Write( "Axis [" + graph.Axis.Unit + "]" + m_fieldSeperator );
 				}
 
-				string InfoText = QuantifySelectionInfo.GetSelectorValues( sm, obj.SelectorMap,true,DoNotShowSelector  );
+				string infoText = QuantifySelectionInfo.GetSelectorValues( sm, obj.SelectorMap,true,DoNotShowSelector  );
 				
 				// When the selector comparison yields no text, the first selector key that this
 				// object also has is used as its label, for example "Channel_2".
-				if (string.IsNullOrEmpty(InfoText))
+				if (string.IsNullOrEmpty(infoText))
 				{
 					foreach (string key in sm.Keys)
 					{
 						if (obj.SelectorMap.Contains(key))
 						{
-							InfoText = key + "_" + obj.SelectorMap[key].ToString();
+							infoText = key + "_" + obj.SelectorMap[key].ToString();
 							break;
 						}
 					}
 					
 				}
 				
-				writer.Write( InfoText + " [" + graph.Unit + "]" );
+				writer.Write( infoText + " [" + graph.Unit + "]" );
 				first = false;
 			}
 			writer.WriteLine();

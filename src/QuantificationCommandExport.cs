@@ -375,8 +375,8 @@ namespace Quantification
                         di.Create();
                     }
 
-                    ExportExcel2 ExcelExporter = new ExportExcel2(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
-                    ExcelExporter.Export(Graphs, Name, DoNotShowSelector, dlg.FileName, NormalizeData);
+                    ExportExcel2 excelExporter = new ExportExcel2(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
+                    excelExporter.Export(Graphs, Name, DoNotShowSelector, dlg.FileName, NormalizeData);
                     // Stores the directory, not the file, as the last save location.
                     ParameterSafe_QuantificationExport.Instance.LastSaveFile = di.FullName;
                 }
@@ -421,10 +421,10 @@ namespace Quantification
         protected override bool DoInnerCommand()
         {
             //Export data and picture to clipboard
-            ExportExcel2 ExcelExporter = new ExportExcel2(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
+            ExportExcel2 excelExporter = new ExportExcel2(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
             // Writes the graph data and the image to the clipboard together. No file dialog is
             // involved.
-            ExcelExporter.ExportToClipboard(Graphs, Name, DoNotShowSelector, NormalizeData, Image);
+            excelExporter.ExportToClipboard(Graphs, Name, DoNotShowSelector, NormalizeData, Image);
 
             return true;
         }
@@ -468,8 +468,8 @@ namespace Quantification
                         di.Create();
                     }
 
-                    ExportExcel ExcelExporter = new ExportExcel(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
-                    ExcelExporter.ExportTables(Tables, dlg.FileName);
+                    ExportExcel excelExporter = new ExportExcel(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
+                    excelExporter.ExportTables(Tables, dlg.FileName);
 
                     ParameterSafe_QuantificationExport.Instance.LastSaveFile = di.FullName;
                 }
@@ -501,10 +501,10 @@ namespace Quantification
         protected override bool DoInnerCommand()
         {
             //Export tables to clipboard
-            ExportExcel ExcelExporter = new ExportExcel(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
+            ExportExcel excelExporter = new ExportExcel(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
             // Builds the same table layout as the file export, but in memory, and hands it to the
             // clipboard.
-            ExcelExporter.ExportTablesToClipboard(Tables);
+            excelExporter.ExportTablesToClipboard(Tables);
 
             return true;
         }   

@@ -21,18 +21,18 @@ namespace Quantification.Export
             System.IO.StreamReader streamReader = null;
             if (stream != null)
             {
-                string readDataTo = "";
+                string text = "";
                 // The stream is usually positioned at its end after writing, so it is rewound
                 // before reading.
                 stream.Seek(0, SeekOrigin.Begin);
                 streamReader = new System.IO.StreamReader(stream);
-                readDataTo = streamReader.ReadToEnd();
+                text = streamReader.ReadToEnd();
 
                 // Tabs make spreadsheets split columns on paste. fieldSeparator must be non-empty,
                 // because string.Replace throws on an empty or null old value.
-                readDataTo = readDataTo.Replace(fieldSeparator, "\t");
+                text = text.Replace(fieldSeparator, "\t");
 
-                dataObj.SetText(readDataTo);
+                dataObj.SetText(text);
                 dataObj.SetData(System.Windows.Forms.DataFormats.CommaSeparatedValue, stream);
 
             }
