@@ -47,15 +47,15 @@ namespace Quantification
         protected override bool DoCommand()
         {
             // if the export failed this flag stays true
-            bool commandSucceded = true;
+            bool commandFailed = true;
             // Stays empty unless an exception is caught, so a plain false result shows only the
             // header.
             string detailMessage = "";
             try
             {
-                // Despite its name, the flag holds true when the inner command returned false or
+                // The flag holds true when the inner command returned false or
                 // threw. It then drives the error message and the negated return value.
-                commandSucceded = !DoInnerCommand();
+                commandFailed = !DoInnerCommand();
             }
             catch(Exception e)
             {
@@ -69,13 +69,13 @@ namespace Quantification
 
             // The error is shown only when a notificator is registered. Without one the failure is
             // silent, but the command still returns false.
-            if (commandSucceded && QuanificationLogic.Instance.MessageNotificator != null)
+            if (commandFailed && QuanificationLogic.Instance.MessageNotificator != null)
             {
                 QuanificationLogic.Instance.MessageNotificator.ShowMessage(ExportErrorHeader + detailMessage, ExportErrorTitle, LAS.UI.Messaging.Enums.MessageConfirmationAction.Ok,
                                 LAS.UI.Messaging.Enums.MessageIcon.Error);
             }
             // Negated back, so the caller receives true on success and false on failure.
-            return !commandSucceded;
+            return !commandFailed;
         }
 
     }
@@ -247,7 +247,7 @@ namespace Quantification
 
             // Exactly one encoder parameter is passed, the compression setting.
             m_encoderParameters = new EncoderParameters(1);
-            m_encoderParameter = new EncoderParameter(m_encoder, 2L);
+            m_encoderParameter = new EncoderParameter(m_encoder, (long)EncoderValue.CompressionLZW);
             m_encoderParameters.Param[0] = m_encoderParameter;
 
             return true;
@@ -375,8 +375,8 @@ namespace Quantification
                         di.Create();
                     }
 
-                    ExportExcel2 ExcelExporter = new ExportExcel2(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
-                    ExcelExporter.Export(Graphs, Name, DoNotShowSelector, dlg.FileName, NormalizeData);
+                    ExportExcel2 excelExporter = new ExportExcel2(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
+                    excelExporter.Export(Graphs, Name, DoNotShowSelector, dlg.FileName, NormalizeData);
                     // Stores the directory, not the file, as the last save location.
                     ParameterSafe_QuantificationExport.Instance.LastSaveFile = di.FullName;
                 }
@@ -421,10 +421,10 @@ namespace Quantification
         protected override bool DoInnerCommand()
         {
             //Export data and picture to clipboard
-            ExportExcel2 ExcelExporter = new ExportExcel2(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
+            ExportExcel2 excelExporter = new ExportExcel2(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
             // Writes the graph data and the image to the clipboard together. No file dialog is
             // involved.
-            ExcelExporter.ExportToClipboard(Graphs, Name, DoNotShowSelector, NormalizeData, Image);
+            excelExporter.ExportToClipboard(Graphs, Name, DoNotShowSelector, NormalizeData, Image);
 
             return true;
         }
@@ -468,8 +468,8 @@ namespace Quantification
                         di.Create();
                     }
 
-                    ExportExcel ExcelExporter = new ExportExcel(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
-                    ExcelExporter.ExportTables(Tables, dlg.FileName);
+                    ExportExcel excelExporter = new ExportExcel(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
+                    excelExporter.ExportTables(Tables, dlg.FileName);
 
                     ParameterSafe_QuantificationExport.Instance.LastSaveFile = di.FullName;
                 }
@@ -501,10 +501,10 @@ namespace Quantification
         protected override bool DoInnerCommand()
         {
             //Export tables to clipboard
-            ExportExcel ExcelExporter = new ExportExcel(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
+            ExportExcel excelExporter = new ExportExcel(ParameterSafe_QuantificationExport.Instance.CVSExportInENEncoding);
             // Builds the same table layout as the file export, but in memory, and hands it to the
             // clipboard.
-            ExcelExporter.ExportTablesToClipboard(Tables);
+            excelExporter.ExportTablesToClipboard(Tables);
 
             return true;
         }   
