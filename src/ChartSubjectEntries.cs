@@ -129,7 +129,7 @@ namespace Quantification
             // The key names here differ in places from the field names (for example
             // ScrollPOsition, GlobalChartDimension, XScalingType). Anything that looks entries up
             // by key must use these exact strings.
-            ScrollPos = m_Subject.CreateEntry("ScrollPOsition",(double)0.0);
+            ScrollPos = m_Subject.CreateEntry("ScrollPOsition", 0.0);
             GlobalChartDimensionEntry = m_Subject.CreateEntry("GlobalChartDimension",new GlobalChartDimensions());
 
             XScalingTypeEntry = m_Subject.CreateEntry("XScalingType", CommonDataStructures.EScalingType.eDefault);

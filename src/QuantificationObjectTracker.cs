@@ -103,9 +103,9 @@ namespace Quantification
         {
             // Reacts only when the object motion tool is active, the quantification type is motion
             // and calculation is enabled. Otherwise changes are ignored.
-            if((EQuantifyMotionToolType)QuanificationLogic.Instance.QuantifyEntries.CurrentMotionTool.Get() == (EQuantifyMotionToolType.eObject)
-                && (EQuantification)QuanificationLogic.Instance.QuantifyEntries.QuantificationType.Get() == EQuantification.eMotion
-                && (bool)QuanificationLogic.Instance.CalculationEnabledEntry.Get())
+            if(QuanificationLogic.Instance.QuantifyEntries.CurrentMotionTool.Get() == EQuantifyMotionToolType.eObject
+                && QuanificationLogic.Instance.QuantifyEntries.QuantificationType.Get() == EQuantification.eMotion
+                && QuanificationLogic.Instance.CalculationEnabledEntry.Get())
             { 
                 if (mObserver.HasEntryChanged(mBlobSelection.SubjectEntry))
                 {
@@ -185,7 +185,7 @@ namespace Quantification
                 // Reselecting the same point does not recalculate.
                 if (nextPoint.X == mSelectPoint.X && nextPoint.Y == mSelectPoint.Y) return;
 
-                mSelectPoint = (Point)mBlobSelection.Object;
+                mSelectPoint = nextPoint;
                 uint nStart = (uint)nCurrent.Get(EDimIdentifier.EDimZ);
 
                 List<PointF> points = CalcBlobPositions(GetSubImage(img, nCurrent));
@@ -222,7 +222,7 @@ namespace Quantification
 
                         // Progress is published only when it has advanced by more than 10 %. This
                         // limits observer updates on long stacks.
-                        if (nCurrent.Get(EDimIdentifier.EDimZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements - (double)m_ProgressEntry.Get() > 0.1)
+                        if (nCurrent.Get(EDimIdentifier.EDimZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements - m_ProgressEntry.Get() > 0.1)
                         {
                             m_ProgressEntry.Set(nCurrent.Get(EDimIdentifier.EDimZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements);
                             SubjectManager.Update(mObserver);

@@ -88,7 +88,7 @@ namespace Quantification
         /// </summary>
         private void SetTable()
         {
-            TwoValues Value = (TwoValues)m_RangeDataEntry.Get();
+            TwoValues Value = m_RangeDataEntry.Get();
             double Left = Value.val1;
             double Right = Value.val2;
 

@@ -165,9 +165,9 @@ namespace Quantification
                 double[] paramVector = new double[count];
                 bool[] paramFix = new bool[count];
 
-                bool autoFit = (bool)m_SubjectEntries.AutoFitEntry.Get();
-                bool rangeActive = (bool)m_SubjectEntries.RangeMarkerActiveEntry.Get();
-                TwoValues rangeData = (TwoValues)m_SubjectEntries.RangeDataEntry.Get();
+                bool autoFit = m_SubjectEntries.AutoFitEntry.Get();
+                bool rangeActive = m_SubjectEntries.RangeMarkerActiveEntry.Get();
+                TwoValues rangeData = m_SubjectEntries.RangeDataEntry.Get();
                 IGraph CurrentGraph = RawGraph;
 
                 // Determine the left starting point
@@ -207,7 +207,7 @@ namespace Quantification
                     // relative to that start.
                     xdata[i - startInd] = PhysPointF.X - xOffset;//for log values, value 0 not allowd
                     yData[i - startInd] = PhysPointF.Y;
-                    weightData[i - startInd] = (double)weight;
+                    weightData[i - startInd] = weight;
                 }
 
                 // Normalization is effectively off; the factor 1 is stored so CreateNewGraph
@@ -308,7 +308,7 @@ namespace Quantification
             if (YDataArray == null)
                 return null;
 
-            double normalizeFactor = (double)m_SubjectEntries.NormalizeFactorEntry.Get();
+            double normalizeFactor = m_SubjectEntries.NormalizeFactorEntry.Get();
             Graph NewGraph = new Graph(OriginalGraph.Axis);
             int n = (int)(iRight - iLeft) + 1;
             for (uint i = iLeft; i < (iLeft + n); i++)
@@ -351,7 +351,7 @@ namespace Quantification
             for (int i = 0; i < ParamVector.Length; i++)
             {
                 ParamInfo pi = new ParamInfo();
-                pi.Value = (double)ParamVector[i];
+                pi.Value = ParamVector[i];
                 lst.Add(pi);
             }
             m_SubjectEntries.ParamVectorEntry.Set(lst);
@@ -367,7 +367,7 @@ namespace Quantification
         {
             if (m_SubjectEntries.ParamVectorEntry != null)
             {
-                ArrayList pi = (ArrayList)m_SubjectEntries.ParamVectorEntry.Get();
+                ArrayList pi = m_SubjectEntries.ParamVectorEntry.Get();
                 double[] param = new double[pi.Count];
 
                 for (int i = 0; i < pi.Count; i++)
@@ -385,7 +385,7 @@ namespace Quantification
         // 
         private bool[] GetParamFixVectorFromSubject()
         {
-            ArrayList pi = (ArrayList)m_SubjectEntries.FixParameterArray.Get();
+            ArrayList pi = m_SubjectEntries.FixParameterArray.Get();
             bool[] paramFix = new bool[pi.Count];
             for (int i = 0; i < pi.Count; i++)
             {

@@ -61,7 +61,7 @@ public class QuantifyChartRangeDataAnalyzer : IDisposable
 		// Existing observers are always disposed first, so switching the marker off leaves none
 		// behind.
 		DestroyObservers();
-		bool currentTiggerValue = (bool)QuantificationSubjectNode.Instance.RangeMarkerActiveState.Get();
+		bool currentTiggerValue = QuantificationSubjectNode.Instance.RangeMarkerActiveState.Get();
 		if (currentTiggerValue) //true
 		{
 			foreach (QuantificationResults result in m_CurrentQuantificationResults)

@@ -248,7 +248,7 @@ namespace Quantification
             #region init
 
             //Wird für lineares einheitliches Normalisieren verwendet
-            double linearNormalizeFactor = (double)m_SubjectEntries.NormalizeFactorEntry.Get();
+            double linearNormalizeFactor = m_SubjectEntries.NormalizeFactorEntry.Get();
             //Normierungs-Faktor
 
             Table_FRAPDataFit fitTable = new Table_FRAPDataFit();

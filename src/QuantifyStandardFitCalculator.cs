@@ -75,7 +75,7 @@ namespace Quantification
 		/// </summary>
 		private Table CreateStandardTable(double[] ParamVector)
 		{
-			double normFactor = (double)m_SubjectEntries.NormalizeFactorEntry.Get();
+			double normFactor = m_SubjectEntries.NormalizeFactorEntry.Get();
 
 			Table_DataFit table = new Table_DataFit();
 
