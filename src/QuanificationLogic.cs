@@ -335,8 +335,6 @@ namespace Quantification
         /// </summary>
         private void CheckToolUpdates(QuantifyBase quantifyTool, EQuantification requiredTool, EQuantifyIntensityToolType requiredIntensityToolType)
         {
-            EQuantifyIntensityToolType CurrentIntensityToolType = m_QuantifyEntries.CurrentIntensityTool.Value;
-
             bool bShouldBeInvalid = false;
             bShouldBeInvalid |= m_QuantifyEntries.QuantificationType.Value != requiredTool;
             if (requiredTool == EQuantification.eIntensity)

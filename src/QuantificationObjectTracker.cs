@@ -119,10 +119,8 @@ namespace Quantification
                     // A new input image invalidates the old trajectory, so the positions, vectors
                     // and graph are reset to empty, and the selected point is forgotten.
                     mSelectPoint = new Point(-1, -1);
-                    List<PointF> vectors = new List<PointF>();
-                    List<PointF> points = new List<PointF>();
-                    mBlobPos.Object = points;
-                    mBlobVec.Object = vectors;
+                    mBlobPos.Object = new List<PointF>();
+                    mBlobVec.Object = new List<PointF>();
                     mBlobGraph.Object = new Graph(new Axis()); 
                 }
 
@@ -331,8 +329,6 @@ namespace Quantification
 
             DateTime origin = (DateTime)Stamps[0];
 
-            uint i = 0;
-
             int start = -1;
             int end = -1;
             DateTime tlast = origin;
@@ -355,8 +351,6 @@ namespace Quantification
                 {
                     TimeSpan t = tlast.Subtract(origin);
                     axis.Add(t.TotalSeconds);
-
-                    i++;
                 }
             }
             return axis;
@@ -539,7 +533,6 @@ namespace Quantification
         private List<PointF> CalcVectors(List<PointF> pointsA, List<PointF> pointsB)
         {
             List<PointF> vectors = new List<PointF>();
-            int i = 0;
             foreach (PointF p1 in pointsA)
             {
                 double minDist = 1e+21;
@@ -560,7 +553,6 @@ namespace Quantification
                 }
 
                 vectors.Add(new PointF(ret.X - p1.X, ret.Y - p1.Y));
-                i++;
             }
 
             return vectors;
@@ -572,8 +564,6 @@ namespace Quantification
         /// </summary>
         private PointF GetNearestNeighbor(List<PointF> pointsB, PointF pointA)
         {
-            List<PointF> vectors = new List<PointF>();
-            
             double minDist = 1e+21;
             PointF ret = new PointF();
             foreach (PointF p2 in pointsB)

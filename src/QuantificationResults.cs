@@ -46,8 +46,7 @@ namespace Quantification
 
         public object Clone()
         {
-            var res = new PositionMarker(this);
-            return res;
+            return new PositionMarker(this);
         }
 
         #endregion

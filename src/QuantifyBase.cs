@@ -565,12 +565,10 @@ namespace Quantification
                     color = ChannelColorAnalyser.ChangeColor(color, this.MultiImageIndex, this.MultiImageCount);
                 }
 
-                LMSDataContainerWrapper.DMChannelDescription info = Desc.GetChannelDescription(channel);
-
                 resObj.Object = graph;
                 resObj.SetSelectorColor(SelectorName.Data, color);
-                resObj.SetSelectorMinPossVal(SelectorName.Data, info.Min);
-                resObj.SetSelectorMaxPossVal(SelectorName.Data, info.Max);
+                resObj.SetSelectorMinPossVal(SelectorName.Data, chDesc.Min);
+                resObj.SetSelectorMaxPossVal(SelectorName.Data, chDesc.Max);
 
                 List.Add(resObj);
             }

@@ -216,8 +216,6 @@ namespace Quantification
                     {
                         if (Res.Object is IGraph)
                         {
-                            IGraph Graph = Res.Object as IGraph;
-
                             // Only the first selector of each result is used to build the key. For
                             // example, selector "A" and graph "B" give the key "A_B".
                             string selector = (string)otherQuantRes.Selectors[0];
@@ -278,8 +276,7 @@ namespace Quantification
 			}
 			//Now move the same entries to the new list and removed the identified entries from the 
 			ROIChannelList.Clear();
-			ArrayList SelectorValues = new ArrayList();
-			SelectorValues = m_QuantifyResults.GetSelectorPossibilities(SelectorName);
+			ArrayList SelectorValues = m_QuantifyResults.GetSelectorPossibilities(SelectorName);
 
             // Iterate over sub results
             IEnumerable<ResultObject> subResultsRes = null;
