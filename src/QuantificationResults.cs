@@ -25,7 +25,7 @@ namespace Quantification
         public PositionMarker()
         {
             // -1 is the "any image" index that GetMarker treats as "use the first marker".
-            MultiImageIndex = -1;
+            MultiImageIndex = CalculatorBase.InvalidMultiImageIndex;
         }
 
         public PositionMarker(PositionMarker other)
@@ -88,7 +88,7 @@ namespace Quantification
             PositionMarker res = null;
             if (listMarkers != null && listMarkers.Count > 0)
             {
-                if (listMarkers.Count == 1 || multiImageIndex == -1)
+                if (listMarkers.Count == 1 || multiImageIndex == CalculatorBase.InvalidMultiImageIndex)
                 {
                     res = (PositionMarker) listMarkers[0].Clone();
                 }

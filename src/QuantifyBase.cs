@@ -213,7 +213,7 @@ namespace Quantification
                         // with several images each index shifts the colors so images stay
                         // distinguishable.
                         assignReverse |= CreateSubCalculator(m_Result, m_AcquisitionCurrentDCParentID, m_ResourceInfo.LiveImageDataCangendEntry, elemID,
-                            listElementsCount == 1 ? -1 : i, listElementsCount);
+                            listElementsCount == 1 ? CalculatorBase.InvalidMultiImageIndex : i, listElementsCount);
                     }
                 }
 
@@ -480,8 +480,8 @@ namespace Quantification
             // ones dropped since the last update.
             m_StatusImagesChangedHelper.UpdateEntryList(stateEntries);
 
-            m_Result.SetMaximalPossibleValue("1DImg", curMax);
-            m_Result.SetMinimalPossibleValue("1DImg", curMin);
+            m_Result.SetMaximalPossibleValue(Quantify1DImage.CalculatorResultName, curMax);
+            m_Result.SetMinimalPossibleValue(Quantify1DImage.CalculatorResultName, curMin);
 
             // remove unused old Graphs
             {
@@ -560,7 +560,7 @@ namespace Quantification
                     }
                     catch { }
                 }
-                if(MultiImageIndex != -1)
+                if(MultiImageIndex != CalculatorBase.InvalidMultiImageIndex)
                 {
                     color = ChannelColorAnalyser.ChangeColor(color, this.MultiImageIndex, this.MultiImageCount);
                 }
@@ -621,7 +621,7 @@ namespace Quantification
                     {
                     }
                 }
-                if (MultiImageIndex != -1)
+                if (MultiImageIndex != CalculatorBase.InvalidMultiImageIndex)
                 {
                     color = ChannelColorAnalyser.ChangeColor(color, this.MultiImageIndex, this.MultiImageCount);
                 }
