@@ -347,14 +347,14 @@ namespace Quantification
         {
             EQuantifyIntensityToolType CurrentIntensityToolType = m_QuantifyEntries.CurrentIntensityTool.Value;
             // Without a hardware server state (the constructor allows it) the ATL mode counts as none.
-            EATLUIMode m_EATLUIMode = EATLUIMode.None;
+            EATLUIMode eATLUIMode = EATLUIMode.None;
             if( HWServerConnection.ServerStateNode_Root.Instance != null )
-                m_EATLUIMode = (EATLUIMode)HWServerConnection.ServerStateNode_Root.Instance.Acquire.ATL.ATLMode.Value;
-            bool m_boWorkingInOnlineMode = m_EATLUIMode == EATLUIMode.ESTED;
+                eATLUIMode = (EATLUIMode)HWServerConnection.ServerStateNode_Root.Instance.Acquire.ATL.ATLMode.Value;
+            bool boWorkingInOnlineMode = eATLUIMode == EATLUIMode.ESTED;
             // The split-charts option is shown only for the stack profile; the image gallery
             // option also needs ATL mode ESTED.
             m_QuantifyEntries.Show_SplitOtherCharts.Value = CurrentIntensityToolType == EQuantifyIntensityToolType.eStackProfile;
-            m_QuantifyEntries.Show_ShowImageGallery.Value = CurrentIntensityToolType == EQuantifyIntensityToolType.eStackProfile && m_boWorkingInOnlineMode;
+            m_QuantifyEntries.Show_ShowImageGallery.Value = CurrentIntensityToolType == EQuantifyIntensityToolType.eStackProfile && boWorkingInOnlineMode;
         }
 
         /// <summary>
@@ -383,8 +383,8 @@ namespace Quantification
         /// </summary>
         private void OnROITypeUpdateValidator(object sender, EventArgs e)
         {
-            bool  m_boWarningLine  = false;
-            bool  m_boWarningArea  = false;
+            bool  boWarningLine  = false;
+            bool  boWarningArea  = false;
 
             // check ROI Type
             if (m_CurrentROITypeValidator.HasEntryChanged(m_QuantifyEntries.CurrentIntensityTool))
@@ -420,20 +420,20 @@ namespace Quantification
                 // then gives way to the stack profile.
                 if (ImageID != 0)
                 {
-                    GlobalChartDimensions STARTINGGlobalChartDimensions = new GlobalChartDimensions();
-                    STARTINGGlobalChartDimensions.GlobalXMin = 0;
-                    STARTINGGlobalChartDimensions.GlobalXMax = 10;
-                    STARTINGGlobalChartDimensions.ViewXMin = 0;
-                    STARTINGGlobalChartDimensions.ViewXMax = 10;
-                    m_QuantifyEntries.StackProfileEntries.GlobalChartDimensionEntry.Value = STARTINGGlobalChartDimensions;
+                    GlobalChartDimensions StartingChartDimensions = new GlobalChartDimensions();
+                    StartingChartDimensions.GlobalXMin = 0;
+                    StartingChartDimensions.GlobalXMax = 10;
+                    StartingChartDimensions.ViewXMin = 0;
+                    StartingChartDimensions.ViewXMax = 10;
+                    m_QuantifyEntries.StackProfileEntries.GlobalChartDimensionEntry.Value = StartingChartDimensions;
                     m_QuantifyEntries.StackProfileEntries.XAutoScalingTypeEntry.Value = EAutoScalingType.eAutoOff;
-                    m_boWarningArea = true;
+                    boWarningArea = true;
                     m_LastAreaType = EQuantifyIntensityToolType.eStackProfile;
                 }
             }
 
             // check ROI
-            if (!m_CurrentROITypeValidator.HasEntryChanged(m_QuantifySourceData.ROISetEntry) && !m_boWarningArea)
+            if (!m_CurrentROITypeValidator.HasEntryChanged(m_QuantifySourceData.ROISetEntry) && !boWarningArea)
             {
                 return;
             }
@@ -476,24 +476,24 @@ namespace Quantification
                 if(!bAllStatesChanged)
                 {
                     if(StateLineROIs != m_StateLineROIs)
-                        m_boWarningLine = true;
+                        boWarningLine = true;
                     if(StateAreaROIs != m_StateAreaROIs)
-                        m_boWarningArea = true;
+                        boWarningArea = true;
                 }
             }
             else if(!bAllNumbersChanged)
             {
                 if(NumberOfCurrentLineROIs > m_NumberOfLineROIs)
-                    m_boWarningLine = true;
+                    boWarningLine = true;
                 if(NumberOfCurrentAreaROIs > m_NumberOfAreaROIs)
-                    m_boWarningArea = true;
+                    boWarningArea = true;
             }
             // A set holding only one kind of ROI always flags that kind, whatever the earlier
             // comparison found.
             if(NumberOfCurrentAreaROIs == 0 && NumberOfCurrentLineROIs > 0)
-                m_boWarningLine = true;
+                boWarningLine = true;
             if(NumberOfCurrentLineROIs == 0 && NumberOfCurrentAreaROIs > 0)
-                m_boWarningArea = true;
+                boWarningArea = true;
 
             // The current counts and sums become the baseline for the next change.
             m_StateLineROIs = StateLineROIs;
@@ -504,11 +504,11 @@ namespace Quantification
 
             // The stack profile is left as it is: it works on line ROIs too (on a line scan only on
             // those).
-            if(m_boWarningLine && m_QuantifyEntries.CurrentIntensityTool.Value != EQuantifyIntensityToolType.eStackProfile)
+            if(boWarningLine && m_QuantifyEntries.CurrentIntensityTool.Value != EQuantifyIntensityToolType.eStackProfile)
             {
                 m_QuantifyEntries.CurrentIntensityTool.Value = EQuantifyIntensityToolType.eLineProfile;
             }
-            if(m_boWarningArea)
+            if(boWarningArea)
             {
                 // Histogram, stack profile and PSF already work on area ROIs; any other intensity
                 // tool is switched to the last area tool used.
@@ -840,14 +840,14 @@ namespace Quantification
         /// </summary>
         public QuantificationResults TrackingResults
         {
-            get { return m_ObjectTracker.mTrackingResults; }
+            get { return m_ObjectTracker.TrackingResults; }
         }
         /// <summary>
         /// Tracking Results Collection
         /// </summary>
         public QuantificationResultsCollection TrackingResultsCollection
         {
-            get { return m_ObjectTracker.mTrackingResultsCollection; }
+            get { return m_ObjectTracker.TrackingResultsCollection; }
         }
 
 

@@ -23,8 +23,8 @@ namespace Quantification
 
         #region Fields and Properties
 
-        public QuantificationResults mTrackingResults;
-        public QuantificationResultsCollection mTrackingResultsCollection;
+        public QuantificationResults TrackingResults;
+        public QuantificationResultsCollection TrackingResultsCollection;
 
         private ResultObject mBlobPos;
         private ResultObject mBlobVec;
@@ -54,31 +54,31 @@ namespace Quantification
             arr.Add(SelectorName.Channels);
             arr.Add(SelectorName.ROIs);
 
-            mTrackingResultsCollection = new QuantificationResultsCollection(ResourceInfo.SystemOfUnits);
-            mTrackingResults = mTrackingResultsCollection.CreateQuantificationResults(arr);
+            TrackingResultsCollection = new QuantificationResultsCollection(ResourceInfo.SystemOfUnits);
+            TrackingResults = TrackingResultsCollection.CreateQuantificationResults(arr);
             Hashtable selector = new Hashtable();
             selector.Add(SelectorName.Channels, CalculatorBase.CreateChannelSelectorValue(0));
             selector.Add(SelectorName.ROIs, "Frame");
 
             if (mBlobPos == null)
             {
-                mBlobPos = mTrackingResults.CreateResultObject(selector, "BlobPos");
+                mBlobPos = TrackingResults.CreateResultObject(selector, "BlobPos");
             }
             if (mBlobVec == null)
             {
-                mBlobVec = mTrackingResults.CreateResultObject(selector, "BlobVec");
+                mBlobVec = TrackingResults.CreateResultObject(selector, "BlobVec");
             }
             if (mBlobSelection == null)
             {
-                mBlobSelection = mTrackingResults.CreateResultObject(selector, "mBlobSelection");
+                mBlobSelection = TrackingResults.CreateResultObject(selector, "mBlobSelection");
             }
             if (mBlobGraph == null)
             {
-                mBlobGraph = mTrackingResults.CreateResultObject(selector, "mBlobGraph");
+                mBlobGraph = TrackingResults.CreateResultObject(selector, "mBlobGraph");
             }
             if (mBlobImage == null)
             {
-                mBlobImage = mTrackingResults.CreateResultObject(selector, "mBlobImage");
+                mBlobImage = TrackingResults.CreateResultObject(selector, "mBlobImage");
             }
 
             // Starts with an empty graph so that consumers see a Graph object before any tracking
@@ -264,7 +264,7 @@ namespace Quantification
 
             uint i = 0;
 
-            DMDimensionDescription t = image.GetImageDescription().GetDimDescription(EDimIdentifier.EDimX);
+            DMDimensionDescription xDim = image.GetImageDescription().GetDimDescription(EDimIdentifier.EDimX);
             bool FrameAsUnit = false;
             // GetAxis returns an empty axis when stamps are missing. Entries are then filled with
             // frame indices as the loop runs.
@@ -297,7 +297,7 @@ namespace Quantification
                     // exists because the vectors end at the last frame. Example: 3 pixels with an
                     // X length of 1e-4 over 1000 elements and 0.5 s between frames gives
                     // 3*1e-7/0.5 = 6e-7 m/s.
-                    val.Value = speed * t.Length / t.NumberOfElements / (axis[nStart + i + 1] - axis[nStart + i]);
+                    val.Value = speed * xDim.Length / xDim.NumberOfElements / (axis[nStart + i + 1] - axis[nStart + i]);
                     g.Unit = "m/s";
                 }
 
