@@ -187,19 +187,19 @@ namespace Quantification
 
                 // At least two points are needed; with one point or a collapsed range nothing is
                 // fitted and the previous results stay.
-                int count1 = (int)(endInd - startInd) + 1;
-                if (count1 <= 1)
+                int pointCount = (int)(endInd - startInd) + 1;
+                if (pointCount <= 1)
                     return;
                 // Initialize the data arrays
-                double[] weightData = new double[count1];
-                double[] yData = new double[count1];
-                double[] xdata = new double[count1];
+                double[] weightData = new double[pointCount];
+                double[] yData = new double[pointCount];
+                double[] xdata = new double[pointCount];
                 double weight = 1;
 
                 // transform to system based coordinates
                 double xOffset = CurrentGraph.GetPhysPointFValAt(startInd).X;
 
-                for (uint i = startInd; i < (startInd + count1); i++)
+                for (uint i = startInd; i < (startInd + pointCount); i++)
                 {
                     PointF PhysPointF = CurrentGraph.GetPhysPointFValAt(i);
                     // x is shifted so the first fitted point is at 0; e.g. a range starting at
@@ -236,7 +236,7 @@ namespace Quantification
 
                 Mrqmin mrwfit = new Mrqmin(count);
                 //
-                FunctionDoubleDoubleAToDoubleA deviationslAndDerivation = CheckFunctionType();
+                FunctionDoubleDoubleAToDoubleA derivativesAndValue = CheckFunctionType();
 
                 try
                 {
@@ -252,8 +252,8 @@ namespace Quantification
                     // be consecutive.
                     for (int j = 0; j < nIterAbort; j++)
                     {
-                        mrwfit.mrqmin(xdata, yData, weightData, count1, paramVector, paramFix, count,
-                                deviationslAndDerivation);
+                        mrwfit.mrqmin(xdata, yData, weightData, pointCount, paramVector, paramFix, count,
+                                derivativesAndValue);
 
                         if (Math.Abs(dChi2 - mrwfit.Chi2) < 1.0e-2)
                         {
@@ -267,8 +267,8 @@ namespace Quantification
                     // Lambda 0 makes a final call that finalizes the result and does not take
                     // another step.
                     mrwfit.Lambda= 0;
-                    mrwfit.mrqmin(xdata, yData, weightData, count1, paramVector, paramFix, count,
-                            deviationslAndDerivation);
+                    mrwfit.mrqmin(xdata, yData, weightData, pointCount, paramVector, paramFix, count,
+                            derivativesAndValue);
 
                     FitFunctionType type = (FitFunctionType)m_SubjectEntries.FitModelTypeEntry.Get();
                     Console.WriteLine("Fehlerquadrate:" + mrwfit.Chi2.ToString() + "  Fit Typ: " + type.ToString());
@@ -417,25 +417,25 @@ namespace Quantification
             {
                 case FitFunctionType.eSingleExponential:
                     {
-                        devFunc = new FunctionDoubleDoubleAToDoubleA(DevitationsAndValueAtPointX_Exp1stOrder);
+                        devFunc = new FunctionDoubleDoubleAToDoubleA(DerivativesAndValueAtPointX_Exp1stOrder);
                     }
 
                     break;
                 case FitFunctionType.eDoubleExponential:
                     {
-                        devFunc = new FunctionDoubleDoubleAToDoubleA(DevitationsAndValueAtPointX_Exp2stOrder);
+                        devFunc = new FunctionDoubleDoubleAToDoubleA(DerivativesAndValueAtPointX_Exp2stOrder);
                     }
 
                     break;
                 case FitFunctionType.eSinSquare:
                     {
-                        devFunc = new FunctionDoubleDoubleAToDoubleA(DevitationsAndValueAtPointX_SinSquare);
+                        devFunc = new FunctionDoubleDoubleAToDoubleA(DerivativesAndValueAtPointX_SinSquare);
                     }
 
                     break;
                 case FitFunctionType.eTestFunction:
                     {
-                        devFunc = new FunctionDoubleDoubleAToDoubleA(DevitationsAndValueAtPointX_TestFunction);
+                        devFunc = new FunctionDoubleDoubleAToDoubleA(DerivativesAndValueAtPointX_TestFunction);
                     }
 
                     break;
@@ -601,7 +601,7 @@ namespace Quantification
 
         //
         //y = a + b*sin(c*x) * sin(c*x)
-        private double[] DevitationsAndValueAtPointX_SinSquare(double x, double[] ParamVector)
+        private double[] DerivativesAndValueAtPointX_SinSquare(double x, double[] ParamVector)
         {
             int num = ParamVector.GetLength(0);
             // A parameter count other than 3 returns all zeros; the catch keeps a math failure
@@ -632,7 +632,7 @@ namespace Quantification
 
         //
         //
-        private double[] DevitationsAndValueAtPointX_Exp1stOrder(double x, double[] ParamVector)
+        private double[] DerivativesAndValueAtPointX_Exp1stOrder(double x, double[] ParamVector)
         {
             int num = ParamVector.GetLength(0);
             double[] dArray = new double[num + 1];
@@ -656,7 +656,7 @@ namespace Quantification
 
         //
         //dark + amp1 * exp(x / tau1) + amp2 * exp(x / tau2)
-        private double[] DevitationsAndValueAtPointX_Exp2stOrder(double x, double[] ParamVector)
+        private double[] DerivativesAndValueAtPointX_Exp2stOrder(double x, double[] ParamVector)
         {
             int num = ParamVector.GetLength(0);
             double[] dArray = new double[num + 1];
@@ -685,7 +685,7 @@ namespace Quantification
         }
 
         //
-        private double[] DevitationsAndValueAtPointX_TestFunction(double x, double[] ParamVector)
+        private double[] DerivativesAndValueAtPointX_TestFunction(double x, double[] ParamVector)
         {
             int num = ParamVector.GetLength(0);
             double[] dArray = new double[num + 1];

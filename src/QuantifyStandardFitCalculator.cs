@@ -85,29 +85,29 @@ namespace Quantification
 			table.Amplitude2.Set("-");
 			table.Tau2.Set("-");
 
-			double AmplitudeValue2 = 1;
+			double FinalValue = 1;
 
 			if (ParamVector != null)
 			{
 				if (ParamVector.Length == 3)
 				{
 					// Three parameters: final value is parameter 2, the value the curve tends to.
-					AmplitudeValue2 = ParamVector[2];
+					FinalValue = ParamVector[2];
 
 					table.Amplitude1.SetValue(Math.Round(ParamVector[0] * normFactor, 4), "");
 					table.Tau1.SetValue(Math.Round(ParamVector[1], 4), "s");
-					table.InfinityValue.SetValue(Math.Round(AmplitudeValue2 * normFactor, 4), "");
+					table.InfinityValue.SetValue(Math.Round(FinalValue * normFactor, 4), "");
 				}
 
 				if (ParamVector.Length == 5)
 				{
-					AmplitudeValue2 = ParamVector[2];
+					FinalValue = ParamVector[2];
 
 					// Five parameters: both amplitudes are shown negated and scaled; parameter 2
 					// is the final value.
 					table.Amplitude1.SetValue(Math.Round(ParamVector[0] * normFactor * -1, 4), "");
 					table.Tau1.SetValue(Math.Round(ParamVector[1], 4), "s");
-					table.InfinityValue.SetValue(Math.Round(AmplitudeValue2 * normFactor, 4), "");
+					table.InfinityValue.SetValue(Math.Round(FinalValue * normFactor, 4), "");
 
 					table.Amplitude2.SetValue(Math.Round(ParamVector[3] * normFactor * -1, 4), "");
 					table.Tau2.SetValue(Math.Round(ParamVector[4], 4), "s");
