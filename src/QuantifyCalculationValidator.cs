@@ -76,9 +76,9 @@ namespace Quantification
 			// A copy: the entry's list may be shared with other entries (the chart's selection
 			// lists start with one list).
 			ArrayList CurrentList = (ArrayList)m_CalculatorListEntry.Value.Clone();
-			foreach (CalculatorInfo ColleratorInfo in CurrentList)
+			foreach (CalculatorInfo Info in CurrentList)
 			{
-				OldCalcuators.Add(ColleratorInfo.name,ColleratorInfo);
+				OldCalcuators.Add(Info.name,Info);
 			}
 			//Now move the same entries to the new list and removed the identified entries from the 
 			CurrentList.Clear();

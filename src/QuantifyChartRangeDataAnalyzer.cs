@@ -61,8 +61,8 @@ public class QuantifyChartRangeDataAnalyzer : IDisposable
 		// Existing observers are always disposed first, so switching the marker off leaves none
 		// behind.
 		DestroyObservers();
-		bool currentTiggerValue = QuantificationSubjectNode.Instance.RangeMarkerActiveState.Get();
-		if (currentTiggerValue) //true
+		bool bRangeMarkerActive = QuantificationSubjectNode.Instance.RangeMarkerActiveState.Get();
+		if (bRangeMarkerActive) //true
 		{
 			foreach (QuantificationResults result in m_CurrentQuantificationResults)
 			{
