@@ -23,8 +23,8 @@ namespace Quantification
 
         #region Fields and Properties
 
-        public QuantificationResults mTrackingResults;
-        public QuantificationResultsCollection mTrackingResultsCollection;
+        public QuantificationResults TrackingResults;
+        public QuantificationResultsCollection TrackingResultsCollection;
 
         private ResultObject mBlobPos;
         private ResultObject mBlobVec;
@@ -54,31 +54,31 @@ namespace Quantification
             arr.Add(SelectorName.Channels);
             arr.Add(SelectorName.ROIs);
 
-            mTrackingResultsCollection = new QuantificationResultsCollection(ResourceInfo.SystemOfUnits);
-            mTrackingResults = mTrackingResultsCollection.CreateQuantificationResults(arr);
+            TrackingResultsCollection = new QuantificationResultsCollection(ResourceInfo.SystemOfUnits);
+            TrackingResults = TrackingResultsCollection.CreateQuantificationResults(arr);
             Hashtable selector = new Hashtable();
             selector.Add(SelectorName.Channels, CalculatorBase.CreateChannelSelectorValue(0));
             selector.Add(SelectorName.ROIs, "Frame");
 
             if (mBlobPos == null)
             {
-                mBlobPos = mTrackingResults.CreateResultObject(selector, "BlobPos");
+                mBlobPos = TrackingResults.CreateResultObject(selector, "BlobPos");
             }
             if (mBlobVec == null)
             {
-                mBlobVec = mTrackingResults.CreateResultObject(selector, "BlobVec");
+                mBlobVec = TrackingResults.CreateResultObject(selector, "BlobVec");
             }
             if (mBlobSelection == null)
             {
-                mBlobSelection = mTrackingResults.CreateResultObject(selector, "mBlobSelection");
+                mBlobSelection = TrackingResults.CreateResultObject(selector, "mBlobSelection");
             }
             if (mBlobGraph == null)
             {
-                mBlobGraph = mTrackingResults.CreateResultObject(selector, "mBlobGraph");
+                mBlobGraph = TrackingResults.CreateResultObject(selector, "mBlobGraph");
             }
             if (mBlobImage == null)
             {
-                mBlobImage = mTrackingResults.CreateResultObject(selector, "mBlobImage");
+                mBlobImage = TrackingResults.CreateResultObject(selector, "mBlobImage");
             }
 
             // Starts with an empty graph so that consumers see a Graph object before any tracking
@@ -103,9 +103,9 @@ namespace Quantification
         {
             // Reacts only when the object motion tool is active, the quantification type is motion
             // and calculation is enabled. Otherwise changes are ignored.
-            if((EQuantifyMotionToolType)QuanificationLogic.Instance.QuantifyEntries.CurrentMotionTool.Get() == (EQuantifyMotionToolType.eObject)
-                && (EQuantification)QuanificationLogic.Instance.QuantifyEntries.QuantificationType.Get() == EQuantification.eMotion
-                && (bool)QuanificationLogic.Instance.CalculationEnabledEntry.Get())
+            if(QuanificationLogic.Instance.QuantifyEntries.CurrentMotionTool.Get() == EQuantifyMotionToolType.eObject
+                && QuanificationLogic.Instance.QuantifyEntries.QuantificationType.Get() == EQuantification.eMotion
+                && QuanificationLogic.Instance.CalculationEnabledEntry.Get())
             { 
                 if (mObserver.HasEntryChanged(mBlobSelection.SubjectEntry))
                 {
@@ -119,10 +119,8 @@ namespace Quantification
                     // A new input image invalidates the old trajectory, so the positions, vectors
                     // and graph are reset to empty, and the selected point is forgotten.
                     mSelectPoint = new Point(-1, -1);
-                    List<PointF> vectors = new List<PointF>();
-                    List<PointF> points = new List<PointF>();
-                    mBlobPos.Object = points;
-                    mBlobVec.Object = vectors;
+                    mBlobPos.Object = new List<PointF>();
+                    mBlobVec.Object = new List<PointF>();
                     mBlobGraph.Object = new Graph(new Axis()); 
                 }
 
@@ -185,7 +183,7 @@ namespace Quantification
                 // Reselecting the same point does not recalculate.
                 if (nextPoint.X == mSelectPoint.X && nextPoint.Y == mSelectPoint.Y) return;
 
-                mSelectPoint = (Point)mBlobSelection.Object;
+                mSelectPoint = nextPoint;
                 uint nStart = (uint)nCurrent.Get(EDimIdentifier.EDimZ);
 
                 List<PointF> points = CalcBlobPositions(GetSubImage(img, nCurrent));
@@ -222,7 +220,7 @@ namespace Quantification
 
                         // Progress is published only when it has advanced by more than 10 %. This
                         // limits observer updates on long stacks.
-                        if (nCurrent.Get(EDimIdentifier.EDimZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements - (double)m_ProgressEntry.Get() > 0.1)
+                        if (nCurrent.Get(EDimIdentifier.EDimZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements - m_ProgressEntry.Get() > 0.1)
                         {
                             m_ProgressEntry.Set(nCurrent.Get(EDimIdentifier.EDimZ) / (double)img.GetImageDescription().GetDimDescription(EDimIdentifier.EDimZ).NumberOfElements);
                             SubjectManager.Update(mObserver);
@@ -266,7 +264,7 @@ namespace Quantification
 
             uint i = 0;
 
-            DMDimensionDescription t = image.GetImageDescription().GetDimDescription(EDimIdentifier.EDimX);
+            DMDimensionDescription xDim = image.GetImageDescription().GetDimDescription(EDimIdentifier.EDimX);
             bool FrameAsUnit = false;
             // GetAxis returns an empty axis when stamps are missing. Entries are then filled with
             // frame indices as the loop runs.
@@ -299,7 +297,7 @@ namespace Quantification
                     // exists because the vectors end at the last frame. Example: 3 pixels with an
                     // X length of 1e-4 over 1000 elements and 0.5 s between frames gives
                     // 3*1e-7/0.5 = 6e-7 m/s.
-                    val.Value = speed * t.Length / t.NumberOfElements / (axis[nStart + i + 1] - axis[nStart + i]);
+                    val.Value = speed * xDim.Length / xDim.NumberOfElements / (axis[nStart + i + 1] - axis[nStart + i]);
                     g.Unit = "m/s";
                 }
 
@@ -331,8 +329,6 @@ namespace Quantification
 
             DateTime origin = (DateTime)Stamps[0];
 
-            uint i = 0;
-
             int start = -1;
             int end = -1;
             DateTime tlast = origin;
@@ -355,8 +351,6 @@ namespace Quantification
                 {
                     TimeSpan t = tlast.Subtract(origin);
                     axis.Add(t.TotalSeconds);
-
-                    i++;
                 }
             }
             return axis;
@@ -539,7 +533,6 @@ namespace Quantification
         private List<PointF> CalcVectors(List<PointF> pointsA, List<PointF> pointsB)
         {
             List<PointF> vectors = new List<PointF>();
-            int i = 0;
             foreach (PointF p1 in pointsA)
             {
                 double minDist = 1e+21;
@@ -560,7 +553,6 @@ namespace Quantification
                 }
 
                 vectors.Add(new PointF(ret.X - p1.X, ret.Y - p1.Y));
-                i++;
             }
 
             return vectors;
@@ -572,8 +564,6 @@ namespace Quantification
         /// </summary>
         private PointF GetNearestNeighbor(List<PointF> pointsB, PointF pointA)
         {
-            List<PointF> vectors = new List<PointF>();
-            
             double minDist = 1e+21;
             PointF ret = new PointF();
             foreach (PointF p2 in pointsB)
